@@ -37,7 +37,7 @@ internal static class Program
 
     private static int DoCheck()
     {
-        var st = LicenseGuard.Check(write: true);
+        var st = LicenseGuard.Check(true);
         Console.WriteLine(st.Ok ? "OK" : "FAIL");
         Console.WriteLine(st.Message);
         if (!string.IsNullOrWhiteSpace(st.Email))

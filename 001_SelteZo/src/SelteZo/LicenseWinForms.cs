@@ -2,7 +2,7 @@ using System;
 using System.IO;
 using System.Drawing;
 using System.Windows.Forms;
-using DaldeVex.License.Native;
+using DaldeVex.License;
 
 namespace SelteZo;
 
@@ -282,7 +282,7 @@ internal sealed class LicenseForm : Form
     {
         try
         {
-            var status = LicenseGuard.Check(forceRefresh: true);
+            var status = LicenseGuard.Check(true);
             var ui = LicenseGuard.ReadUiMeta();
             // The default URL is replaced only by a non-blank string. Missing keys and other value
             // types keep it.
