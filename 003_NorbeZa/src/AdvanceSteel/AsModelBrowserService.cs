@@ -1,8 +1,6 @@
 using System.Runtime.InteropServices;
-using NorbeZa.Assemble;
 using NorbeZa.Bom;
 using NorbeZa.Mezz3D;
-using NorbeZa.Numbering;
 using NorbeZa.Support;
 using System;
 using System.Collections.Generic;

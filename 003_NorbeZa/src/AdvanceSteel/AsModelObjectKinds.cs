@@ -175,7 +175,7 @@ namespace NorbeZa.AdvanceSteel
 
                 // Looked up with hot-dip and head marking off. Any exception gives "Bolt".
                 var row = NorbeZa.Support.FastenerCatalog.Lookup(
-                    itemNo, diaMm, standard, hotDip: false, headMarked: false);
+                    itemNo, diaMm, standard, capThroughFlange: false, fohStainless: false);
                 return row.OrderDescription;
             }
             catch

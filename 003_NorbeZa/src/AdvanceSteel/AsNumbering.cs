@@ -8,24 +8,10 @@ public enum AsNumberingMode
     UniqueLocation,
     EqualFabricationPart,
     ParentAssemblyChild,
-    Ignored
-}
-
-public enum NumberingCategory
-{
-    Columns,
-    PrimaryBeams,
-    Secondaries,
-    BasePlates,
-    EndPlates,
-    Cleats,
-    TopCapsDecking,
-    Bracing,
-    Ties,
-    OtherSteel,
-    PlatesMisc,
-    TimberDeck,
-    Fixings
+    Ignored,
+    /// <summary>The whole assembly carries one mark, the assembly (main-part) mark.</summary>
+    WholeAssemblyOneMark,
+    AssemblyMark = WholeAssemblyOneMark
 }
 
 public enum NumberingHealthSeverity

@@ -45,7 +45,7 @@ public static class AsNumberingReset
             }
             if (options.AnyDelete)
             {
-                // clearUngroup is passed as true whenever either ungroup option was requested.
+                // clearLocationIdentity is passed as true whenever either ungroup option was requested.
                 bool ungroupOnly = options.UngroupParts || options.UngroupAssemblies;
                 foreach (var id in ids)
                 {
@@ -57,11 +57,10 @@ public static class AsNumberingReset
 
                         AsNumberingWriter.ClearChannels(
                             atom,
-                            clearSingle: options.DeleteSingle,
-                            clearAssembly: options.DeleteAssembly,
-                            clearPreliminary: options.DeletePreliminary,
-                            clearUngroup: ungroupOnly,
-                            ignoreUsedForNumberingScope: true);
+                            single: options.DeleteSingle,
+                            main: options.DeleteAssembly,
+                            preliminary: options.DeletePreliminary,
+                            clearLocationIdentity: ungroupOnly);
                         // Counts parts opened and cleared without throwing. A failing part is
                         // skipped so the rest still get cleared.
                         cleared++;

@@ -50,12 +50,12 @@ namespace NorbeZa.AdvanceSteel
 
             if (!skipMainFlags)
             {
-                // Main-part flags are applied both before and after the mark writes. hasMainMark
+                // Main-part flags are applied both before and after the mark writes. hasParentAssembly
                 // is true only for a part that is not its own assembly root and has a main mark.
                 AsNumberingNativeSync.ApplyMainPartFlags(
                     atom,
                     plan.IsOwnAssemblyRoot,
-                    hasMainMark: !plan.IsOwnAssemblyRoot && !string.IsNullOrWhiteSpace(plan.MainPartMark));
+                    hasParentAssembly: !plan.IsOwnAssemblyRoot && !string.IsNullOrWhiteSpace(plan.MainPartMark));
             }
 
             // BOM / fabrication Parts List and PDF treat these lot ticks as positive markers.
@@ -149,7 +149,7 @@ namespace NorbeZa.AdvanceSteel
                 AsNumberingNativeSync.ApplyMainPartFlags(
                     atom,
                     plan.IsOwnAssemblyRoot,
-                    hasMainMark: !plan.IsOwnAssemblyRoot && !string.IsNullOrWhiteSpace(plan.MainPartMark));
+                    hasParentAssembly: !plan.IsOwnAssemblyRoot && !string.IsNullOrWhiteSpace(plan.MainPartMark));
             }
 
             // Per-part DB push — flush on every write so huge plates do not AV on one final flush.

@@ -70,7 +70,7 @@ public static class BeamCreator
 
         // Written to the database before its properties are applied.
         beam.WriteToDb();
-        AsElementProps.Apply(beam, mark: "Stringer", grade: AsElementProps.StructuralGrade(sections.MaterialName), assemblyMark: null, modName: "Stair Stringers");
+        AsElementProps.Apply(beam, roleKey: "Stringer", material: AsElementProps.StructuralGrade(sections.MaterialName), coating: null, layerName: "Stair Stringers");
     }
 
     /// <summary>

@@ -1661,7 +1661,7 @@ public static class BoltCreator
         foreach (var raw in candidates.Distinct(StringComparer.OrdinalIgnoreCase))
         {
             // A key counts only when the pattern reads it back containing "10642".
-            if (string.IsNullOrWhiteSpace(raw) || !AsMaterialKeys.LooksLikeAstorStandardKey(raw)) continue;
+            if (string.IsNullOrWhiteSpace(raw) || !AsMaterialKeys.LooksLikeValvonixStandardKey(raw)) continue;
             try
             {
                 pattern.Standard = raw;

@@ -516,7 +516,7 @@ public static class ConstructionPointCreator
                     heightAbovePitchMm, heightOnLandingMm,
                     runoffBottomMm, runoffTopMm,
                     42.4,
-                    runoffDownturnMm: downturnMm,
+                    downturnMm: downturnMm,
                     planInsetLeftMm: planInsetLeftMm,
                     planInsetRightMm: planInsetRightMm),
                 layout);
@@ -528,7 +528,7 @@ public static class ConstructionPointCreator
             {
                 TopHandrailCalculator.TopGuideElevations(
                     seg,
-                    structuralRailHeightMm: 42.4,
+                    chsOuterDiameterMm: 42.4,
                     out double guideLow, out double guideHigh);
                 AppendPolyline3d(tr, modelSpace,
                     new[]

@@ -138,12 +138,12 @@ public static class HandrailCapPlateCreator
 
         AsElementProps.Apply(
             plate,
-            partNo: "Plate",
-            materialGrade: AsElementProps.PlateGrade(sections.MaterialName),
-            finish: "Galvanised",
-            group: "Stair Handrail base plates",
-            fabricationSetting: null,
-            prefix: null);
+            roleKey: "Plate",
+            material: AsElementProps.PlateGrade(sections.MaterialName),
+            coating: "Galvanised",
+            layerName: "Stair Handrail base plates",
+            prefix: null,
+            itemNumber: null);
         TrySetLayer(plate, "Stair Handrail base plates");
 
         return plate.GetObjectId();
@@ -222,12 +222,12 @@ public static class HandrailCapPlateCreator
 
         AsElementProps.Apply(
             beam,
-            partNo: "HR_Fitting",
-            materialGrade: "S355",
-            finish: "Galvanised",
-            group: "Stair Handrail",
-            fabricationSetting: "hrp",
-            prefix: null);
+            roleKey: "HR_Fitting",
+            material: "S355",
+            coating: "Galvanised",
+            layerName: "Stair Handrail",
+            prefix: "hrp",
+            itemNumber: null);
 
         bool cutRail = HandrailCapPlateCalculator.CutTopAgainstRail(cap.DirZ);
 

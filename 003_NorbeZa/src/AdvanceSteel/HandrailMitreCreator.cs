@@ -44,8 +44,8 @@ public static class HandrailMitreCreator
         foreach (HandrailCornerMitre joint in joints)
         {
             // A joint whose two rails were not both created is skipped without an error.
-            if (!railBySegment.TryGetValue(joint.IndexA, out CreatedHandrailRef? first) ||
-                !railBySegment.TryGetValue(joint.IndexB, out CreatedHandrailRef? second))
+            if (!railBySegment.TryGetValue(joint.IndexA, out CreatedHandrailRef first) ||
+                !railBySegment.TryGetValue(joint.IndexB, out CreatedHandrailRef second))
                 continue;
 
             try

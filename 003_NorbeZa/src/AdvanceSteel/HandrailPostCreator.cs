@@ -211,12 +211,12 @@ namespace NorbeZa.AdvanceSteel
 
             AsElementProps.Apply(
                 plate,
-                name: "Fin_Plate",
+                roleKey: "Fin_Plate",
                 material: string.IsNullOrWhiteSpace(sections.MaterialName) ? "S275" : sections.MaterialName,
-                finish: null,
-                layer: "Stair Handrail base plates",
-                divideWithObject: null,
-                fabrication: null);
+                coating: null,
+                layerName: "Stair Handrail base plates",
+                prefix: null,
+                itemNumber: null);
 
             // The layer is set again after Apply so that it is the final assignment.
             TrySetLayer(plate, "Stair Handrail base plates");
@@ -346,12 +346,12 @@ namespace NorbeZa.AdvanceSteel
 
             AsElementProps.Apply(
                 beam,
-                name: "HR_Post",
+                roleKey: "HR_Post",
                 material: string.IsNullOrWhiteSpace(sections.MaterialName) ? "S275" : sections.MaterialName,
-                finish: null,
-                layer: "Stair Handrail posts",
-                divideWithObject: null,
-                fabrication: null);
+                coating: null,
+                layerName: "Stair Handrail posts",
+                prefix: null,
+                itemNumber: null);
 
             if (!HasRealShs50(beam, out string? whyNot))
             {

@@ -5,13 +5,6 @@ public interface IModelBrowserGridItem
     bool IsGroupHeader { get; }
 }
 
-public enum ModelBrowserResetScope
-{
-    SelectedRows,
-    VisibleRows,
-    EntireModel
-}
-
 public enum ModelBrowserSort
 {
     Workflow,

@@ -144,10 +144,10 @@ public static class LandingColumnBraceCreator
                 brace,
                 "Horizontal_Beam",
                 AsElementProps.StructuralGrade(sections.MaterialName),
-                location: null,
-                group: "Stair Bracing",
-                comment: null,
-                description: null);
+                coating: null,
+                layerName: "Stair Bracing",
+                prefix: null,
+                itemNumber: null);
             TrySetLayer(brace, "Stair Bracing");
 
             string prof = SafeProf(brace);
@@ -180,10 +180,10 @@ public static class LandingColumnBraceCreator
         // Portioning is set only after WriteToDb, the same order used for the ladder rails.
         plate.Portioning = 0.5;
         AsElementProps.Apply(plate, "Plate", AsElementProps.PlateGrade(null),
-            location: null,
-            group: "Stair Bracing",
-            comment: null,
-            description: null);
+            coating: null,
+            layerName: "Stair Bracing",
+            prefix: null,
+            itemNumber: null);
         TrySetLayer(plate, "Stair Bracing");
     }
 
@@ -478,10 +478,10 @@ public static class LandingLadderFrameCreator
         r.WriteToDb();
         r.Portioning = 0.5;
         AsElementProps.Apply(r, "Plate", AsElementProps.PlateGrade(null),
-            location: null,
-            group: "Stair Landing frame",
-            comment: null,
-            description: null);
+            coating: null,
+            layerName: "Stair Landing frame",
+            prefix: null,
+            itemNumber: null);
         TrySetLayer(r, "Stair Landing frame");
         // Returned so the caller can pair the created rail with its spec.
         return r.GetObjectId();

@@ -172,7 +172,7 @@ public static class PlateCreator
                     {
                         connection = BoltCreator.ConnectTreadAntiRattle(
                             lower, upper, bolt,
-                            holeTol: holeTol,
+                            holeToleranceMm: holeTol,
                             standard: sections.TreadAntiRattleBoltStandard,
                             grade: sections.TreadAntiRattleBoltGrade,
                             assembly: sections.TreadAntiRattleBoltAssembly,

@@ -11,6 +11,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using ObjectId = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
+using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 
 namespace NorbeZa.AdvanceSteel;
 

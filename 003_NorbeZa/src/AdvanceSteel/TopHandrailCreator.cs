@@ -175,12 +175,12 @@ public static class TopHandrailCreator
         // Stamp part number, material and note.
         AsElementProps.Apply(
             beam,
-            partNo: "HR_HandRail",
-            product: "S275",
-            postCode: null,
-            note: GarmenixLayerNames.Handrail,
-            description: null,
-            subMark: null);
+            roleKey: "HR_HandRail",
+            material: "S275",
+            coating: null,
+            layerName: GarmenixLayerNames.Handrail,
+            prefix: null,
+            itemNumber: null);
 
         // Verify the applied section after the write.
         if (!LooksLikeChs424(beam, out string? whyNot))

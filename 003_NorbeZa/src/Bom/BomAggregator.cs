@@ -110,11 +110,11 @@ public static class BomAggregator
             return $"BO:{kit.ToUpperInvariant()}";
         }
 
-        // A1_1 and parent-assembly-child pieces each get their own line, keyed by handle. Other
+        // Unique-location and parent-assembly-child pieces each get their own line, keyed by handle. Other
         // modes group by mark, then by equal key, then by handle.
         return p.NumberingMode switch
         {
-            AsNumberingMode.A1_1 or AsNumberingMode.ParentAssemblyChild =>
+            AsNumberingMode.UniqueLocation or AsNumberingMode.ParentAssemblyChild =>
                 $"U:{(string.IsNullOrWhiteSpace(p.Handle) ? p.Mark : p.Handle.Trim())}",
             _ when !string.IsNullOrWhiteSpace(p.Mark) =>
                 $"M:{p.Mark.Trim().ToUpperInvariant()}",

@@ -1,11 +1,5 @@
 namespace NorbeZa.Calculations;
 
-public enum DrawingProcessKind
-{
-    Ga,
-    Fab
-}
-
 /// <summary>Joint rule and gaps applied to mitred handrail joints.</summary>
 public static class HandrailMitreRules
 {

@@ -82,7 +82,7 @@ public static class FlightSplitCalculator
     public static int MinimumFlightsForShape(StairRunKind kind, int totalRisers)
     {
         // Only L and U raise the minimum. Folded, spiral and straight runs start from one flight.
-        var foldedOrTurn = kind is StairRunKind.L or StairRunKind.U;
+        var foldedOrTurn = kind is StairRunKind.LShape or StairRunKind.UShape;
         if (foldedOrTurn)
         {
             // Need ≥2 risers per leg for a valid intermediate landing on L / U.

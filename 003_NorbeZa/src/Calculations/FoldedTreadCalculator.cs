@@ -1,4 +1,3 @@
-using NorbeZa.Geometry;
 using NorbeZa.Models;
 
 namespace NorbeZa.Calculations;

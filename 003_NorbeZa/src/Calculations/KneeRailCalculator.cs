@@ -80,7 +80,7 @@ public static class KneeRailCalculator
         // Same inward shift as vertical posts so rail splits are contiguous at the post centre planes.
         double topRailPlanOffset = TopHandrailCalculator.PlanOffsetForTopMountOnPostsMm(
             stringerThicknessMm,
-            stringerInboardOffsetMm: 10.0,
+            finThicknessMm: 10.0,
             shsSizeMm);
 
         // The top-rail builder is reused with the knee heights in place of the top heights, and

@@ -322,7 +322,7 @@ public static class LShapeAssemblyCalculator
                 new NosingPoint { X = 0, Z = first.Z }, new NosingPoint { X = Local(second.X, second.Y), Z = second.Z }, landing.Z);
             // The landing crossing is kept only when it lies more than 1 mm upstream of the first
             // nosing.
-            if (cross0.Bottom < -1) pts.Add((cross0.Bottom, landing.Z));
+            if (cross0.X < -1) pts.Add((cross0.X, landing.Z));
 
             for (var n = n1; n <= System.Math.Min(nosings.Count - 1, n1 + n2 - 1); n++) // flight 2's n2 nosings
                 Append(pts, Local(nosings[n].X, nosings[n].Y), nosings[n].Z);
@@ -339,8 +339,8 @@ public static class LShapeAssemblyCalculator
             // The end runs topStubMm past the farther of the landing inner face and the rake's
             // crossing at top landing level. Example: 2400 against 2350 with a 200 stub gives
             // 2600.
-            var uEnd = System.Math.Max(aLine, cross1.Bottom) + topStubMm;
-            Append(pts, cross1.Bottom, land.Z);
+            var uEnd = System.Math.Max(aLine, cross1.X) + topStubMm;
+            Append(pts, cross1.X, land.Z);
             Append(pts, uEnd, land.Z);
 
             if (pts.Count < 2) continue;

@@ -10,7 +10,7 @@ public static class StairPlanMath
     /// <summary>
     /// Left normal: (1,0) gives (0,1), so positive across lies left of the walking direction.
     /// </summary>
-    public static (double pX, double pY) WidthVec(double dirX, double dirY) => (-dirY, dirX);
+    public static (double wx, double wy) WidthVec(double dirX, double dirY) => (-dirY, dirX);
 
     public static void Rotate90(StairTurnHand hand, ref double dirX, ref double dirY)
     {
@@ -31,7 +31,7 @@ public static class StairPlanMath
 
     public static void TurnAfterLanding(StairRunKind kind, StairTurnHand hand, int landingIndex, int landingCount, ref double dirX, ref double dirY)
     {
-        if (kind == StairRunKind.SingleRun) return;
+        if (kind == StairRunKind.Straight) return;
         int n = 0;
         // An L turns only at the first landing. A U with one landing turns twice (180°), and a U
         // with more landings turns 90° at each.

@@ -36,7 +36,7 @@ namespace NorbeZa.Commands
             if (doc == null || ed == null) return;
 
             if (!DaldeVexProjectEnsure.TryEnsureSavedProject(
-                    doc, ed, out DaldeVexProjectPaths paths, genericTitleBlock: true)) return;
+                    doc, ed, out DaldeVexProjectPaths paths, forceSaveAsWhenUnsaved: true)) return;
 
             ed.WriteMessage("\nAPASMATERIALBOM v0.22.50"
                             + " — Mezz UK material list from Advance Steel parts.");

@@ -67,7 +67,7 @@ namespace NorbeZa.Commands
 			if (doc == null || ed == null) return;
 
 			if (!DaldeVexProjectEnsure.TryEnsureSavedProject(
-					doc, ed, out _, interactive: true))
+					doc, ed, out _, forceSaveAsWhenUnsaved: true))
 			{
 				WriteNumberingMarker(doc, "STOPPED save or project");
 				return;
@@ -114,7 +114,7 @@ namespace NorbeZa.Commands
 				return;
 
 			if (!DaldeVexProjectEnsure.TryEnsureSavedProject(
-					doc, ed, out _, interactive: true))
+					doc, ed, out _, forceSaveAsWhenUnsaved: true))
 				return;
 
 			_immediateProblemDialogs = 0;
@@ -371,7 +371,7 @@ namespace NorbeZa.Commands
 				return;
 
 			if (!DaldeVexProjectEnsure.TryEnsureSavedProject(
-					doc, ed, out _, interactive: true))
+					doc, ed, out _, forceSaveAsWhenUnsaved: true))
 				return;
 
 			if (fullRenumber)
@@ -712,8 +712,8 @@ namespace NorbeZa.Commands
 		static bool IsConnectionPlate(WorkItem item)
 		{
 			var cat = NumberingCategoryMatcher.Resolve(item.RoleHint, item.IsPlate, item.IsVerticalBeam);
-			return cat == NumberingCategory.ConnectionPlates
-				|| cat == NumberingCategory.EndPlatesBasePlates;
+			return cat == NumberingCategory.Cleats
+				|| cat is NumberingCategory.EndPlates or NumberingCategory.BasePlates;
 		}
 
 		static bool IsMainStructuralAssemblyMark(string mark) =>

@@ -72,7 +72,7 @@ public sealed class AsTopologyCommands
         var ed = doc?.Editor;
         if (doc == null || ed == null) return;
         if (!AdvanceSteel.DaldeVexProjectEnsure.TryEnsureSavedProject(
-                doc, ed, out var proj, requirePipeline: true))
+                doc, ed, out var proj, forceSaveAsWhenUnsaved: true))
             return;
 
         ed.WriteMessage("\nAPASTOPOLOGY v0.22.50 — member geometry + R1/R2 / B/F links for Designer.");
@@ -329,8 +329,8 @@ public sealed class AsTopologyCommands
 
         bool vertical = IsVertical(fo);
         var snap = AsNumberingSnapshot.Read(atom);
-        var (prefix, scheme) = AsRolePrefixMap.Resolve(role, facePlate: false, vertical);
-        var mode = AsNumberingPolicy.ForRole(role, facePlate: false, vertical, scheme);
+        var (prefix, scheme) = AsRolePrefixMap.Resolve(role, isPlate: false, vertical);
+        var mode = AsNumberingPolicy.ForRole(role, isPlate: false, vertical, scheme);
         string mark = AsNumberingRules.IssuedMarkForBom(
             prefix, scheme, mode, snap.SinglePartMark, snap.MainPartMark);
         if (!AsNumberingRules.HasIssuedMark(mark)) return;

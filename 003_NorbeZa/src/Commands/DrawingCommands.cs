@@ -23,7 +23,7 @@ namespace NorbeZa.Commands
                 return;
 
             // Drawing processes need a saved project, so the command stops here otherwise.
-            if (!DaldeVexProjectEnsure.TryEnsureSavedProject(doc, ed, out _))
+            if (!DaldeVexProjectEnsure.TryEnsureSavedProject(doc, ed, out var projectPaths))
                 return;
 
             DrawingProcessCatalog catalog;
@@ -56,7 +56,7 @@ namespace NorbeZa.Commands
                 "  Sheets open in Document Manager. Numbering is not changed.\n");
 
             CameraOutputRequest request = global::NorbeZa.AdvanceSteel.CameraOutput.CameraOutputRequest.FromProjectPaths(
-                DaldeVexProjectPaths.TryRead(),
+                projectPaths,
                 doc.Database.Filename);
 
             CameraOutputResult result = CameraOutputPipeline.Execute(doc, ed, created, request);

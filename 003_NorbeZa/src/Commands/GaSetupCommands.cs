@@ -16,6 +16,8 @@ using NorbeZa.AdvanceSteel;
 
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 using AdAcadDb = Autodesk.AutoCAD.DatabaseServices;
+using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
+using ObjectId = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
 
 namespace NorbeZa.Commands;
 

@@ -224,7 +224,7 @@ public sealed class StairCommands
     /// </summary>
     private static bool EnsureLicensed(Editor ed)
     {
-        DaldeVex.License.LicenseStatus status = DaldeVex.License.LicenseGuard.Check(interactive: true);
+        DaldeVex.License.LicenseStatus status = DaldeVex.License.LicenseGuard.Check(true);
         if (status.Ok)
         {
             return true;
@@ -829,15 +829,15 @@ public sealed class StairCommands
                 tracker.BeginStage("construction");
                 int constructionCount = ConstructionPointCreator.CreateNosingMarkers(
                     nosings,
-                    createNosing: true,
-                    createTop: true,
-                    createSide: true,
-                    createPitchOutline: false,
+                    includeRightSide: true,
+                    includeTopLanding: true,
+                    includePathPolylines: true,
+                    includeTreadOutlines: false,
                     rearOverhangMm: sectionDefaults.RearOverhangMm,
-                    rearUpstandMm: sectionDefaults.RearUpstandHeightMm,
+                    rearUpstandHeightMm: sectionDefaults.RearUpstandHeightMm,
                     topTreadLengthMm: sectionDefaults.TopTreadLengthMm,
-                    treadFoldAngleDegrees: sectionDefaults.TreadFoldAngleDegrees,
-                    topTreadObsTopZ: topTreadObsTopZ,
+                    foldAngleDegrees: sectionDefaults.TreadFoldAngleDegrees,
+                    frontRiserHeightMm: topTreadObsTopZ,
                     handrailHeightAbovePitchMm: sectionDefaults.HandrailHeightAbovePitchMm,
                     handrailHeightOnLandingMm: sectionDefaults.HandrailHeightOnLandingMm,
                     handrailRunoffBottomMm: sectionDefaults.HandrailRunoffBottomMm > 0
@@ -849,9 +849,9 @@ public sealed class StairCommands
                     handrailDownturnMm: sectionDefaults.HandrailDownturnMm > 0
                         ? sectionDefaults.HandrailDownturnMm
                         : 150d,
-                    railPostCentreMm: railOffsetLeftMm,
-                    railPostCentreRightMm: railOffsetRightMm,
-                    handrails: uRun?.Handrails);
+                    handrailPlanInsetMm: railOffsetLeftMm,
+                    handrailPlanInsetRightMm: railOffsetRightMm,
+                    worldHandrailGuides: uRun?.Handrails);
                 constructionCount += ConstructionPointCreator.CreateMezzHeadGuides(
                     nosings,
                     mezzHeadAudit,
@@ -918,8 +918,8 @@ public sealed class StairCommands
                 sectionDefaults.RearUpstandHeightMm,
                 sectionDefaults.RearOverhangMm,
                 sectionDefaults.TreadFoldAngleDegrees,
-                topTreadObsTopZ: null,
-                landingSplitOffsetTowardBackMm: sectionDefaults.LandingSplitOffsetTowardBackMm);
+                frontRiserHeightMm: null,
+                splitOffsetTowardBackMm: sectionDefaults.LandingSplitOffsetTowardBackMm);
 
             FoldedTreadSpec foldedTopTread = FoldedTreadCalculator.BuildTopTread(
                 nosings,
@@ -952,7 +952,7 @@ public sealed class StairCommands
                         : 70d;
 
                     // Calculated on the developed layout, then mapped back to plan.
-                    FixingDownTabPlan fixingPlan = StairPlanMapper.MapFixingTabs(
+                    IReadOnlyList<FixingDownTabSpec> fixingPlan = StairPlanMapper.MapFixingTabs(
                         FixingDownTabCalculator.Build(
                             developedNosings,
                             tabSepThk,
@@ -1375,10 +1375,10 @@ public sealed class StairCommands
                         sectionDefaults.SupportAngleTopLengthMm,
                         sectionDefaults.SupportAngleSectionType,
                         sectionDefaults.SupportAngleSectionName,
-                        referenceInFrontY: 1d,
-                        referenceInFrontZ: 0d,
-                        referenceInFrontX: 0d,
-                        referenceToLeftZ: 1d);
+                        goingDirX: 1d,
+                        goingDirY: 0d,
+                        widthDirX: 0d,
+                        widthDirY: 1d);
 
                 // The first left-hand plan only, printed so its orientation vectors can be
                 // checked.
@@ -1551,15 +1551,15 @@ public sealed class StairCommands
                                 : 33.7;
                             topHandrailAll = TopHandrailCalculator.AppendTopMountLoopReturns(
                                 topHandrailAll,
-                                leftRail: topMountLeftRail,
-                                rightRail: topMountRightRail,
-                                knuckleToSystemLineMm: handrailPipeOdMm,
-                                returnLengthMm: 150d,
-                                geometry: developedNosings,
-                                wallToRailSystemLineMm: 300d,
-                                handrailAboveMm: loopUpFlight,
-                                handrailOnLandingMm: loopUpLanding,
-                                kneeAbovePitchMm: loopKneeAbove,
+                                leftTopMount: topMountLeftRail,
+                                rightTopMount: topMountRightRail,
+                                chsOuterDiameterMm: handrailPipeOdMm,
+                                returnOuterMm: 150d,
+                                layout: developedNosings,
+                                topLoopOuterMm: 300d,
+                                topHeightAbovePitchMm: loopUpFlight,
+                                topHeightOnLandingMm: loopUpLanding,
+                                kneeHeightAbovePitchMm: loopKneeAbove,
                                 kneeOuterDiameterMm: loopKneeOd);
                         }
                         // Mapping happens after the returns are appended, so the returns are
@@ -2006,7 +2006,7 @@ public sealed class StairCommands
                                             ? kneePieces
                                             : StairPlanMapper.MapKneePieces(kneePieces, nosings),
                                         sectionDefaults,
-                                        stringerPosts: postRefs);
+                                        posts: postRefs);
                                 kneeCreatedBays = kneeCreated;
                                 kneeCutNativePosts = kneeNativeCuts;
                                 kneeCutFallbackPosts = kneeFallbackCuts;
@@ -2212,8 +2212,8 @@ public sealed class StairCommands
                             ptmColEndW,
                             ptmColEndH,
                             ptmColEndThk,
-                            landingSplitShsNudgeTowardPlusYMm: 0d,
-                            keepClashMembers: false);
+                            endPlateBelowStringerMm: 0d,
+                            atLandingEnd: false);
                     IReadOnlyList<LandingColumnBraceSpec> landingBraces = Array.Empty<LandingColumnBraceSpec>();
                     // A brace is calculated only on the straight-run path. Assembly columns never
                     // get one here.

@@ -29,7 +29,7 @@ public sealed class UStairCommands
         Document? doc = Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
         Editor ed = doc.Editor;
-        LicenseStatus lic = LicenseGuard.Check(allowTrial: true);
+        LicenseStatus lic = LicenseGuard.Check(true);
         if (!lic.Ok) { ed.WriteMessage("\nDaldeVex license: " + lic.Message + "\n"); return; }
         // Input is only handed over by the window's Create in Model handler, so typing this
         // command directly finds nothing.
@@ -49,7 +49,7 @@ public sealed class UStairCommands
         Document? doc = Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
         Editor ed = doc.Editor;
-        LicenseStatus lic = LicenseGuard.Check(allowTrial: true);
+        LicenseStatus lic = LicenseGuard.Check(true);
         if (!lic.Ok) { ed.WriteMessage("\nDaldeVex license: " + lic.Message + "\n"); return; }
         StairDefaults d = DefaultsLoader.LoadStairDefaults();
         StairInput input = new StairInput
@@ -79,7 +79,7 @@ public sealed class UStairCommands
         Document? doc = Application.DocumentManager.MdiActiveDocument;
         if (doc == null) return;
         Editor ed = doc.Editor;
-        LicenseStatus lic = LicenseGuard.Check(allowTrial: true);
+        LicenseStatus lic = LicenseGuard.Check(true);
         if (!lic.Ok) { ed.WriteMessage("\nDaldeVex license: " + lic.Message + "\n"); return; }
         if (_ui != null)
         {

@@ -1,4 +1,3 @@
-using GARMENIXSteel.Models;
 
 namespace NorbeZa.Configuration;
 

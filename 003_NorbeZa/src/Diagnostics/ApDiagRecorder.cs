@@ -206,13 +206,13 @@ public static class ApDiagRecorder
 
     static void OnCommandStart(object sender, CommandEventArgs e)
     {
-        DaldeVexRibbon.NoteCommandEdge(commandRunning: true);
+        DaldeVexRibbon.NoteCommandEdge(starting: true);
         ApDiagLog.Line("CMD", "START " + e.GlobalCommandName, Drawing(sender));
     }
 
     static void OnCommandEnd(object sender, CommandEventArgs e)
     {
-        DaldeVexRibbon.NoteCommandEdge(commandRunning: false);
+        DaldeVexRibbon.NoteCommandEdge(starting: false);
         // The command log is read before END is written, so the command's own ACAD lines come
         // above its END in the file.
         TailAcadLog();
@@ -221,14 +221,14 @@ public static class ApDiagRecorder
 
     static void OnCommandCancel(object sender, CommandEventArgs e)
     {
-        DaldeVexRibbon.NoteCommandEdge(commandRunning: false);
+        DaldeVexRibbon.NoteCommandEdge(starting: false);
         TailAcadLog();
         ApDiagLog.Line("CMD", "CANCEL " + e.GlobalCommandName, Drawing(sender));
     }
 
     static void OnCommandFail(object sender, CommandEventArgs e)
     {
-        DaldeVexRibbon.NoteCommandEdge(commandRunning: false);
+        DaldeVexRibbon.NoteCommandEdge(starting: false);
         TailAcadLog();
         ApDiagLog.Line("CMD", "FAIL " + e.GlobalCommandName, Drawing(sender));
         // A failed command also reads the event log, subject to the two-minute throttle.
@@ -244,13 +244,13 @@ public static class ApDiagRecorder
     static void OnLispStart(object sender, LispWillStartEventArgs e)
     {
         // LISP and command state are one AutoCAD "command running" state, not two.
-        DaldeVexRibbon.NoteCommandEdge(commandRunning: true);
+        DaldeVexRibbon.NoteCommandEdge(starting: true);
         ApDiagLog.Line("LISP", "START " + e.FirstLine, Drawing(sender));
     }
 
     static void OnLispEnd(object sender, EventArgs e)
     {
-        DaldeVexRibbon.NoteCommandEdge(commandRunning: false);
+        DaldeVexRibbon.NoteCommandEdge(starting: false);
         TailAcadLog();
         ApDiagLog.Line("LISP", "END", Drawing(sender));
     }

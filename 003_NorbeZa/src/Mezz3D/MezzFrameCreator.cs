@@ -105,50 +105,17 @@ public static class MezzFrameCreator
         }
 
         // Records the handles of every entity appended to the active database while place runs.
-        // This includes objects made inside joint and bolt code that returns no ids. The handler
-        // is removed in finally even when place throws. In that case the exception propagates
-        // before the captured handles are tracked.
+        // This includes objects made inside joint and bolt code that returns no ids. The capture
+        // is disposed even when place throws. In that case the exception propagates before the
+        // captured handles are tracked.
         void PlaceWithObjectCapture(Action place)
         {
-            var db = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
-            // Handles are compared without regard to case, so one call records each handle once.
-            var extra = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            Autodesk.AutoCAD.DatabaseServices.ObjectEventHandler? h = null;
-            if (db is not null)
-            {
-                h = (_, e) =>
-                {
-                    if (e.DBObject is not Autodesk.AutoCAD.DatabaseServices.Entity ent)
-                    {
-                        return;
-                    }
-
-                    try
-                    {
-                        var hh = ent.Handle.ToString();
-                        if (!string.IsNullOrWhiteSpace(hh))
-                        {
-                            extra.Add(hh);
-                        }
-                    }
-                    catch
-                    {
-                        // ignore
-                    }
-                };
-                db.ObjectAppended += h;
-            }
-
-            try
+            IReadOnlyList<string> extra;
+            using (var capture = new CadCreatedHandleCapture(
+                       Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument))
             {
                 place();
-            }
-            finally
-            {
-                if (db is not null && h is not null)
-                {
-                    db.ObjectAppended -= h;
-                }
+                extra = capture.Finish();
             }
 
             // Reached only when place completed without throwing.

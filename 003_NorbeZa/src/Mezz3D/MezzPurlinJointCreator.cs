@@ -742,7 +742,7 @@ namespace NorbeZa.Mezz3D
             // The hole diameter is the nominal bolt size plus tolerance: 12 + 2 = 14 mm.
             StyleHoleOnly(pattern, kCoarseDb + kBoltToleranceMm);
 
-            AsElementProps.StampBolt(pattern, "Mezz Bolts", isShop: false, pos: null, nominalDia: null);
+            AsElementProps.StampBolt(pattern, "Mezz Bolts", includeInBom: false, itemNumber: null, prefix: null);
             return pattern.GetObjectId();
         }
 

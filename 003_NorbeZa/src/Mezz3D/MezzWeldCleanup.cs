@@ -6,6 +6,7 @@ using Autodesk.AdvanceSteel.ConstructionTypes;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
 using AdvectionAS = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
+using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 using Autodesk.AdvanceSteel.Modelling;
 
 namespace NorbeZa.Mezz3D;

@@ -117,6 +117,6 @@ public sealed class StairInput
     /// validation.
     /// </summary>
     private static bool IsValidMount(HandrailMountKind mount) =>
-        mount is HandrailMountKind.None or HandrailMountKind.Platform
-            or HandrailMountKind.Stringer or HandrailMountKind.Wall;
+        mount is HandrailMountKind.None or HandrailMountKind.TopMount
+            or HandrailMountKind.StringerPost or HandrailMountKind.WallBracket;
 }

@@ -9,6 +9,7 @@ using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using NorbeZa.AdvanceSteel;
 using NorbeZa.Support;
+using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 
 namespace NorbeZa.Talnevel
 {

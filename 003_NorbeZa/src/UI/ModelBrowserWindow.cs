@@ -465,7 +465,7 @@ public partial class ModelBrowserWindow : Window
         };
 
         return source
-            .Where(p => opts.Scope == ModelBrowserResetScope.EntireDatabase || !p.ExcludedFromFabrication)
+            .Where(p => opts.Scope == ModelBrowserResetScope.EntireModel || !p.ExcludedFromFabrication)
             .GroupBy(p => p.Handle, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .ToList();
@@ -495,8 +495,8 @@ public partial class ModelBrowserWindow : Window
             return;
         }
 
-        var dialog = new NumberingWindow(asSelected: false, hasLastRun: false,
-            selectedCount: selected.Length, memberCount: 0) { Owner = this };
+        var dialog = new NumberingWindow(forceDryRun: false, forceFullRenumber: false,
+            browserSelectionCount: selected.Length, modelSelectionCount: 0) { Owner = this };
         if (dialog.ShowDialog() != true || dialog.Result is null)
             return;
 
@@ -579,7 +579,7 @@ public partial class ModelBrowserWindow : Window
             // The window is modeless, so the document must be locked before the model is read from
             // here.
             using (doc.LockDocument())
-                incoming = AsModelBrowserService.CollectFromAcadSelection(doc, closedOnly: false);
+                incoming = AsModelBrowserService.CollectFromAcadSelection(doc, useImpliedFirst: false);
             MergeSyncedParts(incoming);
         }
         catch (System.Exception ex)
@@ -640,7 +640,7 @@ public partial class ModelBrowserWindow : Window
         var sort = SortCombo.SelectedItem as SortOption ?? new SortOption("Workflow (P → C → S → …)", ModelBrowserSort.Workflow);
         // An indeterminate (null) checkbox state still counts as grouped.
         bool group      = GroupEqualCheck.IsChecked != false;
-        var entries = AsModelBrowserService.BuildGridEntries(_parts, group, sort.Key, dataEditable: true);
+        var entries = AsModelBrowserService.BuildGridEntries(_parts, group, sort.Key, workflowSeparators: true);
 
         // Clearing and refilling the rows raises selection changes. These flags keep them from
         // rebuilding again or changing the model highlight.

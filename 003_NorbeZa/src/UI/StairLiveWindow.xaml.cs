@@ -6,7 +6,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using NorbeZa.AdvanceSteel;
 using NorbeZa.Calculations;
-using NorbeZa.Drawing;
 using NorbeZa.Models;
 using NorbeZa.Support;
 

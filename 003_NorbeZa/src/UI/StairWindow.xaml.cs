@@ -758,9 +758,9 @@ namespace NorbeZa.UI
                     // Wall offsets are zero, so nosing coordinates are relative to the stair
                     // start, as the "(rel.)" labels state.
                     var nosingLayout = GeometryCalculator.BuildNosingLayout(
-                        leftFrontWidthFromWallMm: 0,
-                        rightFrontWidthFromOtherWallMm: 0,
-                        rightWallFromFirstWallMm: 0,
+                        insertionX: 0,
+                        insertionY: 0,
+                        insertionZ: 0,
                         input,
                         rawGeometry,
                         _sections.NosingStripWidthMm,

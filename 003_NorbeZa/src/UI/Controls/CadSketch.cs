@@ -209,11 +209,11 @@ public sealed class CadSketch : FrameworkElement
                 shape.Freeze();
             }
 
-            var fill = bay.Kind == StairPreviewPieceKind.Flight ? FlightFill : LandingFill;
-            var pen = bay.Kind == StairPreviewPieceKind.Flight ? CyanPen : YellowPen;
+            var fill = bay.Kind == StairPreviewBayKind.Flight ? FlightFill : LandingFill;
+            var pen = bay.Kind == StairPreviewBayKind.Flight ? CyanPen : YellowPen;
             dc.DrawGeometry(fill, pen, shape);
 
-            if (bay.Kind == StairPreviewPieceKind.Flight)
+            if (bay.Kind == StairPreviewBayKind.Flight)
             {
                 var ax = bay.EndX - bay.OriginX;
                 var ay = bay.EndY - bay.OriginY;
