@@ -199,7 +199,21 @@ namespace Autodesk.AdvanceSteel.Modelling
         public Matrix3d CS { get; internal set; } = new();
         public string BlockName { get; set; } = "";
         internal double BlockScale { get; set; } = 1;
-        public void SetBlock(string blockName, double scale) { BlockName = blockName ?? ""; BlockScale = scale; }
+        /// <summary>The part shows a block of the active drawing; a name the drawing does not define is refused.</summary>
+        public void SetBlock(string blockName, double scale)
+        {
+            var db = AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument?.Database;
+            if (db != null)
+            {
+                using var tr = db.TransactionManager.StartTransaction();
+                var bt = (AutoCAD.DatabaseServices.BlockTable)tr.GetObject(db.BlockTableId, AutoCAD.DatabaseServices.OpenMode.ForRead);
+                if (!bt.Has(blockName ?? ""))
+                    throw new System.InvalidOperationException($"Block '{blockName}' is not defined in the drawing.");
+                tr.Commit();
+            }
+            BlockName = blockName ?? "";
+            BlockScale = scale;
+        }
         public override Point3d GetCenterPoint() { CS.GetCoordSystem(out var o, out _, out _, out _); return o; }
         internal override string Describe() => $"SpecialPart {BlockName}";
     }

@@ -3,7 +3,8 @@
 // Members for the host (beyond the ordinary API):
 //   Core.Application.DocumentManager.Open(path) -> Document   opens a drawing saved by Database.SaveAs, makes it active
 //   Core.Application.DocumentManager.Add() -> Document         a new empty drawing, made active ("Drawing1.dwg"...)
-//   Core.Application.DocumentManager.Add(path) -> Document     the same, with Database.Filename = path (not written until saved)
+//   Core.Application.DocumentManager.Add(path) -> Document     the same, named by path (Database.Filename stays "" until saved;
+//                                                              Enter at the save-file prompt answers that path)
 //   (MdiActiveDocument, when no document is open yet, creates one with Add())
 //   Open/Add raise DocumentCreated then DocumentActivated themselves.
 //   DocumentCollection.RaiseDocumentCreated/RaiseDocumentActivated/RaiseDocumentToBeDestroyed(Document)
@@ -67,6 +68,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
 
         private readonly string _name;
+        /// <summary>The path a new drawing was named by (DocumentCollection.Add(fileName)); a save prompt answered with Enter takes it.</summary>
+        internal string? IntendedPath { get; init; }
         public Database Database { get; }
         public Editor Editor { get; }
         public string Name => string.IsNullOrEmpty(Database.Filename) ? _name : Database.Filename;
@@ -125,12 +128,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>A new empty drawing, made the active document.</summary>
         public Document Add() => Adopt(new Document(new Database(true, false), "Drawing" + ++_untitled + ".dwg"));
 
-        /// <summary>A new empty drawing whose file name is <paramref name="fileName"/> (not written until saved).</summary>
-        public Document Add(string fileName)
-        {
-            var db = new Database(true, false) { Filename = fileName };
-            return Adopt(new Document(db, Path.GetFileName(fileName)));
-        }
+        /// <summary>A new unsaved drawing named by the path <paramref name="fileName"/>; Database.Filename stays "" until it is saved.</summary>
+        public Document Add(string fileName) => Adopt(new Document(new Database(true, false), fileName) { IntendedPath = fileName });
 
         /// <summary>Opens a drawing saved by <see cref="Database.SaveAs"/> and makes it the active document.</summary>
         public Document Open(string fileName)

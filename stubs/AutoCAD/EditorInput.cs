@@ -5,6 +5,8 @@
 //     "x,y[,z]" (or "@dx,dy[,dz]" from the base point) -> point; a word -> keyword / string; "" -> Enter; "*cancel*" -> Cancel.
 //     Selections: "all" = every entity of model space, hex handles separated by spaces/commas = those; "" -> None.
 //   Editor.WriteMessage -> Console.Out; each prompt and its answer are echoed there too.
+//   GetFileNameForOpen/ForSave: a path answers (relative to InitialDirectory); "" cancels, except at a save prompt of a
+//     drawing made by DocumentCollection.Add(path) and not saved yet, where it answers that path.
 using System.Collections;
 using System.Globalization;
 using Autodesk.AutoCAD.ApplicationServices;
@@ -219,9 +221,12 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptFileNameResult GetFileNameForOpen(PromptOpenFileOptions options) => GetFileName(options);
         public PromptFileNameResult GetFileNameForSave(PromptSaveFileOptions options) => GetFileName(options);
 
-        private static PromptFileNameResult GetFileName(PromptFileOptions options)
+        private PromptFileNameResult GetFileName(PromptFileOptions options)
         {
             var s = Ask(string.IsNullOrEmpty(options.DialogCaption) ? options.Message : options.DialogCaption);
+            // Enter accepts the path a new, unsaved drawing was named by.
+            if (s == "" && options is PromptSaveFileOptions && _doc.Database.Filename == "" && _doc.IntendedPath is { } named)
+                return new PromptFileNameResult(PromptStatus.OK, named);
             if (string.IsNullOrEmpty(s)) return new PromptFileNameResult(PromptStatus.Cancel);
             if (!Path.IsPathRooted(s) && options.InitialDirectory.Length > 0) s = Path.Combine(options.InitialDirectory, s);
             return new PromptFileNameResult(PromptStatus.OK, s);

@@ -1,0 +1,213 @@
+using System.Reflection;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using Autodesk.AdvanceSteel.CADAccess;
+using Autodesk.AdvanceSteel.Modelling;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.EditorInput;
+using NorbeZa.AdvanceSteel;
+using NorbeZa.Mezz3D;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+
+namespace NorbeZa.Tests;
+
+/// <summary>
+/// APMEZZ3DPLACE / APMEZZ3DUPDATE past Mezz3DCommands.PlaceCore (it names MezzLiveWindow, a WPF
+/// type): the job file read as the command reads it, then the calls PlaceCore makes, in its order.
+/// </summary>
+public sealed class MezzFrameTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("apmezz3d").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, true);
+
+    private static string DataDir([CallerFilePath] string source = "") =>
+        Path.Combine(Path.GetDirectoryName(source)!, "data", "13");
+
+    /// <summary>A saved drawing, so the job file lives in its project's Calculation folder.</summary>
+    private Document SavedDrawing()
+    {
+        string path = Path.Combine(_dir, "Mezz.dwg");
+        var doc = AcApp.DocumentManager.Add(path);
+        doc.Database.SaveAs(path, DwgVersion.Current);
+        return doc;
+    }
+
+    /// <summary>The job file as APMEZZ3DPLACE reads it (its own JSON options).</summary>
+    private static MezzGridInput ReadJob(string path)
+    {
+        var options = (JsonSerializerOptions)typeof(Mezz3DCommands)
+            .GetMethod("JsonOptions", BindingFlags.NonPublic | BindingFlags.Static)!.Invoke(null, null)!;
+        return JsonSerializer.Deserialize<MezzGridInput>(File.ReadAllText(path), options)!;
+    }
+
+    /// <summary>What PlaceCore does once its checks pass: replace last, create, grid text, store the run.</summary>
+    private static (MezzFrameCreator.PlaceResult Result, int Labels) Place(Document doc, MezzGridInput input)
+    {
+        var calc = MezzGridCalculator.Build(input);
+        var h = MezzHeightStack.Resolve(input);
+        Assert.NotEmpty(calc.Members);
+        Assert.True(h.PrimaryTosMm > h.BaseZMm);
+        if (input.ReplaceLast)
+            MezzLastRunStore.EraseStored(doc);
+
+        using var capture = new CadCreatedHandleCapture(doc);
+        var result = MezzFrameCreator.Create(input, calc);
+        var textHandles = new List<string>();
+        int labels = MezzGridTextPlacer.Place(doc, input, calc, textHandles);
+        var all = new HashSet<string>(result.EntityHandles.Concat(textHandles).Concat(capture.Finish()),
+            StringComparer.OrdinalIgnoreCase);
+        all.RemoveWhere(string.IsNullOrWhiteSpace);
+        MezzLastRunStore.Save(doc, all.ToList());
+        MezzLastRunStore.SaveJob(doc, input);
+        return (result, labels);
+    }
+
+    /// <summary>Live model-space entities: (layer, the Advance Steel object or the entity itself).</summary>
+    private static List<(string Layer, object Obj, string Handle)> ModelSpace(Document doc)
+    {
+        var list = new List<(string, object, string)>();
+        using var tr = doc.Database.TransactionManager.StartTransaction();
+        var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
+        var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
+        foreach (ObjectId id in ms)
+        {
+            if (tr.GetObject(id, OpenMode.ForRead) is Entity { IsErased: false } e)
+                list.Add((e.Layer, e is AsRepresentation { AdvanceSteelObject: { } fo } ? fo : e, e.Handle.ToString()));
+        }
+        tr.Commit();
+        return list;
+    }
+
+    private static List<StraightBeam> Beams(Document doc, string layer) =>
+        ModelSpace(doc).Where(o => o.Layer == layer).Select(o => o.Obj).OfType<StraightBeam>().ToList();
+
+    [Fact]
+    public void PlaceFromJob_6x4mAt3m_ColumnsAtGrid_BeamsWithJobSections_PlatesAndBolts_RunStored()
+    {
+        var doc = SavedDrawing();
+        string jobPath = Mezz3DCommands.JobFilePath;
+        Assert.Equal(Path.Combine(_dir, "Mezz_Project", "Calculation", "APMEZZ3D_job.json"), jobPath);
+        File.Copy(Path.Combine(DataDir(), "APMEZZ3D_job.json"), jobPath);
+
+        var (result, labels) = Place(doc, ReadJob(jobPath));
+
+        // 5700 x 3700 clear (150 mm off each wall): 2 primary bays x 1 secondary bay, 3 x 2 grid points.
+        Assert.Empty(result.Errors);
+        Assert.Equal((6, 4, 11, 6, 6, 6, 6), (result.Columns, result.Primaries, result.Secondaries,
+            result.BasePlates, result.TopCaps, result.BaseJoints, result.CapJoints));
+
+        var columns = Beams(doc, "Mezz Columns");
+        Assert.Equal(6, columns.Count);
+        Assert.All(columns, c => Assert.Equal("SHS120X5", c.ProfSectionName, ignoreCase: true));
+        Assert.Equal(new[] { (150, 150), (150, 3850), (3000, 150), (3000, 3850), (5850, 150), (5850, 3850) },
+            columns.Select(c => ((int)Math.Round(c.GetPointAtStart().x), (int)Math.Round(c.GetPointAtStart().y))).Order());
+        Assert.All(columns, c => Assert.Equal((0, 3000), (c.GetPointAtStart().z, c.GetPointAtEnd().z)));
+
+        var primaries = Beams(doc, "Mezz Beams");
+        Assert.Equal(4, primaries.Count);
+        Assert.All(primaries, b => Assert.Equal("UB305X102X25", b.ProfSectionName, ignoreCase: true));
+        Assert.All(primaries, b => Assert.Equal(3000, b.GetPointAtStart().z));
+        var purlins = Beams(doc, "Mezz Purlins");
+        Assert.Equal(11, purlins.Count);
+        Assert.All(purlins, b => Assert.Equal("KSB KS2506013", b.ProfSectionName));
+
+        var all = ModelSpace(doc);
+        var basePlates = all.Where(o => o.Layer == "Mezz Base plates").Select(o => o.Obj).OfType<Plate>().ToList();
+        Assert.Equal(6, basePlates.Count);
+        Assert.All(basePlates, p => Assert.Equal((300, 300, 12), (Math.Round(p.Length), Math.Round(p.Width), p.Thickness)));
+        // Floor fixings: M12 on the plates' top face, 4 holes a plate less the one under the column
+        // on each of the 4 corner plates (their plates sit inboard of the column).
+        var fixings = all.Select(o => o.Obj).OfType<FinitRectScrewBoltPattern>()
+            .Where(b => b.ScrewDiameter == 12 && b.GetCenterPoint().z == 12).ToList();
+        Assert.Equal(20, fixings.Count);
+        Assert.All(fixings, b => Assert.Contains(basePlates, p =>
+            Math.Abs(b.GetCenterPoint().x - p.CenterPoint.x) < 150 && Math.Abs(b.GetCenterPoint().y - p.CenterPoint.y) < 150));
+        Assert.All(all.Where(o => o.Obj is FinitRectScrewBoltPattern), o => Assert.Equal("Mezz Bolts", o.Layer));
+        Assert.True(labels > 0);
+        Assert.Equal(labels, all.Count(o => o.Obj is MText && o.Layer == "AP-Mezz-Text"));
+
+        // The store holds every entity of the run, and the job for APMEZZ3DUPDATE / APMEZZ3DLIVE.
+        Assert.Equal(all.Select(o => o.Handle).Order(), MezzLastRunStore.Load(doc).Order());
+        Assert.Equal("UB305x102x25", MezzLastRunStore.LoadJob(doc)!.PrimarySection);
+    }
+
+    [Fact]
+    public void Update_ReplacesLastFrame_FirstObjectsErased_NewFrameAtNewHeight_OtherObjectsKept()
+    {
+        var doc = SavedDrawing();
+        var other = new StraightBeam("UB305x165x40", new(0, 10000, 0), new(5000, 10000, 0), new(0, 0, 1));
+        other.WriteToDb();
+        Place(doc, ReadJob(Path.Combine(DataDir(), "APMEZZ3D_job.json")));
+        var first = MezzLastRunStore.Load(doc);
+        int firstCount = ModelSpace(doc).Count;
+
+        // APMEZZ3DUPDATE: the stored job, a Live window edit (FFL 3541 -> TOS 3500), replace last forced on.
+        var job = MezzLastRunStore.LoadJob(doc)!;
+        job.ApplyLive(true, true, true, true, true, true, true, true, true, "", "", "", null, 3541, null, null);
+        job.ReplaceLast = true;
+        Place(doc, job);
+
+        var now = ModelSpace(doc);
+        Assert.DoesNotContain(now, o => first.Contains(o.Handle, StringComparer.OrdinalIgnoreCase));
+        Assert.Equal(firstCount, now.Count);
+        Assert.Contains(now, o => o.Obj == other);
+        var columns = Beams(doc, "Mezz Columns");
+        Assert.Equal(6, columns.Count);
+        Assert.All(columns, c => Assert.Equal(3500, c.GetPointAtEnd().z));
+        Assert.All(Beams(doc, "Mezz Beams"), b => Assert.Equal(3500, b.GetPointAtStart().z));
+        Assert.Equal(now.Count - 1, MezzLastRunStore.Load(doc).Count);
+    }
+
+    [Fact]
+    public void JobFile_Refusals()
+    {
+        var doc = SavedDrawing();
+        string jobPath = Mezz3DCommands.JobFilePath;
+        var answers = new Queue<string?>();
+        var saved = (Console.Out, Editor.ScriptLines);
+        var output = new StringWriter();
+        Console.SetOut(output);
+        Editor.ScriptLines = () => answers.Count > 0 ? answers.Dequeue() : null;
+        string Run(string? json, params string?[] lines)
+        {
+            if (json != null)
+                File.WriteAllText(jobPath, json);
+            foreach (var l in lines)
+                answers.Enqueue(l);
+            output.GetStringBuilder().Clear();
+            new Mezz3DCommands().PlaceFromJob();
+            return output.ToString();
+        }
+        try
+        {
+            Assert.Contains("job file not found", Run(null));
+            Assert.Contains("could not read job JSON", Run("{ \"WallX2\": 6000, "));
+            Assert.Contains("empty job", Run("null"));
+            Assert.Contains("cancelled — no rotation direction", Run("{ \"WallX2\": 6000 }", "*cancel*"));
+        }
+        finally
+        {
+            Console.SetOut(saved.Out);
+            Editor.ScriptLines = saved.ScriptLines;
+        }
+
+        // The checks PlaceCore makes before anything is erased or created.
+        var job = ReadJob(Path.Combine(DataDir(), "APMEZZ3D_job.json"));
+        job.BaseZMm = 3000;
+        var h = MezzHeightStack.Resolve(job);
+        Assert.False(h.PrimaryTosMm > h.BaseZMm);
+        // A given FFL wins over TopZMm: FFL 2541 less the 41 mm set-down is 2500, below a 2600 base.
+        job.BaseZMm = 2600;
+        job.FflMm = 2541;
+        h = MezzHeightStack.Resolve(job);
+        Assert.Equal(2500, h.PrimaryTosMm);
+        Assert.False(h.PrimaryTosMm > h.BaseZMm);
+        // A wall rectangle within twice the wall clearance plans nothing.
+        var small = MezzGridCalculator.Build(new MezzGridInput { WallX2 = 300, WallY2 = 4000, TopZMm = 3000 });
+        Assert.Empty(small.Members);
+        Assert.StartsWith("Wall rectangle too small", small.Message);
+        Assert.Empty(ModelSpace(doc));
+    }
+}
