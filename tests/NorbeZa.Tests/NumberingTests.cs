@@ -30,7 +30,7 @@ public sealed class NumberingTests : IDisposable
     public NumberingTests()
     {
         // numbering_options.cfg lives in LOCALAPPDATA: an empty one per test, so the defaults apply.
-        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(_dir, "appdata"));
+        Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_dir, "appdata")).FullName);
         Console.SetOut(_out);
         Editor.ScriptLines = () => _answers.Count > 0 ? _answers.Dequeue() : null;
     }
@@ -133,6 +133,21 @@ public sealed class NumberingTests : IDisposable
         Assert.Equal("s1/S1", Marks(p["s-2"]));
         Assert.Equal(3, Labels(doc, "AP_NUMBER_COLUMNS"));
         Assert.Equal(2, Labels(doc, "AP_NUMBER_BEAMS"));
+    }
+
+    [Fact]
+    public void Number3DApply_ReadsTheSavedOptions_StartNumberAndNoLabels()
+    {
+        string cfg = NumberingOptions.SettingsPath;
+        Directory.CreateDirectory(Path.GetDirectoryName(cfg)!);
+        File.WriteAllText(cfg, "steel_start=10\nlabels=0\nlabel_types_set=1\n");
+        var p = MakeModel(out Document doc);
+
+        new AsNumberingCommands().Number3DApply();
+
+        Assert.Equal("c10/C10", Marks(p["c-left"]));
+        Assert.Equal("p11/P11", Marks(p["p-front"]));
+        Assert.Equal(0, Labels(doc, "AP_NUMBER_COLUMNS") + Labels(doc, "AP_NUMBER_BEAMS"));
     }
 
     [Fact]
@@ -309,6 +324,30 @@ public sealed class NumberingTests : IDisposable
         Assert.All(p.Values, e => Assert.Equal("/", Marks(e)));
         Assert.True(erased > 0);
         Assert.Equal(0, Labels(doc, "AP_NUMBER_COLUMNS") + Labels(doc, "AP_NUMBER_BEAMS"));
+    }
+
+    /// <summary>APMODELBROWSERSYNC behind its window: picked parts merge into the list; a picked label is ignored.</summary>
+    [Fact]
+    public void ModelBrowserSync_MergesPickedParts_IgnoresLabels()
+    {
+        var p = MakeModel(out Document doc);
+        new AsNumberingCommands().Number3DApply();
+        var listed = AsModelBrowserService.CollectParts().Where(x => x.Handle != p["ep"].Handle).ToList();
+        string label;
+        using (var tr = doc.Database.TransactionManager.StartTransaction())
+        {
+            var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
+            var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
+            label = ms.Cast<ObjectId>().First(id => tr.GetObject(id, OpenMode.ForRead) is MText).Handle.ToString();
+        }
+        _answers.Enqueue($"{p["ep"].Handle} {p["c-left"].Handle} {label}");
+        _answers.Enqueue("");
+
+        var picked = AsModelBrowserService.CollectFromAcadSelection(doc, false);
+        var merged = AsModelBrowserService.MergeParts(listed, picked);
+
+        Assert.Equal(new[] { p["ep"].Handle, p["c-left"].Handle }, picked.Select(x => x.Handle));
+        Assert.Equal((1, 1, 9), (merged.Updated, merged.Added, merged.Parts.Count));
     }
 
     /// <summary>APDIAG past ApDiagRecorder.Start (which names WPF's Application): the session file and its path.</summary>

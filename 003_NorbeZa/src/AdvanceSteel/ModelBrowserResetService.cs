@@ -9,7 +9,8 @@ public enum ModelBrowserResetScope
 {
     EntireModel = 0,
     SelectedRows = 1,
-    VisibleRows = 2
+    VisibleRows = 2,
+    EntireDatabase = 3
 }
 
 /// <summary>

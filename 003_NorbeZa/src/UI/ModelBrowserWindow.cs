@@ -465,7 +465,7 @@ public partial class ModelBrowserWindow : Window
         };
 
         return source
-            .Where(p => opts.Scope == ModelBrowserResetScope.EntireModel || !p.ExcludedFromFabrication)
+            .Where(p => opts.Scope == ModelBrowserResetScope.EntireDatabase || !p.ExcludedFromFabrication)
             .GroupBy(p => p.Handle, StringComparer.OrdinalIgnoreCase)
             .Select(g => g.First())
             .ToList();
