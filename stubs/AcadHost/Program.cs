@@ -11,7 +11,8 @@ namespace AcadHost;
 /// <summary>
 /// Usage: AcadHost [drawing] [--script file]. Each input line that names a command runs it; the
 /// lines after it answer its prompts. "(NAME)" calls a LISP function, "[Button]" presses a ribbon
-/// button of the plug-in's tab. Strings the plug-in queues run after the current command.
+/// button of the plug-in's tab. Strings the plug-in queues run after the current command. SETVAR
+/// sets a system variable: the next line is its name, the one after its value.
 /// </summary>
 public static class Program
 {
@@ -67,6 +68,8 @@ public static class Program
                 try { PressRibbonButton(which); }
                 catch (System.Exception ex) { Report("Ribbon button " + which, ex); }
             }
+            else if (text.TrimStart('_', '.').Equals("SETVAR", StringComparison.OrdinalIgnoreCase))
+                SetVar();
             else
                 RunCommand(doc, text, line.Queued);
             TakeQueuedStrings(doc);
@@ -201,6 +204,27 @@ public static class Program
             doc.RaiseCommandFailed(global);
             Report(global, ex);
         }
+    }
+
+    /// <summary>AutoCAD's SETVAR: asks for a variable name, then its value (an integer where it parses); Enter keeps it.</summary>
+    private static void SetVar()
+    {
+        _cancelled = false;
+        string? Ask(string prompt)
+        {
+            Console.Write($"\n{prompt} ");
+            string? answer = NextPromptLine()?.Trim();
+            Console.WriteLine(_cancelled ? "*Cancel*" : answer);
+            return _cancelled || answer!.Length == 0 ? null : answer;
+        }
+        if (Ask("Enter variable name or [?]:") is not { } name)
+            return;
+        try
+        {
+            if (Ask($"Enter new value for {name.ToUpperInvariant()} <{AcApp.GetSystemVariable(name)}>:") is { } value)
+                AcApp.SetSystemVariable(name, int.TryParse(value, out int n) ? n : value);
+        }
+        catch (System.Exception ex) { Report("SETVAR", ex); }
     }
 
     private static object InstanceOf(Type type)

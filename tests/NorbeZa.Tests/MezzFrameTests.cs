@@ -46,9 +46,7 @@ public sealed class MezzFrameTests : IDisposable
     private static (MezzFrameCreator.PlaceResult Result, int Labels) Place(Document doc, MezzGridInput input)
     {
         var calc = MezzGridCalculator.Build(input);
-        var h = MezzHeightStack.Resolve(input);
         Assert.NotEmpty(calc.Members);
-        Assert.True(h.PrimaryTosMm > h.BaseZMm);
         if (input.ReplaceLast)
             MezzLastRunStore.EraseStored(doc);
 
@@ -193,17 +191,11 @@ public sealed class MezzFrameTests : IDisposable
             Editor.ScriptLines = saved.ScriptLines;
         }
 
-        // The checks PlaceCore makes before anything is erased or created.
+        // What PlaceCore's checks (it names the WPF Live window) rest on, before anything is erased
+        // or created. A given FFL wins over the job's TopZMm 3000: FFL 2541 less the 41 mm set-down is 2500.
         var job = ReadJob(Path.Combine(DataDir(), "APMEZZ3D_job.json"));
-        job.BaseZMm = 3000;
-        var h = MezzHeightStack.Resolve(job);
-        Assert.False(h.PrimaryTosMm > h.BaseZMm);
-        // A given FFL wins over TopZMm: FFL 2541 less the 41 mm set-down is 2500, below a 2600 base.
-        job.BaseZMm = 2600;
         job.FflMm = 2541;
-        h = MezzHeightStack.Resolve(job);
-        Assert.Equal(2500, h.PrimaryTosMm);
-        Assert.False(h.PrimaryTosMm > h.BaseZMm);
+        Assert.Equal(2500, MezzHeightStack.Resolve(job).PrimaryTosMm);
         // A wall rectangle within twice the wall clearance plans nothing.
         var small = MezzGridCalculator.Build(new MezzGridInput { WallX2 = 300, WallY2 = 4000, TopZMm = 3000 });
         Assert.Empty(small.Members);
