@@ -131,8 +131,7 @@ namespace Autodesk.AdvanceSteel.CADAccess
     /// <summary>A scope only: edits are applied at once, so Abort does not roll back.</summary>
     public class Transaction : IDisposable
     {
-        public bool Committed { get; private set; }
-        public void Commit() => Committed = true;
+        public void Commit() { }
         public void Abort() { }
         public void Dispose() { }
     }

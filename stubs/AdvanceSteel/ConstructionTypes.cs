@@ -169,6 +169,5 @@ namespace Autodesk.AdvanceSteel.ConstructionTypes
     public abstract class PartFeatureBase : ConstructionElement
     {
         [IdRef] internal long OwnerId { get; set; }
-        internal AtomicElement? Owner => Get<AtomicElement>(OwnerId);
     }
 }

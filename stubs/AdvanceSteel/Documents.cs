@@ -10,12 +10,11 @@ namespace Autodesk.AdvanceSteel.DocumentManagement
     {
         internal AsDocument(AutoCAD.DatabaseServices.Database acadDatabase) { AcadDatabase = acadDatabase; CurrentDatabase = new Database(); }
         internal AutoCAD.DatabaseServices.Database AcadDatabase { get; }
-        internal List<Database> Registered { get; } = new();
         internal bool Locked { get; set; }
 
         public Database CurrentDatabase { get; }
-        public object registerDatabase(Database db) { Registered.Add(db); return db; }
-        public void deregisterDatabase(object db) { if (db is Database d) Registered.Remove(d); }
+        public object registerDatabase(Database db) => db;
+        public void deregisterDatabase(object db) { }
     }
 
     public static class DocumentManager
@@ -44,10 +43,8 @@ namespace Autodesk.AdvanceSteel.DocumentManagement
     /// <summary>A scope for reading and writing the current document's objects; edits apply at once.</summary>
     public class DocumentAccess : IDisposable
     {
-        public DocumentAccess(object document) => Document = document as AsDocument ?? DocumentManager.GetCurrentDocument();
-        internal AsDocument Document { get; }
-        public bool Committed { get; private set; }
-        public void Commit() => Committed = true;
+        public DocumentAccess(object document) { }
+        public void Commit() { }
         public void Dispose() { }
     }
 
@@ -55,7 +52,6 @@ namespace Autodesk.AdvanceSteel.DocumentManagement
     public class Database : IDisposable
     {
         internal Database() { }
-        internal string Path { get; private set; } = "";
         public static Database CreateDatabase(bool buildDefaultDrawing, bool noDocument) => new();
 
         public void Open(string path)

@@ -137,6 +137,5 @@ namespace Autodesk.AdvanceSteel.Geometry
 
         public Point3d Origin { get; }
         internal Matrix3d CS { get; }
-        public Vector3d Normal { get { CS.GetCoordSystem(out _, out _, out _, out var z); return z; } }
     }
 }

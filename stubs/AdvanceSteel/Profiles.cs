@@ -82,10 +82,7 @@ namespace Autodesk.AdvanceSteel.Profiles
     internal enum Shape { I, Channel, Box, Tube, Angle, Flat, Bar, Sigma, Rod }
 
     /// <summary>One section: its outer size and its area (the weight per metre follows from steel density 7850 kg/m3).</summary>
-    internal sealed record Section(string TypeName, string Name, Shape Shape, double Height, double Width, double AreaMm2, double Tw = 0, double Tf = 0)
-    {
-        public double KgPerMetre => AreaMm2 * 7850e-6;
-    }
+    internal sealed record Section(string TypeName, string Name, Shape Shape, double Height, double Width, double AreaMm2, double Tw = 0, double Tf = 0);
 
     /// <summary>A section type of the table: its key, display name, class letters, name prefixes and how sizes read from the name.</summary>
     internal sealed class Family

@@ -18,7 +18,7 @@ using Autodesk.AutoCAD.EditorInput;
 
 namespace Autodesk.AutoCAD.ApplicationServices
 {
-    public enum DwgVersion { Current, Newest }
+    public enum DwgVersion { Current }
 
     public sealed class DocumentCollectionEventArgs : EventArgs
     {

@@ -5,9 +5,9 @@ using Autodesk.AutoCAD.Runtime;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
-    public enum OpenMode { ForRead, ForWrite, ForNotify }
+    public enum OpenMode { ForRead, ForWrite }
 
-    public enum FileOpenMode { OpenForReadAndReadShare, OpenForReadAndWriteNoShare, OpenForReadAndAllShare }
+    public enum FileOpenMode { OpenForReadAndAllShare }
 
     public enum DxfCode { Text = 1 }
 
@@ -229,7 +229,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal IReadOnlyList<Transaction> Active => _stack;
         public Database Database { get; }
         public Transaction? TopTransaction => _stack.Count == 0 ? null : _stack[^1];
-        public int NumberOfActiveTransactions => _stack.Count;
 
         public Transaction StartTransaction()
         {

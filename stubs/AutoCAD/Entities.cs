@@ -303,7 +303,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public sealed class BlockReference : Entity
     {
         private BlockReference() { }
-        public BlockReference(Point3d position, ObjectId blockTableRecord) { Position = position; BlockTableRecord = blockTableRecord; }
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
         public ObjectId BlockTableRecord { get; private set; }
