@@ -1,26 +1,18 @@
 using System.Text.RegularExpressions;
 using Autodesk.AdvanceSteel.CADAccess;
 using Autodesk.AdvanceSteel.Geometry;
-using Autodesk.AdvanceSteel.Modelling;
-using Autodesk.AutoCAD.ApplicationServices;
 using NorbeZa.Commands;
 using NorbeZa.Ifc;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace NorbeZa.Tests;
 
 /// <summary>APEXPORT past its window: ExportCommands.Export with a choice, on a model made on the stand-ins.</summary>
-public sealed class ExportTests : IDisposable
+public sealed class ExportTests : TestDrawing
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("apexport").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
     /// <summary>A saved drawing with a column, a beam, a brace, an existing beam, a plate and a bolt pattern; their handles by name.</summary>
     private Dictionary<string, string> MakeModel(out Document doc)
     {
-        string dwg = Path.Combine(_dir, "Frame.dwg");
-        doc = AcApp.DocumentManager.Add(dwg);
+        doc = SavedDrawing("Frame.dwg");
         var o = new Point3d(0, 0, 0);
         var parts = new Dictionary<string, FilerObject>
         {
@@ -34,7 +26,7 @@ public sealed class ExportTests : IDisposable
         };
         foreach (FilerObject part in parts.Values)
             part.WriteToDb();
-        doc.Database.SaveAs(dwg, DwgVersion.Current);
+        doc.Database.SaveAs(doc.Name, DwgVersion.Current);
         return parts.ToDictionary(p => p.Key, p => p.Value.Handle);
     }
 

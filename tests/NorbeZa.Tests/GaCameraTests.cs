@@ -1,16 +1,10 @@
-using System.Runtime.CompilerServices;
 using Autodesk.AdvanceSteel.CADAccess;
 using Autodesk.AdvanceSteel.ConstructionHelper;
 using Autodesk.AdvanceSteel.Geometry;
-using Autodesk.AdvanceSteel.Modelling;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
 using NorbeZa.AdvanceSteel;
 using NorbeZa.AdvanceSteel.CameraOutput;
 using NorbeZa.Calculations;
 using NorbeZa.Commands;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using AsObjectId = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
 
 namespace NorbeZa.Tests;
 
@@ -19,37 +13,9 @@ namespace NorbeZa.Tests;
 /// drawing processes behind APSDRAWINGS' window. Catalogues from data/12 are placed in a temp working
 /// directory under the Windows path the code names (a relative file name on Linux).
 /// </summary>
-public sealed class GaCameraTests : IDisposable
+public sealed class GaCameraTests() : TestDrawing("12", workInDir: true)
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("gacam").FullName;
-    private readonly string _cwd = Environment.CurrentDirectory;
-    private readonly TextWriter _console = Console.Out;
-    private readonly StringWriter _out = new();
-
-    public GaCameraTests()
-    {
-        Console.SetOut(_out);
-        Environment.CurrentDirectory = _dir;
-    }
-
-    public void Dispose()
-    {
-        Environment.CurrentDirectory = _cwd;
-        Console.SetOut(_console);
-        Directory.Delete(_dir, true);
-    }
-
-    private static string Data(string name, [CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "data", "12", name);
-
-    private static void Place(string dataFile, string windowsPath) => File.Copy(Data(dataFile), windowsPath);
-
-    private static List<Camera> Cameras()
-    {
-        var ids = Array.Empty<AsObjectId>();
-        DatabaseManager.GetModelObjectIds(ref ids);
-        return ids.Select(DatabaseManager.Open).OfType<Camera>().ToList();
-    }
+    private void Place(string dataFile, string windowsPath) => File.Copy(Path.Combine(DataDir(), dataFile), windowsPath);
 
     private Document NewDrawing(string name = "Cams.dwg") => AcApp.DocumentManager.Add(Path.Combine(_dir, name));
 
@@ -68,7 +34,7 @@ public sealed class GaCameraTests : IDisposable
         commands.SetupGaCameras();
         commands.SetupGaCameras();
 
-        List<Camera> cams = Cameras();
+        List<Camera> cams = Parts<Camera>();
         Assert.Equal(23, cams.Count);
         Assert.Equal(23, cams.Select(c => c.Description).Distinct().Count());
         Assert.Contains("Created 0 camera(s), skipped 23 existing.", _out.ToString());
@@ -89,11 +55,11 @@ public sealed class GaCameraTests : IDisposable
 
         commands.SetupStairCameras();
         commands.SetupStairCameras();
-        Assert.Equal(8, Cameras().Count);
-        Assert.All(Cameras(), c => Assert.Equal("Cameras Stair", c.Layer));
+        Assert.Equal(8, Parts<Camera>().Count);
+        Assert.All(Parts<Camera>(), c => Assert.Equal("Cameras Stair", c.Layer));
 
         commands.SetupGaCameras();
-        Assert.Equal(23, Cameras().Count);
+        Assert.Equal(23, Parts<Camera>().Count);
         string output = _out.ToString();
         Assert.Contains("Created 0 camera(s), skipped 8 existing.", output);
         Assert.Contains("Created 15 camera(s), skipped 8 existing.", output);
@@ -205,7 +171,7 @@ public sealed class GaCameraTests : IDisposable
         DrawingProcessOption option = catalog.Find("ga-stair")!;
 
         CameraOutputResult refused = CameraOutputPipeline.Execute(doc, doc.Editor, option, request);
-        doc.Editor.SetImpliedSelection(new[] { AcadId(doc, Cameras()[0]) });
+        doc.Editor.SetImpliedSelection(new[] { AcadId(doc, Parts<Camera>()[0]) });
         CameraOutputResult queued = CameraOutputPipeline.Execute(doc, doc.Editor, option, request);
 
         Assert.Equal((true, false, null), (refused.Handled, refused.Success, refused.QueuedCommandLine));

@@ -1,8 +1,5 @@
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
 using NorbeZa;
 using NorbeZa.Support;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace NorbeZa.Tests;
 

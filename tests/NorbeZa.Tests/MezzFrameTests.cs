@@ -1,14 +1,7 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Autodesk.AdvanceSteel.CADAccess;
-using Autodesk.AdvanceSteel.Modelling;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using NorbeZa.AdvanceSteel;
 using NorbeZa.Mezz3D;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace NorbeZa.Tests;
 
@@ -16,24 +9,8 @@ namespace NorbeZa.Tests;
 /// APMEZZ3DPLACE / APMEZZ3DUPDATE past Mezz3DCommands.PlaceCore (it names MezzLiveWindow, a WPF
 /// type): the job file read as the command reads it, then the calls PlaceCore makes, in its order.
 /// </summary>
-public sealed class MezzFrameTests : IDisposable
+public sealed class MezzFrameTests() : TestDrawing("13")
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("apmezz3d").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    private static string DataDir([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "data", "13");
-
-    /// <summary>A saved drawing, so the job file lives in its project's Calculation folder.</summary>
-    private Document SavedDrawing()
-    {
-        string path = Path.Combine(_dir, "Mezz.dwg");
-        var doc = AcApp.DocumentManager.Add(path);
-        doc.Database.SaveAs(path, DwgVersion.Current);
-        return doc;
-    }
-
     /// <summary>The job file as APMEZZ3DPLACE reads it (its own JSON options).</summary>
     private static MezzGridInput ReadJob(string path)
     {
@@ -60,22 +37,6 @@ public sealed class MezzFrameTests : IDisposable
         MezzLastRunStore.Save(doc, all.ToList());
         MezzLastRunStore.SaveJob(doc, input);
         return (result, labels);
-    }
-
-    /// <summary>Live model-space entities: (layer, the Advance Steel object or the entity itself).</summary>
-    private static List<(string Layer, object Obj, string Handle)> ModelSpace(Document doc)
-    {
-        var list = new List<(string, object, string)>();
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-        var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-        foreach (ObjectId id in ms)
-        {
-            if (tr.GetObject(id, OpenMode.ForRead) is Entity { IsErased: false } e)
-                list.Add((e.Layer, e is AsRepresentation { AdvanceSteelObject: { } fo } ? fo : e, e.Handle.ToString()));
-        }
-        tr.Commit();
-        return list;
     }
 
     private static List<StraightBeam> Beams(Document doc, string layer) =>
@@ -163,33 +124,16 @@ public sealed class MezzFrameTests : IDisposable
     {
         var doc = SavedDrawing();
         string jobPath = Mezz3DCommands.JobFilePath;
-        var answers = new Queue<string?>();
-        var saved = (Console.Out, Editor.ScriptLines);
-        var output = new StringWriter();
-        Console.SetOut(output);
-        Editor.ScriptLines = () => answers.Count > 0 ? answers.Dequeue() : null;
-        string Run(string? json, params string?[] lines)
+        string Job(string? json, params string?[] lines)
         {
             if (json != null)
                 File.WriteAllText(jobPath, json);
-            foreach (var l in lines)
-                answers.Enqueue(l);
-            output.GetStringBuilder().Clear();
-            new Mezz3DCommands().PlaceFromJob();
-            return output.ToString();
+            return Run(new Mezz3DCommands().PlaceFromJob, lines);
         }
-        try
-        {
-            Assert.Contains("job file not found", Run(null));
-            Assert.Contains("could not read job JSON", Run("{ \"WallX2\": 6000, "));
-            Assert.Contains("empty job", Run("null"));
-            Assert.Contains("cancelled — no rotation direction", Run("{ \"WallX2\": 6000 }", "*cancel*"));
-        }
-        finally
-        {
-            Console.SetOut(saved.Out);
-            Editor.ScriptLines = saved.ScriptLines;
-        }
+        Assert.Contains("job file not found", Job(null));
+        Assert.Contains("could not read job JSON", Job("{ \"WallX2\": 6000, "));
+        Assert.Contains("empty job", Job("null"));
+        Assert.Contains("cancelled — no rotation direction", Job("{ \"WallX2\": 6000 }", "*cancel*"));
 
         // What PlaceCore's checks (it names the WPF Live window) rest on, before anything is erased
         // or created. A given FFL wins over the job's TopZMm 3000: FFL 2541 less the 41 mm set-down is 2500.

@@ -1,17 +1,9 @@
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using Autodesk.AdvanceSteel.CADAccess;
 using Autodesk.AdvanceSteel.ConstructionTypes;
 using Autodesk.AdvanceSteel.Geometry;
-using Autodesk.AdvanceSteel.Modelling;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using NorbeZa.AdvanceSteel;
 using NorbeZa.Commands;
 using NorbeZa.Diagnostics;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using AsObjectId = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
 
 namespace NorbeZa.Tests;
 
@@ -19,38 +11,26 @@ namespace NorbeZa.Tests;
 /// Issue 10: 3D numbering, labels, numbering health and diagnosis, the model browser's work and APDIAG,
 /// run through the command methods (or the first method past a WPF window) on a saved stand-in drawing.
 /// </summary>
-public sealed class NumberingTests : IDisposable
+public sealed class NumberingTests : TestDrawing
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("numbering").FullName;
     private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
-    private readonly TextWriter _console = Console.Out;
-    private readonly StringWriter _out = new();
-    private readonly Queue<string> _answers = new();
 
-    public NumberingTests()
+    public NumberingTests() : base("10")
     {
         // numbering_options.cfg lives in LOCALAPPDATA: an empty one per test, so the defaults apply.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_dir, "appdata")).FullName);
-        Console.SetOut(_out);
-        Editor.ScriptLines = () => _answers.Count > 0 ? _answers.Dequeue() : null;
     }
 
-    public void Dispose()
+    public override void Dispose()
     {
-        Editor.ScriptLines = null;
-        Console.SetOut(_console);
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", _xdg);
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
-
-    private static string DataDir([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "data", "10");
 
     /// <summary>A saved drawing: two columns, two primary beams, two equal purlins, two base plates, an end plate.</summary>
     private Dictionary<string, AtomicElement> MakeModel(out Document doc)
     {
-        string path = Path.Combine(_dir, "Frame.dwg");
-        doc = AcApp.DocumentManager.Add(path);
+        doc = SavedDrawing("Frame.dwg");
         var o = new Point3d(0, 0, 0);
         var parts = new Dictionary<string, AtomicElement>
         {
@@ -66,23 +46,13 @@ public sealed class NumberingTests : IDisposable
         };
         foreach (var part in parts.Values)
             part.WriteToDb();
-        doc.Database.SaveAs(path, DwgVersion.Current);
+        doc.Database.SaveAs(doc.Name, DwgVersion.Current);
         return parts;
     }
 
     private static string Marks(AtomicElement e) => $"{e.SinglePartMark}/{e.AssemblyMark}";
 
-    private static int Labels(Document doc, string layer)
-    {
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-        var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-        int n = 0;
-        foreach (ObjectId id in ms)
-            if (tr.GetObject(id, OpenMode.ForRead) is MText t && t.Layer == layer)
-                n++;
-        return n;
-    }
+    private static int Labels(Document doc, string layer) => ModelSpace(doc).Count(o => o.Obj is MText && o.Layer == layer);
 
     private static void RunCore(Document doc, NumberingOptions opts) =>
         typeof(AsNumberingCommands).GetMethod("RunCore", BindingFlags.NonPublic | BindingFlags.Static)!
@@ -95,15 +65,11 @@ public sealed class NumberingTests : IDisposable
     [Fact]
     public void Number3DApply_OnTheSavedDrawing_WritesMarksLabelsAndMarker()
     {
-        string dwg = Path.Combine(_dir, "Frame.dwg");
-        File.Copy(Path.Combine(DataDir(), "Frame.dwg"), dwg);
-        Document doc = AcApp.DocumentManager.Open(dwg);
+        Document doc = OpenCopy("Frame.dwg");
 
         new AsNumberingCommands().Number3DApply();
 
-        var ids = Array.Empty<AsObjectId>();
-        DatabaseManager.GetModelObjectIds(ref ids);
-        var parts = ids.Select(DatabaseManager.Open).OfType<AtomicElement>().ToList();
+        var parts = Parts<AtomicElement>();
         string MarksOf(string role) => string.Join(" ", parts.Where(p => p.Role == role).Select(Marks).Order());
         Assert.Equal("c1/C1 c2/C2", MarksOf("Column"));
         Assert.Equal("p1/P1 p2/P2", MarksOf("Beam"));
@@ -333,13 +299,7 @@ public sealed class NumberingTests : IDisposable
         var p = MakeModel(out Document doc);
         new AsNumberingCommands().Number3DApply();
         var listed = AsModelBrowserService.CollectParts().Where(x => x.Handle != p["ep"].Handle).ToList();
-        string label;
-        using (var tr = doc.Database.TransactionManager.StartTransaction())
-        {
-            var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-            var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-            label = ms.Cast<ObjectId>().First(id => tr.GetObject(id, OpenMode.ForRead) is MText).Handle.ToString();
-        }
+        string label = ModelSpace(doc).First(o => o.Obj is MText).Handle;
         _answers.Enqueue($"{p["ep"].Handle} {p["c-left"].Handle} {label}");
         _answers.Enqueue("");
 

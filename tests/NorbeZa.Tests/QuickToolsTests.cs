@@ -1,12 +1,5 @@
-using System.Runtime.CompilerServices;
-using Autodesk.AdvanceSteel.CADAccess;
-using Autodesk.AdvanceSteel.Modelling;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.EditorInput;
 using NorbeZa.Commands;
 using NorbeZa.Support;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace NorbeZa.Tests;
 
@@ -15,36 +8,17 @@ namespace NorbeZa.Tests;
 /// stand-in drawing. The Windows paths the code names are relative file names here, so each test
 /// runs in its own temporary working directory.
 /// </summary>
-public sealed class QuickToolsTests : IDisposable
+public sealed class QuickToolsTests() : TestDrawing("16", workInDir: true)
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("quicktools").FullName;
-    private readonly string _cwd = Directory.GetCurrentDirectory();
-    private readonly TextWriter _console = Console.Out;
-    private readonly StringWriter _out = new();
-    private readonly Queue<string> _answers = new();
-
-    public QuickToolsTests()
+    public override void Dispose()
     {
-        Directory.SetCurrentDirectory(_dir);
-        Console.SetOut(_out);
-        Editor.ScriptLines = () => _answers.Count > 0 ? _answers.Dequeue() : null;
-    }
-
-    public void Dispose()
-    {
-        Editor.ScriptLines = null;
-        Console.SetOut(_console);
         AcApp.SetSystemVariable("BLOCKEDITOR", 0);
         AcApp.SetSystemVariable("REFEDITNAME", "");
-        Directory.SetCurrentDirectory(_cwd);
-        Directory.Delete(_dir, true);
+        base.Dispose();
     }
 
-    private static string DataDir([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "data", "16");
-
     /// <summary>The catalogue where the code looks; 16149B's DWG is a stand-in drawing holding a point.</summary>
-    private static string WriteCatalog()
+    private string WriteCatalog()
     {
         string catalog = Path.GetFullPath(SpecialPartLibrary.CatalogPath);
         string folder = Path.GetDirectoryName(catalog)!;
@@ -56,29 +30,8 @@ public sealed class QuickToolsTests : IDisposable
         return folder;
     }
 
-    private string Run(Action command, params string[] answers)
-    {
-        foreach (var a in answers)
-            _answers.Enqueue(a);
-        _out.GetStringBuilder().Clear();
-        command();
-        return _out.ToString();
-    }
-
-    private static List<(SpecialPart Part, string Layer)> SpecialParts(Document doc)
-    {
-        var list = new List<(SpecialPart, string)>();
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-        var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-        foreach (ObjectId id in ms)
-        {
-            if (tr.GetObject(id, OpenMode.ForRead) is AsRepresentation { IsErased: false, AdvanceSteelObject: SpecialPart sp } e)
-                list.Add((sp, e.Layer));
-        }
-        tr.Commit();
-        return list;
-    }
+    private static List<(SpecialPart Part, string Layer)> SpecialParts(Document doc) =>
+        ModelSpace(doc).Where(o => o.Obj is SpecialPart).Select(o => ((SpecialPart)o.Obj, o.Layer)).ToList();
 
     [Fact]
     public void SpecialPart_UnknownSkuGetsMessage_KnownSkuPlacedWithCommandRoleMaterialAndLayer()

@@ -1,12 +1,6 @@
-using System.Runtime.CompilerServices;
 using System.Text.Json;
-using Autodesk.AdvanceSteel.CADAccess;
-using Autodesk.AdvanceSteel.Modelling;
-using Autodesk.AutoCAD.ApplicationServices;
-using Autodesk.AutoCAD.DatabaseServices;
 using NorbeZa.AdvanceSteel;
 using NorbeZa.Talnevel;
-using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace NorbeZa.Tests;
 
@@ -14,24 +8,8 @@ namespace NorbeZa.Tests;
 /// APTALNEVELPLACE / APTALNEVELUPDATE past TalnevelCommands.PlaceCore (it names TalnevelLiveWindow,
 /// a WPF type): the job file read as the command reads it, then the calls PlaceCore makes, in its order.
 /// </summary>
-public sealed class TalnevelTests : IDisposable
+public sealed class TalnevelTests() : TestDrawing("14")
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("aptalnevel").FullName;
-
-    public void Dispose() => Directory.Delete(_dir, true);
-
-    private static string DataDir([CallerFilePath] string source = "") =>
-        Path.Combine(Path.GetDirectoryName(source)!, "data", "14");
-
-    /// <summary>A saved drawing, so the job file lives in its project's Calculation folder.</summary>
-    private Document SavedDrawing()
-    {
-        string path = Path.Combine(_dir, "Mezz.dwg");
-        var doc = AcApp.DocumentManager.Add(path);
-        doc.Database.SaveAs(path, DwgVersion.Current);
-        return doc;
-    }
-
     /// <summary>The job as APTALNEVELPLACE reads it.</summary>
     private static TalnevelInput ReadJob(string path) =>
         JsonSerializer.Deserialize<TalnevelInput>(File.ReadAllText(path),
@@ -50,22 +28,6 @@ public sealed class TalnevelTests : IDisposable
         TalnevelLastRunStore.Save(doc, handles.ToList());
         TalnevelLastRunStore.SaveJob(doc, input);
         return (layout, result, erased);
-    }
-
-    /// <summary>Live model-space entities: (layer, the Advance Steel object or the entity itself, handle).</summary>
-    private static List<(string Layer, object Obj, string Handle)> ModelSpace(Document doc)
-    {
-        var list = new List<(string, object, string)>();
-        using var tr = doc.Database.TransactionManager.StartTransaction();
-        var bt = (BlockTable)tr.GetObject(doc.Database.BlockTableId, OpenMode.ForRead);
-        var ms = (BlockTableRecord)tr.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForRead);
-        foreach (ObjectId id in ms)
-        {
-            if (tr.GetObject(id, OpenMode.ForRead) is Entity { IsErased: false } e)
-                list.Add((e.Layer, e is AsRepresentation { AdvanceSteelObject: { } fo } ? fo : e, e.Handle.ToString()));
-        }
-        tr.Commit();
-        return list;
     }
 
     private static List<T> On<T>(Document doc, string layer) =>
@@ -188,27 +150,15 @@ public sealed class TalnevelTests : IDisposable
     {
         var doc = SavedDrawing();
         string jobPath = TalnevelCommands.JobFilePath;
-        var saved = Console.Out;
-        var output = new StringWriter();
-        Console.SetOut(output);
-        string Run(string? json)
+        string Job(string? json)
         {
             if (json != null)
                 File.WriteAllText(jobPath, json);
-            output.GetStringBuilder().Clear();
-            new TalnevelCommands().PlaceFromJob();
-            return output.ToString();
+            return Run(new TalnevelCommands().PlaceFromJob);
         }
-        try
-        {
-            Assert.Contains("job file not found", Run(null));
-            Assert.Contains("could not read job JSON", Run("{ \"X2\": 4000, "));
-            Assert.Contains("empty job", Run("null"));
-        }
-        finally
-        {
-            Console.SetOut(saved);
-        }
+        Assert.Contains("job file not found", Job(null));
+        Assert.Contains("could not read job JSON", Job("{ \"X2\": 4000, "));
+        Assert.Contains("empty job", Job("null"));
 
         // Two picks 30 mm apart: the calculator lays out nothing, and the creator refuses it.
         var job = new TalnevelInput { X1 = 0, Y1 = 0, Z1 = 3000, X2 = 30, Y2 = 0, Z2 = 3000 };
