@@ -140,7 +140,7 @@ public static class LandingSupportColumnCreator
         try { beam.RefAxis = Beam.eRefAxis.kCenter; } catch { }
         try { beam.Offsets = new Vector2d(0, 0); } catch { }
 
-        TrySetLayer(beam, "Stair Columns");
+        AsElementProps.TrySetLayer(beam, "Stair Columns");
         beam.WriteToDb();
         AsElementProps.Apply(
             beam,
@@ -150,7 +150,7 @@ public static class LandingSupportColumnCreator
             layerName: "Stair Columns",
             prefix: null,
             itemNumber: null);
-        TrySetLayer(beam, "Stair Columns");
+        AsElementProps.TrySetLayer(beam, "Stair Columns");
 
         string prof = Safe(() => beam.ProfName);
         string section = Safe(() => beam.ProfSectionName);
@@ -179,7 +179,7 @@ public static class LandingSupportColumnCreator
         {
             Thickness = spec.BasePlateThicknessMm,
         };
-        TrySetLayer(plate, "Stair Base plates");
+        AsElementProps.TrySetLayer(plate, "Stair Base plates");
         plate.WriteToDb();
         plate.Portioning = 0.5;
         AsElementProps.Apply(plate, "Baseplate", AsElementProps.PlateGrade(null),
@@ -187,7 +187,7 @@ public static class LandingSupportColumnCreator
             layerName: "Stair Base plates",
             prefix: null,
             itemNumber: null);
-        TrySetLayer(plate, "Stair Base plates");
+        AsElementProps.TrySetLayer(plate, "Stair Base plates");
     }
 
     private static Plate CreateEndPlate(LandingSupportColumnSpec spec)
@@ -204,7 +204,7 @@ public static class LandingSupportColumnCreator
         {
             Thickness = spec.EndPlateThicknessMm,
         };
-        TrySetLayer(plate, "Stair Column plates");
+        AsElementProps.TrySetLayer(plate, "Stair Column plates");
         plate.WriteToDb();
         plate.Portioning = 0.5;
         AsElementProps.Apply(plate, "Endplate", AsElementProps.PlateGrade(null),
@@ -212,7 +212,7 @@ public static class LandingSupportColumnCreator
             layerName: "Stair Column plates",
             prefix: null,
             itemNumber: null);
-        TrySetLayer(plate, "Stair Column plates");
+        AsElementProps.TrySetLayer(plate, "Stair Column plates");
         return plate;
     }
 
@@ -272,18 +272,6 @@ public static class LandingSupportColumnCreator
     private static string Safe(Func<string?> get)
     {
         try { return get()?.Trim() ?? string.Empty; } catch { return string.Empty; }
-    }
-
-    private static void TrySetLayer(StraightBeam beam, string layerName)
-    {
-        try { beam.Layer = layerName; } catch { }
-        try { beam.SetLayer(layerName, true); } catch { }
-    }
-
-    private static void TrySetLayer(Plate plate, string layerName)
-    {
-        try { plate.Layer = layerName; } catch { }
-        try { plate.SetLayer(layerName, true); } catch { }
     }
 
     private static void EnsureAcadLayersExist()
