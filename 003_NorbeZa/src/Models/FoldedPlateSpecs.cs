@@ -20,20 +20,3 @@ public sealed class FoldedTreadSpec
     public double DirY { get; init; }
     public double FoldAngleDegrees { get; init; } = 89.0;
 }
-
-/// <summary>One folded intermediate landing plate (front or rear part, or a switchback strip).</summary>
-public sealed class FoldedLandingSpec
-{
-    public double StartX { get; init; }
-    public double EndX { get; init; }
-    public double YLeft { get; init; }
-    public double WidthMm { get; init; }
-    public double ZTop { get; init; }
-    public double ThicknessMm { get; init; }
-    public double DeckLengthMm { get; init; }
-    public double FrontRiserHeightMm { get; init; }
-    public double RearUpstandHeightMm { get; init; }
-    public double DirX { get; init; } = 1.0;
-    public double DirY { get; init; }
-    public double FoldAngleDegrees { get; init; } = 89.0;
-}
