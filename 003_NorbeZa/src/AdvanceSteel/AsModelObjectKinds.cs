@@ -173,7 +173,7 @@ namespace NorbeZa.AdvanceSteel
                 string standard = string.Empty;
                 try { standard = bolt.Standard ?? string.Empty; } catch { }
 
-                // Looked up with hot-dip and head marking off. Any exception gives "Bolt".
+                // Looked up without a cap through the flange and without FOH stainless. Any exception gives "Bolt".
                 var row = NorbeZa.Support.FastenerCatalog.Lookup(
                     itemNo, diaMm, standard, capThroughFlange: false, fohStainless: false);
                 return row.OrderDescription;

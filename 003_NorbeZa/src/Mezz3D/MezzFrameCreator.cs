@@ -1119,7 +1119,7 @@ public static class MezzFrameCreator
     }
 
     /// <summary>
-    /// Rebinds an existing STD beam to the same profile families as <see cref="CreateBeam"/> (UK UB, SHS).
+    /// Rebinds an existing STD beam to the same profile families as <see cref="CreateBeam"/> (UK UB, SHS, Sigma/Multibeam purlins).
     /// </summary>
     public static bool TryApplyDesignationToExistingBeam(StraightBeam beam, string designation, out string boundAs)
     {
@@ -1155,7 +1155,8 @@ public static class MezzFrameCreator
 
     /// <summary>
     /// A hollow-section designation, or one containing SHS, RHS or SHC, resolves as a square
-    /// section. Everything else is treated as UB-like with class hint "I".
+    /// section. One starting "KS" (Sigma "KSB …", Multibeam "KSPM…") resolves as a secondary
+    /// purlin. Everything else is treated as UB-like with class hint "I".
     /// </summary>
     private static ResolvedProfile ResolveDesignation(string designation)
     {
@@ -1165,6 +1166,11 @@ public static class MezzFrameCreator
             || designation.Contains("SHC", StringComparison.OrdinalIgnoreCase))
         {
             return ResolveShs(designation);
+        }
+
+        if (designation.StartsWith("KS", StringComparison.OrdinalIgnoreCase))
+        {
+            return ResolveSecondaryPurlin(designation);
         }
 
         return ResolveUbLike(designation, "I");
