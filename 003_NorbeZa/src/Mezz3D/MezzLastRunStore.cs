@@ -180,7 +180,7 @@ public static class MezzLastRunStore
         }
     }
 
-    private static void WriteText(Database db, Transaction tr, string key, string text)
+    internal static void WriteText(Database db, Transaction tr, string key, string text)
     {
         DBDictionary nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
         // Text may be stored as several text values; ReadText rejoins them with
@@ -204,7 +204,7 @@ public static class MezzLastRunStore
         tr.AddNewlyCreatedDBObject(xrec, true);
     }
 
-    private static string ReadText(Database db, Transaction tr, string key)
+    internal static string ReadText(Database db, Transaction tr, string key)
     {
         DBDictionary nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForRead);
         if (!nod.Contains(key))
@@ -258,7 +258,7 @@ public static class MezzLastRunStore
     /// <summary>
     /// Never throws; any failure counts as not erased.
     /// </summary>
-    private static bool TryEraseHandle(Database db, Transaction tr, string hex)
+    internal static bool TryEraseHandle(Database db, Transaction tr, string hex)
     {
         try
         {
