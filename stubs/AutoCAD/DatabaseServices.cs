@@ -163,6 +163,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public DBObject GetObject(ObjectId id, OpenMode mode) => GetObject(id, mode, false);
 
+        /// <summary>Layer locks are not kept here, so the last flag changes nothing.</summary>
+        public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased, bool forceOpenOnLockedLayer) => GetObject(id, mode, openErased);
+
         public DBObject GetObject(ObjectId id, OpenMode mode, bool openErased)
         {
             if (id.IsNull) throw new ArgumentException("eNullObjectId");

@@ -484,8 +484,8 @@ namespace NorbeZa.AdvanceSteel {
                 if (text == null || !TextMatchesAnyMark(text, marks)) {
                     continue;
                 }
-                ent.UpgradeOpen();
-                ent.Erase();
+                var target = (Entity)tr.GetObject(id, OpenMode.ForWrite, false, true);
+                target.Erase();
                 erased++;
             }
             return erased;
