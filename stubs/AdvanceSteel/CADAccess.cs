@@ -69,6 +69,14 @@ namespace Autodesk.AdvanceSteel.CADAccess
             Repr?.Sync();
         }
 
+        /// <summary>Erases the object's representation entity in the open transaction (an abort brings it back).</summary>
+        public void DelFromDb()
+        {
+            if (Repr == null || Repr.IsErased) return;
+            Repr.UpgradeOpen();
+            Repr.Erase();
+        }
+
         public void markChanged(bool ignored) { }
 
         public virtual Point3d GetCenterPoint() => new(0, 0, 0);

@@ -200,7 +200,7 @@ public static class HandrailCapPlateCreator
 
     /// <summary>
     /// The pin runs from top to bottom, so the begin end is at the rail and the end end is at the
-    /// plate. The pin is rejected after cutting unless its section reads as RD16.
+    /// plate. The pin is rejected, and removed, before any cut unless its section reads as RD16.
     /// </summary>
     private static string CreatePin(HandrailCapDetail cap, ResolvedRound resolved, ObjectId? railId, ObjectId? plateId)
     {
@@ -229,6 +229,13 @@ public static class HandrailCapPlateCreator
             prefix: "hrp",
             itemNumber: null);
 
+        // Checked before any cut, so a rejected pin is removed with no joint to the rail or plate.
+        if (!LooksLikeRd16(beam, out string? seen))
+        {
+            beam.DelFromDb();
+            throw new InvalidOperationException($"Not an RD16 section ({seen}).");
+        }
+
         bool cutRail = HandrailCapPlateCalculator.CutTopAgainstRail(cap.DirZ);
 
         // Without a rail cut, both ends are shortened square. Lengths of 0.5 mm or less are
@@ -248,10 +255,6 @@ public static class HandrailCapPlateCreator
 
         if (cutRail) CutPinTopAgainstRail(beam, cap, railId);
 
-        if (!LooksLikeRd16(beam, out string? seen))
-        {
-            throw new InvalidOperationException($"Not an RD16 section ({seen}).");
-        }
         string actualSize = $"{Safe(() => beam.ProfName)} [{Safe(() => beam.ProfSectionType)} / {Safe(() => beam.ProfSectionName)}]";
         return $"{actualSize}";
     }
