@@ -94,6 +94,6 @@ public static class HandrailMitreCreator
         try { construction.upgradeToPrimary(); } catch { }
 
         try { if (!construction.GetObjectId().IsNull()) return true; } catch { }
-        return true;
+        return false;
     }
 }

@@ -70,12 +70,13 @@ namespace NorbeZa.AdvanceSteel
             {
                 try
                 {
-                    // Only this constructor can reject a rule. Failures in the three steps after
-                    // it are ignored and still return true.
+                    // A rule counts only when its joint is in the database; AutoUpdate and
+                    // UpdateDrivenConstruction failures are ignored.
                     var joint = new UserAutoConstructionObject(ruleName, pairs, new List<Point3d>());
                     try { joint.AutoUpdate = true; } catch { }
                     try { joint.WriteToDb(); } catch { }
                     try { joint.UpdateDrivenConstruction(); } catch { }
+                    if (joint.GetObjectId().IsNull()) continue;
                     return true;
                 }
                 catch
