@@ -223,14 +223,24 @@ namespace NorbeZa.AdvanceSteel
             // Runs after WriteToDb, once the beam is in the database, and before the end cuts.
             AsElementProps.Apply(beam, "HR_MidRail", "S275", null, "Stair Knee rail", null, null);
 
-            (int nativeCuts, int fallbackCuts) = CutAgainstPosts(beam, piece, posts);
-
-            // Checked after the cuts. The throw sends probing to the next candidate, or records a
-            // piece error once a candidate is cached.
+            // Checked before the cuts, so a rejected beam gets no post joint. The throw sends
+            // probing to the next candidate, or records a piece error once a candidate is cached.
             if (!LooksLike337(beam, out string why))
             {
+                try
+                {
+                    // The rejected beam is already in the database, so remove it before moving on.
+                    beam.DelFromDb();
+                }
+                catch
+                {
+                    // Not fatal; the section error below is still reported.
+                }
+
                 throw new InvalidOperationException("Not a CHS 33.7 section after bind (" + why + ").");
             }
+
+            (int nativeCuts, int fallbackCuts) = CutAgainstPosts(beam, piece, posts);
 
             // The description comes from the beam itself, not from the candidate that was asked
             // for.
