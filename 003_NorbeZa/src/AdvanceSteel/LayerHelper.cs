@@ -136,7 +136,7 @@ public static class LayerHelper
         }
 
         // Adding a record needs the table open for write.
-        lt.UpgradeOpen();
+        if (!lt.IsWriteEnabled) lt.UpgradeOpen();
         var newLt = new LayerTableRecord
         {
             Name = name,

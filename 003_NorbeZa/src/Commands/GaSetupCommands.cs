@@ -246,7 +246,7 @@ public sealed class GaSetupCommands
         if (lt.Has(name))
             return;
 
-        lt.UpgradeOpen();
+        if (!lt.IsWriteEnabled) lt.UpgradeOpen();
         LayerTableRecord rec = new()
         {
             Name = name,
