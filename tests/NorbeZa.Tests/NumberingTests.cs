@@ -211,6 +211,16 @@ public sealed class NumberingTests : TestDrawing
         Assert.Equal(2, Labels(doc, "AP_NUMBER_BEAMS"));
     }
 
+    [Theory]
+    [InlineData(@"\PC1 = 278 x 58")]
+    [InlineData(@"\pxqc;C1 = 278 x 58")]
+    [InlineData(@"{\fArial|b1|i0|c0|p34;C1} = 278 x 58")]
+    [InlineData(@"\H2.5;C1\P278 x 58")]
+    public void LabelText_MTextCodes_KeepTheMark(string contents)
+    {
+        Assert.True(MemberLabelText.LabelMatchesMark(contents, "C1"));
+    }
+
     [Fact]
     public void CleanLabels_ErasesTheNumberLabels()
     {

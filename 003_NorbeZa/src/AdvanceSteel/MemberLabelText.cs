@@ -41,8 +41,11 @@ public static class MemberLabelText
         }
 
         s = s.Replace("{", "", StringComparison.Ordinal).Replace("}", "", StringComparison.Ordinal);
-        // Drops backslash codes such as \P or \H2;, including their arguments up to the ";".
-        s = Regex.Replace(s, @"\\[A-Za-z0-9]+(?:[^\\;]*;)?", "", RegexOptions.CultureInvariant);
+        // Drops backslash codes such as \H2; or \pxqc;, including their arguments up to the ";".
+        // Breaks (\P paragraph, \N column, \~ hard space) become a space, so "\PC1" keeps "C1" and
+        // "C1\PFL80" keeps its delimiter after the mark.
+        s = Regex.Replace(s, @"\\(?:([PN~])|[LlOoKkX]|[A-Za-z][^\\;]*;|[A-Za-z0-9])",
+            m => m.Groups[1].Success ? " " : "", RegexOptions.CultureInvariant);
         return s.Trim();
     }
 
