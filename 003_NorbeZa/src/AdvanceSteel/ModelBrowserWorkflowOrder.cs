@@ -61,7 +61,9 @@ public static class ModelBrowserWorkflowOrder
     /// <summary>
     /// The checks run in a fixed order and the first match wins. Fixings beat stairs, and stairs
     /// beat balustrades, base plates, top caps, columns, secondaries and primaries. For example,
-    /// prefix "bpg" goes to Balustrades before the base-plate check for "bp" is reached.
+    /// prefix "bpg" goes to Balustrades before the base-plate check for "bp" is reached. A role
+    /// listed among the top-cap roles (LandingPlate, Top Landing) is not a stair by its role text;
+    /// only a stair mark prefix keeps it in Stairs.
     /// </summary>
     public static ModelBrowserWorkflowGroup ResolveGroup(string role, string? singleMark, string? category = "")
     {
@@ -197,6 +199,8 @@ public static class ModelBrowserWorkflowOrder
     {
         if (StairPrefixes.Contains(prefix))
             return true;
+        if (TopCapRoles.Contains(role))
+            return false;
         foreach (var token in StairRoleTokens)
         {
             if (role.Contains(token, StringComparison.OrdinalIgnoreCase))
