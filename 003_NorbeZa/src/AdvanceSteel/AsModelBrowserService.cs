@@ -1002,7 +1002,8 @@ namespace NorbeZa.AdvanceSteel
             {
                 // Timber is detected from role or material text. This switches the plate weight
                 // estimate.
-                bool timber = Contains(role, "Timber", "Deck", "Chipboard")
+                bool timber = Contains(role, "Timber", "Chipboard")
+                              || (Contains(role, "Deck") && !Contains(role, "Landing"))
                               || Contains(material, "Timber", "Chipboard", "Wood");
                 weight = BomWeightEstimator.PlateKg(lengthMm, widthMm, thicknessMm, timber);
                 if (weight <= 0) weight = TryAsWeightKg(atom);

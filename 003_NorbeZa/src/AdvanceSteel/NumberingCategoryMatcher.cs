@@ -47,7 +47,9 @@ public static class NumberingCategoryMatcher
         if (isPlate)
         {
             // Timber / chipboard deck is flat-plate kit — no portion, own LP cover sequence
-            if (Contains(roleKey, "Timber", "Deck", "Chipboard") || prefix.StartsWith("TK", StringComparison.OrdinalIgnoreCase))
+            if (Contains(roleKey, "Timber", "Chipboard")
+                || (Contains(roleKey, "Deck") && !Contains(roleKey, "Landing"))
+                || prefix.StartsWith("TK", StringComparison.OrdinalIgnoreCase))
                 return NumberingCategory.TimberDeck;
             if (Contains(roleKey, "Base", "Baseplate") || prefix.StartsWith("BP", StringComparison.OrdinalIgnoreCase))
                 return NumberingCategory.BasePlates;

@@ -432,7 +432,8 @@ namespace NorbeZa.Commands
 
         private static bool IsTimber(string role, string material)
         {
-            return Contains(role, "Timber", "Deck", "Chipboard")
+            return Contains(role, "Timber", "Chipboard")
+                   || (Contains(role, "Deck") && !Contains(role, "Landing"))
                    || Contains(material, "Timber", "Chipboard", "Wood");
         }
 

@@ -1001,7 +1001,8 @@ namespace NorbeZa.Commands
 		}
 
 		static bool IsTimberRole(string role)
-			=> ContainsAny(role, "Timber", "Deck", "Chipboard", "Plywood");
+			=> ContainsAny(role, "Timber", "Chipboard", "Plywood")
+			   || (ContainsAny(role, "Deck") && !ContainsAny(role, "Landing"));
 
 		/// <summary>
 		/// A bolt with an item number always counts as real. Without one, it counts only when its
