@@ -113,6 +113,7 @@ public static class LandingColumnBraceCreator
         Point3d start = LandingColumnBraceCreator.WorldPoint(spec, spec.YStart, zMid);
         Point3d end = LandingColumnBraceCreator.WorldPoint(spec, spec.YEnd, zMid);
         var axis = Vector3d.kZAxis; // bar face in XY; thickness across landing width
+        StraightBeam? written = null;
 
         try
         {
@@ -128,6 +129,7 @@ public static class LandingColumnBraceCreator
 
             TrySetLayer(brace, "Stair Bracing");
             brace.WriteToDb();
+            written = brace;
             // Return value ignored; the profile check after Apply decides whether the bar counts
             // as made.
             BindFlatBar(brace, type, name, compound); // bind again after DB birth
@@ -157,6 +159,7 @@ public static class LandingColumnBraceCreator
                 || (!prof.Contains(name, StringComparison.OrdinalIgnoreCase)
                     && !prof.Contains("FL80", StringComparison.OrdinalIgnoreCase)))
             {
+                brace.DelFromDb();
                 return false;
             }
 
@@ -164,6 +167,7 @@ public static class LandingColumnBraceCreator
         }
         catch
         {
+            try { written?.DelFromDb(); } catch { }
             return false;
         }
     }
