@@ -232,6 +232,7 @@ public static class SupportAngleCreator
         // 6. The written member must still carry a real 50x50x5 L section with sane extents.
         if (!HasRealAngleSection(beam, out var reason))
         {
+            try { ((FilerObject)beam).DelFromDb(); } catch { }
             throw new InvalidOperationException($"Post-commit L section lost ({reason}).");
         }
 
