@@ -184,8 +184,12 @@ public static class TopHandrailCreator
 
         // Verify the applied section after the write.
         if (!LooksLikeChs424(beam, out string? whyNot))
+        {
+            // Remove the written beam so a rejected candidate leaves nothing in the model.
+            try { beam.DelFromDb(); } catch { /* keep the section message below */ }
             throw new InvalidOperationException(
                 "Not a CHS 42.4 section after bind (" + whyNot + ").");
+        }
 
         // The label is read back from the beam, not copied from the candidate strings.
         return (Describe(beam), beam.GetObjectId());

@@ -612,7 +612,11 @@ namespace NorbeZa.Talnevel
                     TrySetPrefix(beam, PrefixPost);
 
                     if (!HasRealChsOd(beam, 48.3, out postWhy48))
+                    {
+                        try { beam.DelFromDb(); } catch { }
                         throw new InvalidOperationException($"CHS 48.3 post lost after WriteToDb ({postWhy48}).");
+                    }
+
                     return;
                 }
                 catch (Exception ex)
