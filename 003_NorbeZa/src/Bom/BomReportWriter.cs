@@ -282,11 +282,11 @@ public static class BomReportWriter
             // This summary row puts the piece count in the Qty column. The metre cell stays empty
             // when there is no linear steel.
             sb.Append("TOTAL,,,,")
-              .Append(report.PieceCount).Append(",,,,,,,,")
+              .Append(report.PieceCount).Append(",,,,,,,,,")
               .Append(report.TotalLengthM > 0 ? report.TotalLengthM.ToString("0.###", CultureInfo.InvariantCulture) : "").Append(',')
               .Append(',')
               .Append(FmtKg(report.TotalWeightKg)).Append(',')
-              .Append(',')
+              .Append(",,,")
               .AppendLine();
             return sb.ToString();
         }
