@@ -1094,7 +1094,13 @@ public static class StringerPlateCalculator
                     // The top landing is placed by the AlongMm difference from r0 rather than by
                     // projecting X/Y.
                     double topX = leg + (topEnd.AlongMm - r0.AlongMm);
-                    AppendIfNew(path, topX, topEnd.Z);
+                    NosingPoint rLast = nos[prefixFwd + nAfter - 1];
+                    (double ix, double iz) = IntersectRakeWithHorizontal(
+                        new NosingPoint { X = LocalOf(r0), Z = r0.Z },
+                        new NosingPoint { X = LocalOf(rLast), Z = rLast.Z },
+                        topEnd.Z);
+                    AppendIfNew(path, ix, iz);
+                    AppendIfNew(path, Math.Max(topX, ix) + topStubMm, topEnd.Z);
                     rearFlushX = topX + topStubMm;
                     rearFlushZ = topEnd.Z;
                 }
