@@ -324,13 +324,13 @@ public static class TopHandrailCalculator
         // outer edge.
         double rBottomPlan = bd is not null
             ? noseLeft1.X - bd.StartX
-            : noseLeft1.X - segments.Where(s => s.IsLeft == side).Min(s => Math.Min(s.StartX, s.EndX));
+            : noseLeft1.X - segments.Where(s => s.IsLeft == side).Select(s => Math.Min(s.StartX, s.EndX)).DefaultIfEmpty(double.NaN).Min();
         double rTopPlan = 0.0;
         if (layout.TopLandingLeft is not null)
         {
             HandrailSegment? tdSeg = segments.FirstOrDefault(s => s.IsLeft == side && s.Kind == "TopDownturn");
             double maxX = tdSeg is null
-                ? segments.Where(s => s.IsLeft == side).Max(s => Math.Max(s.StartX, s.EndX))
+                ? segments.Where(s => s.IsLeft == side).Select(s => Math.Max(s.StartX, s.EndX)).DefaultIfEmpty(double.NaN).Max()
                 : tdSeg.StartX;
             rTopPlan = maxX - layout.TopLandingLeft.X;
         }
