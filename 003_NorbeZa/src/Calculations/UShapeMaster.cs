@@ -78,15 +78,15 @@ public static class UShapeMaster
         // Example: width 1000, gap 50 gives a shift of 1050, which is where flight 2's outer foot
         // starts relative to flight 1's origin edge.
         double footShift = stairWidthMm + flightGapMm;
-        // Flight 2's foot sits at along 0, level with flight 1's origin, whatever flight2RunMm is.
-        UPoint f2FootInner = Along(faceStart, w1x, w1y, flightGapMm);
+        // Flight 2's foot sits flight2RunMm back from the landing, at along flight1RunMm - flight2RunMm.
+        UPoint f2FootInner = Along(Along(faceStart, w1x, w1y, flightGapMm), d1x, d1y, flight1RunMm - flight2RunMm);
         UPoint f2LandingInner = Along(f1LandingInner, w1x, w1y, flightGapMm);
         // The offset is 2×width + gap, so this corner lies on the U's far side. Width 1000 and gap
         // 50 give 2050, matching OverallUWidthMm.
         UPoint f2LandingOuter = Along(f1LandingOuter, w1x, w1y, footShift + stairWidthMm);
-        // Example: run 3000, landing 1000, width 1000, gap 50 put F2Origin at along 4000, across
-        // 1050.
-        UPoint f2Origin = Along(f2LandingInner, d1x, d1y, landingLengthMm);
+        // Example: run 3000, landing 1000, width 1000, gap 50 put F2Origin at along 3000, across
+        // 2050.
+        UPoint f2Origin = f2LandingOuter;
 
         UPoint landingFrontLeft = f1LandingOuter;
         // The landing spans along from the end of flight 1's run to run + landing length.
@@ -112,7 +112,7 @@ public static class UShapeMaster
             LandingOuterLeft = landingBackLeft,
             LandingOuterRight = landingBackRight,
             LandingFrontEdgeA = landingFrontLeft,
-            LandingFrontEdgeB = f1LandingInner,
+            LandingFrontEdgeB = f2LandingOuter,
             LandingBackEdgeA = landingBackLeft,
             LandingBackEdgeB = landingBackRight,
             LandingSideEdgeA = f2LandingOuter,
