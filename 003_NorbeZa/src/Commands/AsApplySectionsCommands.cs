@@ -58,13 +58,22 @@ namespace NorbeZa.Commands
 
             // Rows are kept only when they have a mark and a real size. The placeholders "-", "—"
             // and any text containing "not found" are dropped.
-            List<ApplyRow> rows = ReadApplyCsv(csvPath)
-                .Where(r => !string.IsNullOrWhiteSpace(r.Mark))
-                .Where(r => !string.IsNullOrWhiteSpace(r.NewSection)
-                            && r.NewSection != "-"
-                            && !r.NewSection.Equals("—", StringComparison.Ordinal)
-                            && !r.NewSection.Contains("not found", StringComparison.OrdinalIgnoreCase))
-                .ToList();
+            List<ApplyRow> rows;
+            try
+            {
+                rows = ReadApplyCsv(csvPath)
+                    .Where(r => !string.IsNullOrWhiteSpace(r.Mark))
+                    .Where(r => !string.IsNullOrWhiteSpace(r.NewSection)
+                                && r.NewSection != "-"
+                                && !r.NewSection.Equals("—", StringComparison.Ordinal)
+                                && !r.NewSection.Contains("not found", StringComparison.OrdinalIgnoreCase))
+                    .ToList();
+            }
+            catch (System.Exception ex)
+            {
+                ed.WriteMessage("\nAPAPPLYSECTIONS: " + ex.Message);
+                return;
+            }
             if (rows.Count == 0)
             {
                 ed.WriteMessage("\nAPAPPLYSECTIONS: no rows with a NewSection to apply.");
