@@ -197,6 +197,9 @@ public sealed class NumberingTests : TestDrawing
     {
         MakeModel(out Document doc);
         new AsNumberingCommands().Number3DApply();
+        // Labels sit at the member's height: beams at 3000, columns (0–3000) at mid height.
+        double[] LabelZ(string layer) => ModelSpace(doc).Where(o => o.Layer == layer).Select(o => ((MText)o.Obj).Location.Z).ToArray();
+        Assert.Equal(new[] { 3000.0, 3000.0 }, LabelZ("AP_NUMBER_BEAMS"));
         new AsLabel3DCommands().CleanLabels();
         Assert.Equal(0, Labels(doc, "AP_NUMBER_COLUMNS"));
 
@@ -209,6 +212,8 @@ public sealed class NumberingTests : TestDrawing
         new AsLabel3DCommands().Label3D();
         Assert.Equal(2, Labels(doc, "AP_NUMBER_COLUMNS"));
         Assert.Equal(2, Labels(doc, "AP_NUMBER_BEAMS"));
+        Assert.Equal(new[] { 3000.0, 3000.0 }, LabelZ("AP_NUMBER_BEAMS"));
+        Assert.Equal(new[] { 1500.0, 1500.0 }, LabelZ("AP_NUMBER_COLUMNS"));
     }
 
     [Theory]

@@ -712,7 +712,7 @@ namespace NorbeZa.Commands
 
                 // The axis starts collapsed onto the midpoint. It stays collapsed when the plan
                 // ends can't be read or lie within 1 unit of each other, as with a plumb column.
-                TryBeamMid(beam, out double mx, out double my, out double _mz);
+                TryBeamMid(beam, out double mx, out double my, out double mz);
                 double ax1 = mx, ay1 = my, ax2 = mx, ay2 = my;
                 TryBeamPlanEnds(beam, ref ax1, ref ay1, ref ax2, ref ay2);
 
@@ -723,7 +723,7 @@ namespace NorbeZa.Commands
                 specs.Add(new AsMemberLabeling.Spec
                 {
                     IsColumn = column,
-                    X = mx, Y = my,
+                    X = mx, Y = my, Z = mz,
                     AxisX1 = ax1, AxisY1 = ay1,
                     AxisX2 = ax2, AxisY2 = ay2,
                     Contents = content,

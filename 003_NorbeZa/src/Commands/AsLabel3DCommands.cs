@@ -365,6 +365,7 @@ namespace NorbeZa.Commands
                 IsColumn = isC || isColRole,
                 X = x,
                 Y = y,
+                Z = z,
                 AxisX1 = ax1,
                 AxisY1 = ay1,
                 AxisX2 = ax2,

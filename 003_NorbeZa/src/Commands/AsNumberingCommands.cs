@@ -2223,6 +2223,7 @@ namespace NorbeZa.Commands
 					IsColumn = item.IsColumn,
 					X = item.X,
 					Y = item.Y,
+					Z = item.Z,
 					AxisX1 = item.AxisX1,
 					AxisY1 = item.AxisY1,
 					AxisX2 = item.AxisX2,
