@@ -41,6 +41,9 @@ public sealed class GaCameraTests() : TestDrawing("12", workInDir: true)
         Camera plan = cams.Single(c => c.Description == "GARMENIX-CAM-Mezz-Plan");
         Point3d at = plan.GetCenterPoint();
         Assert.Equal(("Cameras Mezz", 50.0, 0.0, 0.0, 8000.0), (plan.Layer, plan.Scale, at.x, at.y, at.z));
+        // The rear elevation looks along -Y, so its screen X runs along -X (not mirrored).
+        cams.Single(c => c.Description == "GARMENIX-CAM-Mezz-Elev-Rear").CS.GetCoordSystem(out _, out var rearX, out _, out _);
+        Assert.Equal(-1.0, rearX.x, 6);
         using var tr = doc.Database.TransactionManager.StartTransaction();
         var layers = (LayerTable)tr.GetObject(doc.Database.LayerTableId, OpenMode.ForRead);
         Assert.All(new[] { "Cameras", "Cameras Mezz", "Cameras Stair", "DaldeVex Title", "DaldeVex Accent" },

@@ -386,13 +386,13 @@ public sealed class GaSetupCommands
         => new(name, layer, scale, x, y, z, Vector3d.kXAxis, Vector3d.kYAxis, Vector3d.kZAxis);
 
     /// <summary>
-    /// Screen X is world X, screen up is world Z, and the third axis is ±Y depending on the flag.
+    /// Screen X flips between +X and -X along with the direction, screen up is world Z, and the third axis is ±Y depending on the flag.
     /// </summary>
     private static CameraSeed ElevY(
         string name, string layer, double x, double y, double z, double scale, bool lookingPositiveY)
     {
         Vector3d outward = lookingPositiveY ? Vector3d.kYAxis : -Vector3d.kYAxis;
-        Vector3d screenX = Vector3d.kXAxis;
+        Vector3d screenX = lookingPositiveY ? Vector3d.kXAxis : -Vector3d.kXAxis;
         Vector3d screenY = Vector3d.kZAxis;
         return new CameraSeed(name, layer, scale, x, y, z, screenX, screenY, outward);
     }
