@@ -144,6 +144,9 @@ namespace Autodesk.AutoCAD.EditorInput
         /// <summary>Answers to prompts, one line per call; set by the host. Null, or a null line, means the input has ended.</summary>
         public static Func<string?>? ScriptLines { get; set; }
 
+        /// <summary>No user coordinate system is kept here: points are typed in world coordinates.</summary>
+        public Matrix3d CurrentUserCoordinateSystem => Matrix3d.Identity;
+
         public void WriteMessage(string message) => Console.Out.Write(message);
         public void WriteMessage(string format, params object[] args) => Console.Out.Write(string.Format(CultureInfo.InvariantCulture, format, args));
 

@@ -62,7 +62,7 @@ namespace NorbeZa.Commands
             var ptRes = ed.GetPoint($"\nInsertion point for {hit.Sku} ({hit.File}): ");
             if (ptRes.Status != PromptStatus.OK)
                 return;
-            var ip = ptRes.Value;
+            var ip = ptRes.Value.TransformBy(ed.CurrentUserCoordinateSystem);
             // The AutoCAD point is converted to the Advance Steel Point3d. The two types share a
             // name, hence the full qualification.
             var origin = new global::Autodesk.AdvanceSteel.Geometry.Point3d(ip.X, ip.Y, ip.Z);

@@ -533,21 +533,23 @@ public sealed class StairCommands
                     return false;
                 }
 
-                pt = pointResult.Value;
+                Point3d ptUcs = pointResult.Value;
+                pt = ptUcs.TransformBy(ed.CurrentUserCoordinateSystem);
                 var dirOptions = new PromptPointOptions(
                     "\nSpecify uphill direction [or Enter for East/+X]: ")
                 {
                     AllowNone = true,
                     UseBasePoint = true,
-                    BasePoint = pt,
+                    BasePoint = ptUcs,
                     UseDashedLine = true
                 };
 
                 PromptPointResult dirResult = ed.GetPoint(dirOptions);
                 if (dirResult.Status == PromptStatus.OK)
                 {
-                    double dx = dirResult.Value.X - pt.X;
-                    double dy = dirResult.Value.Y - pt.Y;
+                    Point3d dirPt = dirResult.Value.TransformBy(ed.CurrentUserCoordinateSystem);
+                    double dx = dirPt.X - pt.X;
+                    double dy = dirPt.Y - pt.Y;
                     // A second point on top of the first gives no direction. It is treated like
                     // Enter (+X) instead of normalising a zero-length vector. The test uses |dx| +
                     // |dy|, so only plan X/Y count and Z is ignored.

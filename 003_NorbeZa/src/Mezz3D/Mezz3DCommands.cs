@@ -104,8 +104,9 @@ public sealed class Mezz3DCommands
         // anything is erased or created.
         if (rotRes.Status == PromptStatus.OK)
         {
-            var dx = rotRes.Value.X - wallStart.X;
-            var dy = rotRes.Value.Y - wallStart.Y;
+            var rotPt = rotRes.Value.TransformBy(ed.CurrentUserCoordinateSystem);
+            var dx = rotPt.X - wallStart.X;
+            var dy = rotPt.Y - wallStart.Y;
             input.PlanRotationDeg = MezzPlanRotation.DegreesFromDelta(dx, dy);
         }
         else if (rotRes.Status == PromptStatus.None)
