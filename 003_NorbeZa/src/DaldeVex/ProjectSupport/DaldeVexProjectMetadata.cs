@@ -47,7 +47,7 @@ public sealed class DaldeVexProjectMetadata
         {
             var num = SanitizeSegment(JobNumber.Trim());
             if (!string.IsNullOrWhiteSpace(num))
-                return num + "_" + title;
+                return num + "_" + SanitizeSegment(title);
         }
 
         return SanitizeSegment(title);
