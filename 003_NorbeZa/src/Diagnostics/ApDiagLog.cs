@@ -73,7 +73,7 @@ public static class ApDiagLog
                 // The person this sends the file to is usually looking at the session
                 // AFTER the one in which something went wrong, so the earlier record
                 // has to survive that.
-                if (File.Exists(path)) File.Copy(path, previous, true);
+                if (File.Exists(path)) File.Move(path, previous, true);
             }
             catch { }
             _path = path;
