@@ -40,7 +40,7 @@ public static class ApIfcClassify
     public static string Predefined(ApIfcKind kind) => kind switch
     {
         ApIfcKind.Column => ".COLUMN.",
-        ApIfcKind.Plate => ".PLATE.",
+        ApIfcKind.Plate => ".NOTDEFINED.",
         ApIfcKind.Member => ".BRACE.",
         ApIfcKind.Fastener => ".BOLT.",
         _ => ".BEAM.",
