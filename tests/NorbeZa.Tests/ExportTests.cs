@@ -89,4 +89,17 @@ public sealed class ExportTests : TestDrawing
         Assert.Equal(new[] { "IFCBEAM" }, products[h["existing"]]);
         Assert.Empty(doc.PendingCommands);
     }
+
+    [Fact]
+    public void Export_PlateTypeIsAnIfc4Member_EmptyPropertyValueIsNull()
+    {
+        var h = MakeModel(out Document doc);
+
+        string text = File.ReadAllText(ExportCommands.Export(doc, new IfcExportChoice { OutputFolder = _dir }));
+
+        // IfcPlateTypeEnum has no PLATE; an unnumbered part's empty Mark goes out as $, not IFCLABEL($).
+        Assert.Matches(@"IFCPLATE\(.*'" + h["plate"] + @"',\.NOTDEFINED\.\);", text);
+        Assert.DoesNotContain("IFCLABEL($)", text);
+        Assert.Contains("IFCPROPERTYSINGLEVALUE('Mark',$,$,$)", text);
+    }
 }

@@ -511,9 +511,10 @@ public static class ApIfcWriter
                 continue;
             }
 
+            var nominal = string.IsNullOrEmpty(item.Value) ? "$" : $"IFCLABEL({Str(item.Value)})";
             values.Add(step.Add(
                 $"IFCPROPERTYSINGLEVALUE(" +
-                $"{Str(item.Name)},$,IFCLABEL({Str(item.Value)}),$)"));
+                $"{Str(item.Name)},$,{nominal},$)"));
         }
 
         if (values.Count == 0) return;
