@@ -146,4 +146,26 @@ public sealed class MezzFrameTests() : TestDrawing("13")
         Assert.StartsWith("Wall rectangle too small", small.Message);
         Assert.Empty(ModelSpace(doc));
     }
+
+    [Fact]
+    public void PlaceFromJob_MalformedBasePlateCatalogue_PlacesFrame_KeepsTheBadFileAside()
+    {
+        var doc = SavedDrawing();
+        string cat = MezzBasePlateLibrary.CatalogPath();
+        string? saved = File.Exists(cat) ? File.ReadAllText(cat) : null;
+        const string bad = "{ \"Entries\": [ { \"Key\": \"SHS120X5|BP300x12|INT\", ";
+        try
+        {
+            File.WriteAllText(cat, bad);
+            var (result, _) = Place(doc, ReadJob(Path.Combine(DataDir(), "APMEZZ3D_job.json")));
+            Assert.Equal(6, result.Columns);
+            Assert.Equal(bad, File.ReadAllText(cat + ".bad"));
+            Assert.NotNull(MezzBasePlateLibrary.Load());
+        }
+        finally
+        {
+            if (saved != null) File.WriteAllText(cat, saved);
+            File.Delete(cat + ".bad");
+        }
+    }
 }

@@ -107,18 +107,35 @@ public static class MezzBasePlateLibrary
 
         if (!File.Exists(path))
         {
-            return SeedAndSave();
+            var shared = Path.Combine(DaldeVexTemplatesFolder(), "AP_BasePlate_Library.json");
+            if (!File.Exists(shared))
+            {
+                return SeedAndSave();
+            }
+
+            path = shared;
         }
 
         try
         {
             var cat = JsonSerializer.Deserialize<Catalog>(File.ReadAllText(path), JsonOpts);
-            // A JSON null document, or an unreadable or malformed file, is replaced by the seed
-            // catalogue, which overwrites the file on disk.
+            // A JSON null document is replaced by the seed catalogue, which overwrites the file on
+            // disk.
             return cat ?? SeedAndSave();
         }
         catch
         {
+            // An unreadable or malformed file is copied aside (….json.bad) before the seed
+            // catalogue overwrites it, so its entries are kept and placement goes on.
+            try
+            {
+                File.Copy(path, path + ".bad", overwrite: true);
+            }
+            catch
+            {
+                // best effort
+            }
+
             return SeedAndSave();
         }
     }
