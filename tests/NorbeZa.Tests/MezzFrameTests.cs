@@ -168,4 +168,14 @@ public sealed class MezzFrameTests() : TestDrawing("13")
             File.Delete(cat + ".bad");
         }
     }
+
+    [Fact]
+    public void Decking_PrimariesOff_NoBoardsNoThrow()
+    {
+        var job = ReadJob(Path.Combine(DataDir(), "APMEZZ3D_job.json"));
+        job.PlacePrimaries = false;
+        var grid = MezzGridCalculator.Build(job);
+        Assert.Contains(grid.Members, m => m.Role == "Secondary");
+        Assert.Empty(MezzDeckingCalculator.Build(job, grid));
+    }
 }

@@ -25,8 +25,13 @@ public static class MezzDeckingCalculator
         // Fewer than two joist lines cannot carry a board, so no deck is produced.
         if (joistXs.Length < 2) return [];
 
-        double yMin = grid.Members.Where(m => m.Role == "Primary").Min(m => m.Y1);
-        double yMax = grid.Members.Where(m => m.Role == "Primary").Max(m => m.Y1);
+        double[] primaryYs = grid.Members
+            .Where(m => string.Equals(m.Role, "Primary", StringComparison.OrdinalIgnoreCase))
+            .Select(m => m.Y1)
+            .ToArray();
+        if (primaryYs.Length == 0) return [];
+        double yMin = primaryYs.Min();
+        double yMax = primaryYs.Max();
         // The Y extent comes from the primary beam lines. Under 1 mm there is nothing to cover.
         if (yMax - yMin < 1) return [];
 
