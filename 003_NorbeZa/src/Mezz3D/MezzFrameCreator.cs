@@ -1467,7 +1467,7 @@ public static class MezzFrameCreator
         };
 
         AddProfileLookups(candidates, type, shortWithTag, new[] { shortWithTag, code, mCode });
-        return candidates[0];
+        return candidates[0] with { Alternates = candidates.Skip(1).ToList() };
     }
 
     private static ResolvedProfile ResolveSigma(string designation)
