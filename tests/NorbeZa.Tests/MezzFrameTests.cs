@@ -178,4 +178,27 @@ public sealed class MezzFrameTests() : TestDrawing("13")
         Assert.Contains(grid.Members, m => m.Role == "Secondary");
         Assert.Empty(MezzDeckingCalculator.Build(job, grid));
     }
+
+    [Fact]
+    public void PlaceFromJob_CleatDwgMissing_FallbackPlates_ReachTheirBolts()
+    {
+        var doc = SavedDrawing();
+        var (result, _) = Place(doc, ReadJob(Path.Combine(DataDir(), "APMEZZ3D_job.json")));
+        Assert.True(result.Cleats > 0);
+        var all = ModelSpace(doc);
+        var cleats = all.Where(o => o.Layer == "Mezz Cleats").Select(o => o.Obj).OfType<Plate>().ToList();
+        var checks = 0;
+        foreach (var bolt in all.Select(o => o.Obj).OfType<FinitRectScrewBoltPattern>())
+        {
+            bolt.GetConnectedObjects(out var ids, Autodesk.AdvanceSteel.ConstructionTypes.AtomicElement.eAssemblyLocation.kInShop);
+            foreach (var plate in cleats.Where(p => ids.Contains(p.GetObjectId())))
+            {
+                // Along the plate's length (its plane's first axis) the bolt lies within the plate.
+                var xs = plate.Vertices.Select(v => plate.CS.ToLocal(v).x).ToList();
+                Assert.InRange(plate.CS.ToLocal(bolt.GetCenterPoint()).x, xs.Min(), xs.Max());
+                checks++;
+            }
+        }
+        Assert.True(checks > 0);
+    }
 }

@@ -594,7 +594,7 @@ namespace NorbeZa.Mezz3D
             // surrounding transaction, which for a chunk triggers the one-by-one retry.
             if (nPlane.GetLength() < 1e-9) throw new InvalidOperationException("Cleat plate axes degenerate.");
             nPlane = nPlane.Normalize();
-            if (Dot(nPlane, tDir) < 0) { u = Neg(u); _ = Cross(u, v).Normalize(); }
+            if (Dot(nPlane, tDir) < 0) { v = Neg(v); _ = Cross(u, v).Normalize(); }
             double u0 = lengthFromOrigin ? 0.0 : -lengthMm * 0.5;
             double u1 = lengthFromOrigin ? lengthMm : lengthMm * 0.5;
             double v0 = -heightMm * 0.5;
