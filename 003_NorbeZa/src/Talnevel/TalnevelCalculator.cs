@@ -647,7 +647,9 @@ namespace NorbeZa.Talnevel
 
             if (createKick)
             {
-                double ek = kickOff;
+                // The loop side is the reverse of the run perpendicular when outboard, so the
+                // offset is reversed to keep the return on the main kick line.
+                double ek = input.LoopOutboard ? -kickOff : kickOff;
                 double ax = hx + px * ek, ay = hy + py * ek;
                 double bx = ex + px * ek, by = ey + py * ek;
                 kicks.Add(new TalnevelKickSegment
