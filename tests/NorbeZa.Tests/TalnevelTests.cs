@@ -88,7 +88,10 @@ public sealed class TalnevelTests() : TestDrawing("14")
         var (layout, result, _) = Place(doc, ReadJob(Path.Combine(DataDir(), "APTALNEVEL_job_foh.json")));
 
         // 3000 mm along Y, no loops (100 mm insets): 2800 / 1100 -> 3 bays of 933.3; no mid rail or kick.
-        Assert.Empty(result.Errors);
+        // The Fastec fittings need catalogue DWGs (none here): each is reported and none is counted.
+        Assert.NotEmpty(result.Errors);
+        Assert.All(result.Errors, e => Assert.EndsWith("FOH fitting could not be placed.", e));
+        Assert.Equal((0, 0), (result.Elbows, result.KickClamps));
         Assert.Equal((4, 4, 1, 0, 0, 3), (result.Posts, result.BasePlates, result.TopRails, result.MidRails,
             result.KickPlates, result.GlassPanels));
         Assert.Equal(2800 / 3.0, layout.ActualPitchMm, 6);

@@ -669,12 +669,12 @@ namespace NorbeZa.Talnevel
         private static void CreateFohFitting(TalnevelConnector c, TalnevelResult layout)
         {
             string sku = string.IsNullOrWhiteSpace(c.PartCode) ? "" : c.PartCode.Trim();
-            // A blank part code places nothing and does not throw.
-            if (sku.Length == 0) return;
+            // A blank part code places nothing and throws, so the caller does not count it.
+            if (sku.Length == 0) throw new InvalidOperationException("FOH fitting has no part code.");
             bool elbow = c.Kind == TalnevelConnectorKind.SmoothElbow;
             bool clamp = c.Kind == TalnevelConnectorKind.GlassClamp;
             bool housing = c.Kind == TalnevelConnectorKind.WeldSaddle || c.Kind == TalnevelConnectorKind.BaseCover;
-            TryPlaceSpecialFitting(c, sku, layout,
+            bool placed = TryPlaceSpecialFitting(c, sku, layout,
                 sleeveAlongRail: false,
                 elbowSockets: elbow,
                 fohGlassClamp: clamp,
@@ -682,6 +682,8 @@ namespace NorbeZa.Talnevel
                 material: "1.4301",
                 coating: null,
                 layer: FohLayerFor(c.Kind));
+            if (!placed)
+                throw new InvalidOperationException(sku + " FOH fitting could not be placed.");
         }
 
         private static string FohLayerFor(TalnevelConnectorKind kind)
