@@ -269,7 +269,7 @@ namespace NorbeZa.UI
             // If panels/icons are missing or out of date on an existing tab,
             // remove and recreate it.
             if (existing != null
-                && (!TabHasIcons(existing)
+                && ((_icon32 != null && !TabHasIcons(existing))
                     || !TabMatchesWorkflowLayout(existing)
                     || !TabHasHighlightKeyTools(existing)
                     || !TabHasPanel(existing, "GARMENIX.P.3DTOOLS")
@@ -299,7 +299,7 @@ namespace NorbeZa.UI
             {
                 existing.Title = TabTitle;
                 existing.IsVisible = true;
-                _lastDiag = $"Tab present ({ribbon.Tabs.Count} tabs) with icons. '{TabTitle}' visible (not forced active).";
+                _lastDiag = $"Tab present ({ribbon.Tabs.Count} tabs) {(_icon32 != null ? "with" : "without")} icons. '{TabTitle}' visible (not forced active).";
                 return;
             }
 
