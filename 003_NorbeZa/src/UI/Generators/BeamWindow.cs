@@ -48,9 +48,17 @@ namespace NorbeZa.UI.Generators
                 ReloadSizes();
                 LoadFromCfg();
             };
-            // Each activation rereads the file, so edits that were not saved are replaced by the
-            // stored values.
-            Activated += (_, _) => LoadFromCfg();
+            // Activation rereads the file only when it changed on disk since the last load or save,
+            // so field edits not yet saved by Create survive a change of focus.
+            Activated += (_, _) => { if (CfgStamp() != _cfgStamp) LoadFromCfg(); };
+        }
+
+        private DateTime _cfgStamp;
+
+        private static DateTime CfgStamp()
+        {
+            try { return File.GetLastWriteTimeUtc(DaldeVexPaths.BeamCfg); }
+            catch { return DateTime.MinValue; }
         }
 
         private void PlaceNearRight()
@@ -96,6 +104,7 @@ namespace NorbeZa.UI.Generators
 
         private void LoadFromCfg()
         {
+            _cfgStamp = CfgStamp();
             var d = LispSettingsStore.Load(DaldeVexPaths.BeamCfg);
             MarkPrefix.Text = LispSettingsStore.Get(d, "mark_prefix", "P");
             MarkNum.Text = LispSettingsStore.Get(d, "mark_num", "1");
@@ -230,7 +239,7 @@ namespace NorbeZa.UI.Generators
         {
             // If saving fails, the command is not started, so it never runs on the previous file
             // contents.
-            try { LispSettingsStore.Save(DaldeVexPaths.BeamCfg, Collect()); }
+            try { LispSettingsStore.Save(DaldeVexPaths.BeamCfg, Collect()); _cfgStamp = CfgStamp(); }
             catch (Exception ex)
             {
                 MessageBox.Show(this, "Could not save settings:\n" + ex.Message, "DaldeVex Beam");

@@ -14,6 +14,7 @@ namespace NorbeZa.UI.Generators
         private string _tcMode = "mid";
         private string _tcAxis = "x";
         private string _tcDir = "e";
+        private DateTime _cfgStamp;
 
         public ColumnWindow()
         {
@@ -21,9 +22,15 @@ namespace NorbeZa.UI.Generators
             // The lists must be filled before LoadFromCfg, because SelectByIndex does nothing on
             // an empty ComboBox.
             Loaded += (_, _) => { PlaceNearRight(); LoadLists(); LoadFromCfg(); };
-            // Every activation re-reads the config file, so field edits not yet saved by Create
-            // are replaced whenever the window regains focus.
-            Activated += (_, _) => LoadFromCfg();
+            // Activation re-reads the config file only when it changed on disk since the last
+            // load, so field edits not yet saved by Create survive a change of focus.
+            Activated += (_, _) => { if (CfgStamp() != _cfgStamp) LoadFromCfg(); };
+        }
+
+        private static DateTime CfgStamp()
+        {
+            try { return File.GetLastWriteTimeUtc(DaldeVexPaths.ColumnCfg); }
+            catch { return DateTime.MinValue; }
         }
 
         private void PlaceNearRight()
@@ -52,6 +59,7 @@ namespace NorbeZa.UI.Generators
 
         private void LoadFromCfg()
         {
+            _cfgStamp = CfgStamp();
             var c = LispSettingsStore.Load(DaldeVexPaths.ColumnCfg);
             MarkPrefix.Text = LispSettingsStore.Get(c, "mark_prefix", "C");
             MarkNum.Text = LispSettingsStore.Get(c, "mark_num", "1");
@@ -194,7 +202,7 @@ namespace NorbeZa.UI.Generators
         {
             // The command starts only after a successful save. A failed save shows the error and
             // stops there.
-            try { LispSettingsStore.Save(DaldeVexPaths.ColumnCfg, Collect()); }
+            try { LispSettingsStore.Save(DaldeVexPaths.ColumnCfg, Collect()); _cfgStamp = CfgStamp(); }
             catch (Exception ex)
             {
                 MessageBox.Show(this, "Could not save settings:\n" + ex.Message, "DaldeVex Column");

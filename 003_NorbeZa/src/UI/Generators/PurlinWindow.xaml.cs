@@ -37,9 +37,17 @@ public partial class PurlinWindow : Window
             ReloadSizes();
             LoadFromCfg();
         };
-        // Reloads the settings file each time the window gains focus. It overwrites every field,
-        // so edits made here and not yet saved are lost when focus leaves and returns.
-        Activated += (_, _) => LoadFromCfg();
+        // Activation rereads the file only when it changed on disk since the last load or save,
+        // so field edits not yet saved by Create survive a change of focus.
+        Activated += (_, _) => { if (CfgStamp() != _cfgStamp) LoadFromCfg(); };
+    }
+
+    private DateTime _cfgStamp;
+
+    private static DateTime CfgStamp()
+    {
+        try { return File.GetLastWriteTimeUtc(DaldeVexPaths.PurlinCfg); }
+        catch { return DateTime.MinValue; }
     }
 
     private void PlaceNearRight()
@@ -94,6 +102,7 @@ public partial class PurlinWindow : Window
 
     private void LoadFromCfg()
     {
+        _cfgStamp = CfgStamp();
         var d = LispSettingsStore.Load(DaldeVexPaths.PurlinCfg);
         Mark.Text = LispSettingsStore.Get(d, "mark", "S1");
         SelectIdx(Elev, LispSettingsStore.Get(d, "elev_idx", "0"));
@@ -208,6 +217,7 @@ public partial class PurlinWindow : Window
         try
         {
             LispSettingsStore.Save(DaldeVexPaths.PurlinCfg, Collect());
+            _cfgStamp = CfgStamp();
         }
         catch (Exception ex)
         {
