@@ -506,6 +506,16 @@ public sealed class StairCommands
             int overrideMaxFlight = FlightSplitCalculator.ResolveMaxRisersPerFlight(input.RegulationPreset, regulations);
             StairGeometry geom = g;
             FlightPlan flightPlan = FlightSplitCalculator.Resolve(input, geom.NumberOfRisers, overrideMaxFlight);
+            IReadOnlyList<string> flightErrors = FlightSplitCalculator.Validate(flightPlan);
+            if (flightErrors.Count > 0)
+            {
+                ed.WriteMessage("\nGARNEFEN refused — invalid flight split:\n");
+                foreach (string error in flightErrors)
+                {
+                    ed.WriteMessage($"  {error}\n");
+                }
+                return false;
+            }
 
             Point3d pt;
             // The update path uses the stored point. It logs the pick stage as done, with the note

@@ -533,13 +533,21 @@ namespace NorbeZa.UI
 
             var preset = ReadRegulationPresetKey();
             var enforce = RegulationValidator.EnforcesBuildingRegulations(preset);
-            // Custom stair always allows Create. The Part M and Part K presets allow it only on
-            // PASS.
-            var createAllowed = enforce
+            // Create needs a valid flight split. Beyond that, Custom stair always allows Create,
+            // and the Part M and Part K presets allow it only on PASS.
+            var createAllowed = flightsOk && (enforce
                 ? regulationCheck.Passed
-                : true;
+                : true);
 
             CreateInModelButton.IsEnabled = createAllowed;
+
+            if (!flightsOk)
+            {
+                StatusTextBlock.Foreground = System.Windows.Media.Brushes.DarkRed;
+                StatusTextBlock.Text =
+                    "Create in Model is BLOCKED — fix Landing after riser so each flight is within max risers.";
+                return;
+            }
 
             // BlocksCreate is asked separately to choose the status message. The button state has
             // already been set above.
@@ -578,8 +586,9 @@ namespace NorbeZa.UI
                 out var input,
                 out var geometry,
                 out var regulationCheck,
-                out _,
-                announceRegulation: false))
+                out var flightsOk,
+                announceRegulation: false)
+                || !flightsOk)
             {
                 return;
             }
