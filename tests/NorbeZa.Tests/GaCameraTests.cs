@@ -9,11 +9,11 @@ using NorbeZa.Commands;
 namespace NorbeZa.Tests;
 
 /// <summary>
-/// Issue 12: GA and stair camera setup, the query catalogues, camera preparation for Cam2Model and the
-/// drawing processes behind APSDRAWINGS' window. Catalogues from data/12 are placed in a temp working
+/// GA and stair camera setup, the query catalogues, camera preparation for Cam2Model and the
+/// drawing processes behind APSDRAWINGS' window. Catalogues from data/GaCamera are placed in a temp working
 /// directory under the Windows path the code names (a relative file name on Linux).
 /// </summary>
-public sealed class GaCameraTests() : TestDrawing("12", workInDir: true)
+public sealed class GaCameraTests() : TestDrawing("GaCamera", workInDir: true)
 {
     private void Place(string dataFile, string windowsPath) => File.Copy(Path.Combine(DataDir(), dataFile), windowsPath);
 

@@ -3,7 +3,7 @@ using NorbeZa.Support;
 
 namespace NorbeZa.Tests;
 
-/// <summary>Issue 9: the plug-in loaded and driven by the host stand-in (AcadHost.Program.Main with a script).</summary>
+/// <summary>The plug-in loaded and driven by the host stand-in (AcadHost.Program.Main with a script).</summary>
 public sealed class HostTests : IDisposable
 {
     private readonly string _dir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "hosttests-" + Guid.NewGuid().ToString("N"))).FullName;

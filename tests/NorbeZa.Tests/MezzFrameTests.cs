@@ -9,7 +9,7 @@ namespace NorbeZa.Tests;
 /// APMEZZ3DPLACE / APMEZZ3DUPDATE past Mezz3DCommands.PlaceCore (it names MezzLiveWindow, a WPF
 /// type): the job file read as the command reads it, then the calls PlaceCore makes, in its order.
 /// </summary>
-public sealed class MezzFrameTests() : TestDrawing("13")
+public sealed class MezzFrameTests() : TestDrawing("MezzFrame")
 {
     /// <summary>The job file as APMEZZ3DPLACE reads it (its own JSON options).</summary>
     private static MezzGridInput ReadJob(string path)

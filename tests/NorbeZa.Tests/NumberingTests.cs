@@ -8,14 +8,14 @@ using NorbeZa.Diagnostics;
 namespace NorbeZa.Tests;
 
 /// <summary>
-/// Issue 10: 3D numbering, labels, numbering health and diagnosis, the model browser's work and APDIAG,
+/// 3D numbering, labels, numbering health and diagnosis, the model browser's work and APDIAG,
 /// run through the command methods (or the first method past a WPF window) on a saved stand-in drawing.
 /// </summary>
 public sealed class NumberingTests : TestDrawing
 {
     private readonly string? _xdg = Environment.GetEnvironmentVariable("XDG_DATA_HOME");
 
-    public NumberingTests() : base("10")
+    public NumberingTests() : base("Numbering")
     {
         // numbering_options.cfg lives in LOCALAPPDATA: an empty one per test, so the defaults apply.
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateDirectory(Path.Combine(_dir, "appdata")).FullName);

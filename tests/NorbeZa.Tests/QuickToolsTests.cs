@@ -8,7 +8,7 @@ namespace NorbeZa.Tests;
 /// stand-in drawing. The Windows paths the code names are relative file names here, so each test
 /// runs in its own temporary working directory.
 /// </summary>
-public sealed class QuickToolsTests() : TestDrawing("16", workInDir: true)
+public sealed class QuickToolsTests() : TestDrawing("QuickTools", workInDir: true)
 {
     public override void Dispose()
     {

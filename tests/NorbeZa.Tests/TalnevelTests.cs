@@ -8,7 +8,7 @@ namespace NorbeZa.Tests;
 /// APTALNEVELPLACE / APTALNEVELUPDATE past TalnevelCommands.PlaceCore (it names TalnevelLiveWindow,
 /// a WPF type): the job file read as the command reads it, then the calls PlaceCore makes, in its order.
 /// </summary>
-public sealed class TalnevelTests() : TestDrawing("14")
+public sealed class TalnevelTests() : TestDrawing("Talnevel")
 {
     /// <summary>The job as APTALNEVELPLACE reads it.</summary>
     private static TalnevelInput ReadJob(string path) =>
