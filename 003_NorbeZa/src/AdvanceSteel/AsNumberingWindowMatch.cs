@@ -5,7 +5,7 @@ using System.Globalization;
 namespace NorbeZa.AdvanceSteel
 {
     /// <summary>
-    /// Match AS parts to CAD #102 selection. Empty CAD list = whole-model numbering (not "match nothing").
+    /// Match AS parts to the CAD window selection. Empty CAD list = whole-model numbering (not "match nothing").
     /// Converted lines often map to plate/FilerObject, not REPR — match on native reprId and/or DB handle.
     /// </summary>
     public static class AsNumberingWindowMatch

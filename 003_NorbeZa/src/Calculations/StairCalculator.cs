@@ -3,7 +3,7 @@ using NorbeZa.Models;
 namespace NorbeZa.Calculations;
 
 /// <summary>
-/// Stage 1 stair maths: riser count and step geometry only.
+/// Stair maths: riser count and step geometry only.
 /// </summary>
 public static class StairCalculator
 {

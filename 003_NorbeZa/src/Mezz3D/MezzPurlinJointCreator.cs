@@ -73,7 +73,7 @@ namespace NorbeZa.Mezz3D
                 catch { /* handle-only net */ }
             }
 
-            // ----- Phase 3: cleats + bolts -----------------------------------
+            // ----- Cleats + bolts --------------------------------------------
             if (anyCleat)
             {
                 var jobs = new List<(MezzMemberLine Line, MezzMemberLine PriLine,
@@ -155,7 +155,7 @@ namespace NorbeZa.Mezz3D
                 }
             }
 
-            // ----- Phase 4: tie rods + mid-span holes ------------------------
+            // ----- Tie rods + mid-span holes ---------------------------------
             if (wantTies)
             {
                 foreach (var bay in secondaries.GroupBy(s => BayKey(s.Line)))
