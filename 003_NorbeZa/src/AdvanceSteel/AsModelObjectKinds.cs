@@ -2,8 +2,6 @@ using System;
 using Autodesk.AdvanceSteel.CADAccess;
 using Autodesk.AdvanceSteel.Modelling;
 
-using TypeAlias = Autodesk.AdvanceSteel.CADAccess.ClassTypeFilter;
-
 
 namespace NorbeZa.AdvanceSteel
 {
@@ -13,7 +11,7 @@ namespace NorbeZa.AdvanceSteel
     /// </summary>
     public static class AsModelObjectKinds
     {
-        public static void AcceptBeamsPlatesAndSpecials(TypeAlias filter)
+        public static void AcceptBeamsPlatesAndSpecials(ClassTypeFilter filter)
         {
             // Rejecting everything first means only the classes listed below pass the filter.
             filter.RejectAllFirst();
@@ -22,7 +20,7 @@ namespace NorbeZa.AdvanceSteel
             filter.AppendAcceptedBaseClass(FilerObject.eObjectType.kSpecialPart);
         }
 
-        public static void AcceptBeamsPlatesSpecialsAndBolts(TypeAlias filter)
+        public static void AcceptBeamsPlatesSpecialsAndBolts(ClassTypeFilter filter)
         {
             AcceptBeamsPlatesAndSpecials(filter);
             filter.AppendAcceptedBaseClass(FilerObject.eObjectType.kSummAbstractBolt);

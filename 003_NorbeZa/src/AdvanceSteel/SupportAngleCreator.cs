@@ -9,7 +9,7 @@ using Autodesk.AdvanceSteel.Modelling;
 using Autodesk.AdvanceSteel.Profiles;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
-using ADBObjectId = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
+using AsObjectId = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
 using NorbeZa.Calculations;
 using NorbeZa.Configuration;
 using NorbeZa.Models;
@@ -66,7 +66,7 @@ public static class SupportAngleCreator
             try
             {
                 string? lbl = null;
-                ADBObjectId? newId = null;
+                AsObjectId? newId = null;
                 // Each plan runs in its own transaction. An exception from it reaches the per-plan
                 // catch below, so one tread's failure does not stop the others.
                 ModelTransaction.Execute(delegate
@@ -110,7 +110,7 @@ public static class SupportAngleCreator
                 // A success counts even when no object id came back, but only non-null ids are
                 // listed in Created.
                 count++;
-                if (newId is ADBObjectId id && !id.IsNull())
+                if (newId is AsObjectId id && !id.IsNull())
                 {
                     created.Add(new CreatedSupportAngleRef(id, plan));
                 }
@@ -176,7 +176,7 @@ public static class SupportAngleCreator
 
     // ---------------------------------------------------------------- one beam
 
-    private static (string Label, ADBObjectId? BeamId) CreateOne(
+    private static (string Label, AsObjectId? BeamId) CreateOne(
         SupportAnglePlan plan,
         SectionDefaults sections,
         ResolvedAngleProfile resolved)

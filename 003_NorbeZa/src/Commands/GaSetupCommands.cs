@@ -15,7 +15,6 @@ using Autodesk.AutoCAD.Runtime;
 using NorbeZa.AdvanceSteel;
 
 using AcadApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
-using AdAcadDb = Autodesk.AutoCAD.DatabaseServices;
 using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 using ObjectId = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
 
@@ -236,7 +235,7 @@ public sealed class GaSetupCommands
     }
 
     private static void EnsureLayer(
-        AdAcadDb.Transaction tr,
+        Transaction tr,
         LayerTable lt,
         string name,
         short aci)

@@ -5,7 +5,7 @@ using Autodesk.AdvanceSteel.CADAccess;
 using Autodesk.AdvanceSteel.ConstructionTypes;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using AdvectionAS = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
+using AsObjectId = Autodesk.AdvanceSteel.CADLink.Database.ObjectId;
 using Transaction = Autodesk.AutoCAD.DatabaseServices.Transaction;
 using Autodesk.AdvanceSteel.Modelling;
 
@@ -412,7 +412,7 @@ internal static class MezzWeldCleanup
         return list;
     }
 
-    private static void AddOpened(IEnumerable<AdvectionAS>? ids, List<FilerObject> list)
+    private static void AddOpened(IEnumerable<AsObjectId>? ids, List<FilerObject> list)
     {
         if (ids is null)
             return;
@@ -607,7 +607,7 @@ internal static class MezzWeldCleanup
         {
             if (acadId.IsNull)
                 return null;
-            var adv = new AdvectionAS(acadId.OldIdPtr);
+            var adv = new AsObjectId(acadId.OldIdPtr);
             // The non-erased lookup is tried first. An Advance Steel object flagged as erased
             // still resolves through the second call.
             var fid = DatabaseManager.GetFilerObjectId(adv, isErased: false);
@@ -635,7 +635,7 @@ internal static class MezzWeldCleanup
         }
     }
 
-    private static ObjectId? ToAcad(AdvectionAS id)
+    private static ObjectId? ToAcad(AsObjectId id)
     {
         try
         {

@@ -11,7 +11,7 @@ using NorbeZa.Mezz3D;
 using NorbeZa.Models;
 using NorbeZa.Support;
 
-using WpfApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using AcApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
 
 namespace NorbeZa.UI
 {
@@ -106,7 +106,7 @@ namespace NorbeZa.UI
         /// </summary>
         public MezzGridInput BuildPending()
         {
-            var doc = WpfApp.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null)
             {
                 return null;
@@ -323,7 +323,7 @@ namespace NorbeZa.UI
 
             try
             {
-                var doc = WpfApp.DocumentManager.MdiActiveDocument;
+                var doc = AcApp.DocumentManager.MdiActiveDocument;
                 var input = doc == null ? null : MezzLastRunStore.LoadJob(doc);
                 if (input == null)
                 {
@@ -388,7 +388,7 @@ namespace NorbeZa.UI
             }
 
             _debounce.Stop();
-            var doc = WpfApp.DocumentManager.MdiActiveDocument;
+            var doc = AcApp.DocumentManager.MdiActiveDocument;
             if (doc == null)
             {
                 _queue.SetBusy(false);
