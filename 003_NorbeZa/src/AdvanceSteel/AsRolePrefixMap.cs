@@ -38,15 +38,15 @@ public static class AsRolePrefixMap
         if (AstorAliases.TryGetValue(key, out var roleKey))
             key = roleKey;
 
-        if (!string.IsNullOrEmpty(key) && ByRole.TryGetValue(key, out var tech))
-            return Normalize(tech.Single, tech.Assembly);
+        if (!string.IsNullOrEmpty(key) && ByRole.TryGetValue(key, out var prefixes))
+            return Normalize(prefixes.Single, prefixes.Assembly);
 
         // CSV role may arrive as "AD_Rung Ladder Rung" – match on the longest whole phrase.
         var lookup = RoleLookupKey(key);
         // Keys shorter than three characters skip both the rewritten exact match and the phrase
         // search, and go straight to geometry.
-        if (lookup.Length >= 3 && ByRole.TryGetValue(lookup, out tech))
-            return Normalize(tech.Single, tech.Assembly);
+        if (lookup.Length >= 3 && ByRole.TryGetValue(lookup, out prefixes))
+            return Normalize(prefixes.Single, prefixes.Assembly);
 
         if (lookup.Length >= 3)
         {

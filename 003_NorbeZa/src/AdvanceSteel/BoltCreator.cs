@@ -503,11 +503,11 @@ public static class BoltCreator
             if (railRef.Rail.SpansAcross)
             {
                 holes = LandingLadderBoltCalculator.BuildHolesAlongRail(railRef.Rail);
-                var franking = railRef.Rail.IsLeft ? frontPlates : backPlates;
+                var flankingPlates = railRef.Rail.IsLeft ? frontPlates : backPlates;
                 // Only the first front or back plate is used, and only when its id is set. A left
                 // spanning rail takes the front plates, a right one the back.
-                hostReady = franking is { Count: > 0 } && !franking[0].PlateId.IsNull();
-                if (hostReady) host = franking![0];
+                hostReady = flankingPlates is { Count: > 0 } && !flankingPlates[0].PlateId.IsNull();
+                if (hostReady) host = flankingPlates![0];
             }
             else
             {
@@ -1224,9 +1224,9 @@ public static class BoltCreator
     {
         try
         {
-            var stru = element?.GetFeatures(true);
-            if (stru == null) return;
-            foreach (var oid in stru)
+            var featureIds = element?.GetFeatures(true);
+            if (featureIds == null) return;
+            foreach (var oid in featureIds)
             {
                 try
                 {

@@ -561,17 +561,17 @@ public static class ConstructionPointCreator
         {
             NosingPoint start = layout.IntermediateLandingStartsLeft[i];
             NosingPoint end = layout.IntermediateLandingEndsLeft[i];
-            (double startX, double startY, double landingZ) =
+            (double startX, double startY, double acrossMm) =
                 layout.LandingPlateOrigin(start);
             (double endX, double endY, _) = layout.LandingPlateOrigin(end);
 
             // This is the direction rotated 90° anticlockwise, i.e. across the going.
             double acrossX = -start.DirY;
             double acrossY = start.DirX;
-            double leftStartX = startX + acrossX * landingZ;
-            double leftStartY = startY + acrossY * landingZ;
-            double leftEndX = endX + acrossX * landingZ;
-            double leftEndY = endY + acrossY * landingZ;
+            double leftStartX = startX + acrossX * acrossMm;
+            double leftStartY = startY + acrossY * acrossMm;
+            double leftEndX = endX + acrossX * acrossMm;
+            double leftEndY = endY + acrossY * acrossMm;
             // Both ends of the rectangle use the start's Z, so the outline is flat.
             double surfaceZ = start.Z;
 

@@ -138,7 +138,7 @@ public static class PlateCreator
         }
 
         // Anti-rattle bolts join the rear upstand of one set to the front riser of the next.
-        int claws = 0;
+        int boltCount = 0;
         if (sections.CreateTreadAntiRattleBolts)
         {
             // A negative rear overhang falls back to 15 and a non-positive diameter to 8. An
@@ -189,7 +189,7 @@ public static class PlateCreator
                     });
 
                     // Counts only screws whose connection and hole step both completed.
-                    claws++;
+                    boltCount++;
                 }
                 catch (Exception ex)
                 {
@@ -228,7 +228,7 @@ public static class PlateCreator
             }
         }
 
-        return (created, treadSets, landingSets, claws, failures, treadDeck);
+        return (created, treadSets, landingSets, boltCount, failures, treadDeck);
     }
 
     private static CreatedSet CreateSeparatePlateSet(

@@ -408,9 +408,9 @@ public static class SupportAngleCreator
                         {
                             // The section class from the profile table overrides the looked-up
                             // size as the section name, when it is non-blank.
-                            pt.GetSectionClass(out var mergerSt, out var mergerSn);
-                            if (!string.IsNullOrWhiteSpace(mergerSt)) sectionType = mergerSt.Trim();
-                            if (!string.IsNullOrWhiteSpace(mergerSn)) sectionName = mergerSn.Trim();
+                            pt.GetSectionClass(out var classType, out var className);
+                            if (!string.IsNullOrWhiteSpace(classType)) sectionType = classType.Trim();
+                            if (!string.IsNullOrWhiteSpace(className)) sectionName = className.Trim();
                         }
                         catch { }
                     }

@@ -620,14 +620,14 @@ public static class LShapeAssemblyCalculator
                 // line, drops loopPlan, then returns level to that foot. Example: a post 400 mm
                 // along gives a runoff end at 400 + loopPlan and a return ending at 400.
                 var anchor = topOrigin + topDir * s;
-                var darting = anchor + topDir * loopPlan;
+                var downturnPoint = anchor + topDir * loopPlan;
                 var topZ = Math.Max(side[topDownturnIdx].StartZ, side[topDownturnIdx].EndZ);
                 var botZ = topZ - loopPlan;
                 // Replacing at the same indices keeps the segment order that later lookups rely
                 // on.
-                side[topRunoffIdx] = CopyEnd(t0, darting.X, darting.Y, topZ);
-                side[topDownturnIdx] = Seg("TopDownturn", t0.IsLeft, darting.X, darting.Y, topZ, darting.X, darting.Y, botZ);
-                side[topReturnIdx] = Seg("TopReturn", t0.IsLeft, darting.X, darting.Y, botZ, anchor.X, anchor.Y, botZ);
+                side[topRunoffIdx] = CopyEnd(t0, downturnPoint.X, downturnPoint.Y, topZ);
+                side[topDownturnIdx] = Seg("TopDownturn", t0.IsLeft, downturnPoint.X, downturnPoint.Y, topZ, downturnPoint.X, downturnPoint.Y, botZ);
+                side[topReturnIdx] = Seg("TopReturn", t0.IsLeft, downturnPoint.X, downturnPoint.Y, botZ, anchor.X, anchor.Y, botZ);
             }
         }
 
@@ -649,10 +649,10 @@ public static class LShapeAssemblyCalculator
                 var shelfZ = botZ - loopPlan;
                 // This mirrors the top loop, with the runoff starting loopPlan upstream of the
                 // post's foot.
-                var darting = anchor - botDir * loopPlan;
-                side[bottomRunoffIdx] = Seg("BottomRunoff", b0.IsLeft, darting.X, darting.Y, botZ, b0.EndX, b0.EndY, b0.EndZ);
-                side[botDownIdx] = Seg("BottomDownturn", b0.IsLeft, darting.X, darting.Y, shelfZ, darting.X, darting.Y, botZ);
-                side[botReturnIdx] = Seg("BottomReturn", b0.IsLeft, darting.X, darting.Y, shelfZ, anchor.X, anchor.Y, shelfZ);
+                var downturnPoint = anchor - botDir * loopPlan;
+                side[bottomRunoffIdx] = Seg("BottomRunoff", b0.IsLeft, downturnPoint.X, downturnPoint.Y, botZ, b0.EndX, b0.EndY, b0.EndZ);
+                side[botDownIdx] = Seg("BottomDownturn", b0.IsLeft, downturnPoint.X, downturnPoint.Y, shelfZ, downturnPoint.X, downturnPoint.Y, botZ);
+                side[botReturnIdx] = Seg("BottomReturn", b0.IsLeft, downturnPoint.X, downturnPoint.Y, shelfZ, anchor.X, anchor.Y, shelfZ);
             }
         }
     }
@@ -1021,7 +1021,7 @@ public static class LShapeAssemblyCalculator
     private static List<V2> OffsetChain(List<V2> pts, V2 centroid, double inset)
     {
         if (pts.Count == 0 || Math.Abs(inset) < 1e-6) return pts;
-        var arbs = new List<V2>(pts.Count);
+        var offsetPts = new List<V2>(pts.Count);
         for (var i = 0; i < pts.Count; i++)
         {
             var p = pts[i];
@@ -1029,11 +1029,11 @@ public static class LShapeAssemblyCalculator
             // closer than 1 mm gives them the same offset as that end.
             var prev = RealNeighbour(pts, i, -1);
             var next = RealNeighbour(pts, i, +1);
-            if (prev < 0 && next < 0) { arbs.Add(p); continue; }
+            if (prev < 0 && next < 0) { offsetPts.Add(p); continue; }
             if (prev < 0 || next < 0)
             {
                 var dirPrev = prev < 0 ? Inboard(p, pts[next], centroid) : Inboard(pts[prev], p, centroid);
-                arbs.Add(p + dirPrev * inset);
+                offsetPts.Add(p + dirPrev * inset);
                 continue;
             }
 
@@ -1043,15 +1043,15 @@ public static class LShapeAssemblyCalculator
             var nInB = Inboard(p, pts[next], centroid);
             // Near-collinear legs (within about 11°) and reversed legs have no useful mitre, so
             // the point moves along the outgoing leg's normal.
-            if (Math.Abs(dA.Dot(dB)) > 0.98) { arbs.Add(p + nInB * inset); continue; }
+            if (Math.Abs(dA.Dot(dB)) > 0.98) { offsetPts.Add(p + nInB * inset); continue; }
             var rA = pts[prev] + nInA * inset;
             var rB = p + nInB * inset;
             // An interior point goes to the crossing of both offset legs, which keeps each leg
             // parallel to its original at exactly `inset`.
-            if (LineHit(rA, dA, rB, dB, out var hit)) arbs.Add(hit);
-            else arbs.Add(p + nInB * inset);
+            if (LineHit(rA, dA, rB, dB, out var hit)) offsetPts.Add(hit);
+            else offsetPts.Add(p + nInB * inset);
         }
-        return arbs;
+        return offsetPts;
     }
 
     private static int RealNeighbour(IReadOnlyList<V2> pts, int from, int dir)

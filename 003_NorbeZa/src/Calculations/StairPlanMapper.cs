@@ -508,7 +508,7 @@ public static class StairPlanMapper
         var landings = Math.Min(world.IntermediateLandingStartsLeft.Count, world.IntermediateLandingEndsLeft.Count);
         var outFrames = new List<LandingLadderFrameSpec>();
         var stairW = world.StairWidthMm;
-        var turnSouth = world.TurnHand != StairTurnHand.Right;
+        var leftTurn = world.TurnHand != StairTurnHand.Right;
 
         for (var i = 0; i < landings; i++)
         {
@@ -532,7 +532,7 @@ public static class StairPlanMapper
             // The first aisle covers 0..W. The return aisle sits beyond a 50 mm gap, on the +width
             // side unless the turn is right-handed. With W = 1000, a left turn gives 0..1000 and
             // 1050..2050; a right turn gives 0..1000 and -1050..-50.
-            var spans = turnSouth
+            var spans = leftTurn
                 ? new[] { (a: 0.0, b: stairW), (a: stairW + turnCentreMm, b: 2.0 * stairW + turnCentreMm) }
                 : new[] { (a: 0.0, b: stairW), (a: -(stairW + turnCentreMm), b: -turnCentreMm) };
             for (var si = 0; si < spans.Length; si++)
@@ -571,12 +571,12 @@ public static class StairPlanMapper
 
                 var o0 = aLo + edgeGapMm;
                 var ribs = new List<SupportAnglePlan>(legRibs);
-                var rsz = legOpen * 0.5;
+                var halfOpening = legOpen * 0.5;
                 for (var r = 0; r < legRibs; r++)
                 {
                     // The first rib centre sits half an opening (25 mm) past the edge gap, and the
                     // rest follow at the pitch from RibCentrePitchMm.
-                    var off = o0 + rsz + r * centre0;
+                    var off = o0 + halfOpening + r * centre0;
                     // The last rib has its inward axis reversed so it points back toward the other
                     // ribs.
                     var sg = r == legRibs - 1 ? -1.0 : 1.0;
@@ -629,10 +629,10 @@ public static class StairPlanMapper
     /// </summary>
     private static (double outer, double inner) UOuterAcross(NosingLayout world)
     {
-        const double limb = 50.0;
+        const double turnCentreMm = 50.0;
         return world.TurnHand != StairTurnHand.Right
-            ? (0.0, 2.0 * world.StairWidthMm + limb)
-            : (-(world.StairWidthMm + limb), world.StairWidthMm);
+            ? (0.0, 2.0 * world.StairWidthMm + turnCentreMm)
+            : (-(world.StairWidthMm + turnCentreMm), world.StairWidthMm);
     }
 
     private static IReadOnlyList<SupportAnglePlan> StretchULandingRibs(

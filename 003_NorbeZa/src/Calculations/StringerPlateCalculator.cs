@@ -848,8 +848,8 @@ public static class StringerPlateCalculator
             double bx = poly[i + 1].X;
             double bz = poly[i + 1].Z;
             double loX = Math.Min(ax, bx);
-            double hixx = Math.Max(ax, bx);
-            if (xQuery < loX - CoordTolMm || xQuery > hixx + CoordTolMm)
+            double hiX = Math.Max(ax, bx);
+            if (xQuery < loX - CoordTolMm || xQuery > hiX + CoordTolMm)
             {
                 continue;
             }

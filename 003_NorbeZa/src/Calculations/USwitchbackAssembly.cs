@@ -862,26 +862,26 @@ public static class USwitchbackAssembly
                 path.Add((Local(nosings[i].X, nosings[i].Y), nosings[i].Z));
             }
 
-            NosingPoint topRoof = world.TopLandingLeft;
-            (double X, double Y) topWidth = StairPlanMath.WidthVec(topRoof.DirX, topRoof.DirY);
+            NosingPoint topLanding = world.TopLandingLeft;
+            (double X, double Y) topWidth = StairPlanMath.WidthVec(topLanding.DirX, topLanding.DirY);
             // On the left side, the top landing's inner edge lies one stair width along the top
             // landing's width vector.
-            double topInnerX = topRoof.X + (isLeft ? topWidth.X * world.StairWidthMm : 0);
-            double topInnerY = topRoof.Y + (isLeft ? topWidth.Y * world.StairWidthMm : 0);
+            double topInnerX = topLanding.X + (isLeft ? topWidth.X * world.StairWidthMm : 0);
+            double topInnerY = topLanding.Y + (isLeft ? topWidth.Y * world.StairWidthMm : 0);
             (double, double) topHit = StringerPlateCalculator.IntersectRakeWithHorizontal(
                 new NosingPoint { X = 0, Z = first.Z },
                 new NosingPoint { X = Local(next.X, next.Y), Z = next.Z },
-                topRoof.Z);
+                topLanding.Z);
             // The stub runs topStubMm past the further of the top landing's inner edge and the
             // point where the rake reaches top-landing height.
             double stubEnd = Math.Max(Local(topInnerX, topInnerY), topHit.Item1) + topStubMm;
-            path.Add((topHit.Item1, topRoof.Z));
-            path.Add((stubEnd, topRoof.Z));
+            path.Add((topHit.Item1, topLanding.Z));
+            path.Add((stubEnd, topLanding.Z));
             if (path.Count >= 2)
             {
                 IReadOnlyList<StringerOutlinePoint> outline = StringerPlateCalculator.BuildOutlineFromNosePath(path, depthMm, noseUp);
                 outline = StringerPlateCalculator.ApplyTopSteppedTermination(
-                    outline, stubEnd, topRoof.Z, depthMm, noseUp, notchVert, notchJog, flange);
+                    outline, stubEnd, topLanding.Z, depthMm, noseUp, notchVert, notchJog, flange);
                 double x0 = outline[0].X;
                 plates.Add(new StringerPlateSpec
                 {

@@ -739,8 +739,8 @@ public sealed class StairCommands
             // L-shape, and for a U-shape only when it has at most two flights. A U-shape with more
             // flights falls through to the straight-run calculators.
             LShapeAssembly? uRun = null;
-            bool m020Splitter = nosings.RunKind == StairRunKind.UShape && nosings.FlightCount <= 2;
-            if (nosings.RunKind == StairRunKind.LShape || m020Splitter)
+            bool twoFlightUShape = nosings.RunKind == StairRunKind.UShape && nosings.FlightCount <= 2;
+            if (nosings.RunKind == StairRunKind.LShape || twoFlightUShape)
             {
                 // Shared head-notch drop for the stringer.
                 double ptmNotchDrop = MezzHeadGeometry.NotchDropToWebMm(mezzBeam);
@@ -1394,15 +1394,15 @@ public sealed class StairCommands
 
                 // The first left-hand plan only, printed so its orientation vectors can be
                 // checked.
-                SupportAnglePlan? plop = acceptedSupportPlans.FirstOrDefault(p => p.IsLeft);
-                if (plop != null)
+                SupportAnglePlan? firstLeftPlan = acceptedSupportPlans.FirstOrDefault(p => p.IsLeft);
+                if (firstLeftPlan != null)
                 {
                     ed.WriteMessage(
-                        $"\nGARNEFEN: RSA plan LH tread {plop.TreadIndex}: " +
-                        $"len={plop.LengthMm:0.###}, " +
-                        $"inward=({plop.InwardX:0.##},{plop.InwardY:0.##},{plop.InwardZ:0.##}), " +
-                        $"down=({plop.DownwardX:0.##},{plop.DownwardY:0.##},{plop.DownwardZ:0.##}), " +
-                        $"reverseSys={plop.ReverseSystemLineForDownwardOrientation}.\n");
+                        $"\nGARNEFEN: RSA plan LH tread {firstLeftPlan.TreadIndex}: " +
+                        $"len={firstLeftPlan.LengthMm:0.###}, " +
+                        $"inward=({firstLeftPlan.InwardX:0.##},{firstLeftPlan.InwardY:0.##},{firstLeftPlan.InwardZ:0.##}), " +
+                        $"down=({firstLeftPlan.DownwardX:0.##},{firstLeftPlan.DownwardY:0.##},{firstLeftPlan.DownwardZ:0.##}), " +
+                        $"reverseSys={firstLeftPlan.ReverseSystemLineForDownwardOrientation}.\n");
                 }
 
                 if (dev)

@@ -169,10 +169,10 @@ public static class MezzBasePlateLibrary
             return "SHS";
         }
 
-        var novel = MezzProfileNames.ToShsApiName(section).Trim().ToUpperInvariant();
+        var apiName = MezzProfileNames.ToShsApiName(section).Trim().ToUpperInvariant();
         // After upper-casing, everything except A–Z and 0–9 is removed, so separators and spaces
         // do not change the key. A result with nothing left becomes "SHS".
-        var key = Regex.Replace(novel, @"[^A-Z0-9]", "");
+        var key = Regex.Replace(apiName, @"[^A-Z0-9]", "");
         return string.IsNullOrWhiteSpace(key) ? "SHS" : key;
     }
 

@@ -191,8 +191,8 @@ public sealed class MezzGridInput
         if (fflMm is > 1)
         {
             FflMm = fflMm.Value;
-            var shot = BeamSetDownMm > 0 ? BeamSetDownMm : 41;
-            TopZMm = this.FflMm - shot;
+            var setDown = BeamSetDownMm > 0 ? BeamSetDownMm : 41;
+            TopZMm = this.FflMm - setDown;
         }
 
         // A null value or anything below 500 keeps the previous maximum.

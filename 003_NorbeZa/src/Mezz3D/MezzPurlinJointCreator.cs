@@ -769,28 +769,28 @@ namespace NorbeZa.Mezz3D
             var recipe = MezzPurlinCleatCatalog.RecipeFor(a.Section);
             // Both rod ends take a's lower hole height, so the rod is always level.
             double lowerZ = MezzPurlinCleatCatalog.LowerHoleZ(a.Z1, recipe);
-            var ends = new Point3d((a.X1 + a.X2) * 0.5, (a.Y1 + a.Y2) * 0.5, lowerZ);
-            var endb = new Point3d((b.X1 + b.X2) * 0.5, (b.Y1 + b.Y2) * 0.5, lowerZ);
-            var rodUnit = Unit(endb.x - ends.x, endb.y - ends.y, 0);
+            var endA = new Point3d((a.X1 + a.X2) * 0.5, (a.Y1 + a.Y2) * 0.5, lowerZ);
+            var endB = new Point3d((b.X1 + b.X2) * 0.5, (b.Y1 + b.Y2) * 0.5, lowerZ);
+            var rodUnit = Unit(endB.x - endA.x, endB.y - endA.y, 0);
             double centreDistMm = Math.Sqrt(
-                (endb.x - ends.x) * (endb.x - ends.x) + (endb.y - ends.y) * (endb.y - ends.y));
+                (endB.x - endA.x) * (endB.x - endA.x) + (endB.y - endA.y) * (endB.y - endA.y));
             // Midpoints closer than 50 mm give no rod. This returns a null id, which the caller
             // counts as nothing placed rather than as an error.
             if (centreDistMm < 50) return null;
 
-            // Extend both ends equally so the rod reaches the catalogue length.
+            // Extend both endA equally so the rod reaches the catalogue length.
             double requiredLengthMm = MezzPurlinCleatCatalog.TieRodLengthMm(centreDistMm);
             // Each end is pushed out by half the shortfall. With 1200 mm between centres and a
             // required 1300 mm, each end moves 50 mm. A required length at or below the centre
             // distance gives 0, so the rod is never trimmed.
             double extendMm = Math.Max(0, requiredLengthMm - centreDistMm) * 0.5;
             var start = new Point3d(
-                ends.x - rodUnit.x * extendMm,
-                ends.y - rodUnit.y * extendMm,
+                endA.x - rodUnit.x * extendMm,
+                endA.y - rodUnit.y * extendMm,
                 lowerZ);
             var end = new Point3d(
-                endb.x + rodUnit.x * extendMm,
-                endb.y + rodUnit.y * extendMm,
+                endB.x + rodUnit.x * extendMm,
+                endB.y + rodUnit.y * extendMm,
                 lowerZ);
 
             // Catalog-only tie rod; no CHS fallback.

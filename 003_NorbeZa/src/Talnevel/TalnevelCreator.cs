@@ -35,8 +35,8 @@ namespace NorbeZa.Talnevel
 
         public const string FohNativeStandingChs = "FohNativeStandingChs";
 
-        public const double BasePlateAlongMm = 150.0;
-        public const double BasePlateAcrossMm = 90.0;
+        public const double BasePlateLengthMm = 150.0;
+        public const double BasePlateWidthMm = 90.0;
         public const double BasePlateThicknessMm = 8.0;
         public const double BasePlateHoleEndInsetMm = 25.0;
 
@@ -358,8 +358,8 @@ namespace NorbeZa.Talnevel
 
             var bom = new List<string>
             {
-                $"25SPI mid / 25SPE end posts 50×50×2.5 × {posts}  H=1130 holes 588/1088 slot 13×{TalnevelCalculator.KickSlotHeightMm(BasePlateAlongMm):0}  [{PrefixPost}]",
-                $"25SPI base plates {BasePlateAlongMm:0}×{BasePlateAcrossMm:0}×{BasePlateThicknessMm:0} × {basePlates}  [{PrefixBasePlate}]",
+                $"25SPI mid / 25SPE end posts 50×50×2.5 × {posts}  H=1130 holes 588/1088 slot 13×{TalnevelCalculator.KickSlotHeightMm(BasePlateLengthMm):0}  [{PrefixPost}]",
+                $"25SPI base plates {BasePlateLengthMm:0}×{BasePlateWidthMm:0}×{BasePlateThicknessMm:0} × {basePlates}  [{PrefixBasePlate}]",
                 $"{FastenerCatalog.SetM10x70.ItemNumber} {FastenerCatalog.SetM10x70.OrderDescription} × {basePlates * 2}  (AS GBR SET)",
                 $"160234 CHS 33.7 top/loop × {top}  [{PrefixRail}]",
                 $"160234 CHS 33.7 mid/loop × {mid}  [{PrefixRail}]",
@@ -483,10 +483,10 @@ namespace NorbeZa.Talnevel
         private static void CreateBasePlate(TalnevelPostStation st, TalnevelResult layout, bool foh = false)
         {
             double ux = layout.RunDirX, uy = layout.RunDirY, px = layout.PerpX, py = layout.PerpY;
-            // The names are crossed with the constants. The plate is 90 mm (BasePlateAcrossMm)
-            // along the run and 150 mm (BasePlateAlongMm) across it.
-            double halfAlong = BasePlateAcrossMm / 2.0;   // run direction (90)
-            double halfAcross = BasePlateAlongMm / 2.0;   // perpendicular (150)
+            // The plate is 90 mm (BasePlateWidthMm) along the run and 150 mm (BasePlateLengthMm)
+            // across it.
+            double halfAlong = BasePlateWidthMm / 2.0;   // run direction (90)
+            double halfAcross = BasePlateLengthMm / 2.0;   // perpendicular (150)
             double thickness = BasePlateThicknessMm;
             // The plate sits on the deck, with its underside at DeckTopZ and its top at DeckTopZ +
             // 8.
@@ -528,13 +528,13 @@ namespace NorbeZa.Talnevel
                 (st.X - (px * holeInset), st.Y - (py * holeInset), z),
             };
 
-            var pman = new Vector3d(px, py, 0.0);
-            var kick = new Vector3d(ux, uy, 0.0);
+            var perpDir = new Vector3d(px, py, 0.0);
+            var runDir = new Vector3d(ux, uy, 0.0);
             // FOH plates get countersunk stainless bolts. All other plates get the M10 set.
             if (foh)
-                BoltCreator.AddTalnevelFohCskOnPlate(plate, points, pman, kick);
+                BoltCreator.AddTalnevelFohCskOnPlate(plate, points, perpDir, runDir);
             else
-                BoltCreator.AddTalnevelM10SetOnPlate(plate, points, pman, kick);
+                BoltCreator.AddTalnevelM10SetOnPlate(plate, points, perpDir, runDir);
         }
 
         private static void CreateRail(TalnevelRailSegment seg, ResolvedProfile resolved, TalnevelInput input)
@@ -673,12 +673,12 @@ namespace NorbeZa.Talnevel
             if (sku.Length == 0) throw new InvalidOperationException("FOH fitting has no part code.");
             bool elbow = c.Kind == TalnevelConnectorKind.SmoothElbow;
             bool clamp = c.Kind == TalnevelConnectorKind.GlassClamp;
-            bool housing = c.Kind == TalnevelConnectorKind.WeldSaddle || c.Kind == TalnevelConnectorKind.BaseCover;
+            bool saddleOrCover = c.Kind == TalnevelConnectorKind.WeldSaddle || c.Kind == TalnevelConnectorKind.BaseCover;
             bool placed = TryPlaceSpecialFitting(c, sku, layout,
                 sleeveAlongRail: false,
                 elbowSockets: elbow,
                 fohGlassClamp: clamp,
-                fohSaddleOrCover: housing,
+                fohSaddleOrCover: saddleOrCover,
                 material: "1.4301",
                 coating: null,
                 layer: FohLayerFor(c.Kind));

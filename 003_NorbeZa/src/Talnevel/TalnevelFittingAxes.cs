@@ -71,21 +71,21 @@ public static class TalnevelFittingAxes
     /// <summary>FOH standing post: X up, Y along the run, Z to the side toward the perpendicular hint.</summary>
     public static Axes FohPostStanding(double runX, double runY, double perpX = 0, double perpY = 0)
     {
-        var crawl = Unit(0, 0, 1);
+        var up = Unit(0, 0, 1);
         var along = Unit(runX, runY, 0);
         if (Len(along) < 1e-9) along = Unit(1, 0, 0);
-        var gripper = Unit(Cross(crawl, along));
+        var side = Unit(Cross(up, along));
 
         var away = Unit(perpX, perpY, 0);
         // Along and side flip together so the frame stays right-handed; flipping only one would
         // mirror it. A hint shorter than 0.2 is ignored.
-        if (Len(away) >= .2 && Dot(gripper, away) < 0)
+        if (Len(away) >= .2 && Dot(side, away) < 0)
         {
             along = Unit(-along.x, -along.y, -along.z);
-            gripper = Unit(-gripper.x, -gripper.y, -gripper.z);
+            side = Unit(-side.x, -side.y, -side.z);
         }
 
-        return new Axes(crawl.x, crawl.y, crawl.z, along.x, along.y, along.z, gripper.x, gripper.y, gripper.z);
+        return new Axes(up.x, up.y, up.z, along.x, along.y, along.z, side.x, side.y, side.z);
     }
 
     /// <summary>FOH glass clamp: X into the glass, Z up.</summary>
@@ -152,8 +152,8 @@ public static class TalnevelFittingAxes
         }
 
         zAxis = Unit(zAxis);
-        var fitterYZ = Unit(Cross(xAxis, zAxis));
-        return new Axes(xAxis.x, xAxis.y, xAxis.z, zAxis.x, zAxis.y, zAxis.z, fitterYZ.x, fitterYZ.y, fitterYZ.z);
+        var inPlane = Unit(Cross(xAxis, zAxis));
+        return new Axes(xAxis.x, xAxis.y, xAxis.z, zAxis.x, zAxis.y, zAxis.z, inPlane.x, inPlane.y, inPlane.z);
     }
 
     /// <summary>
