@@ -453,7 +453,6 @@ namespace NorbeZa.AdvanceSteel {
             Transaction tr, Database db, bool forWrite) {
             // This is a lazy iterator, so each record is opened in the caller's transaction as
             // enumeration reaches it. The caller must enumerate before committing.
-            var bt = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
             BlockTableRecord ms = GetModelSpaceBtr(tr, db, forWrite ? OpenMode.ForWrite : OpenMode.ForRead);
             yield return ms;
             // The current space is yielded only when it is not ModelSpace, so ModelSpace is never

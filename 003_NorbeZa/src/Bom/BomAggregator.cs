@@ -25,8 +25,6 @@ public static class BomAggregator
             .ToList();
 
         List<BomLine> lines = new(capacity: groups.Count);
-        int row = 0;
-
         foreach (IGrouping<string, BomPiece> g in groups)
         {
             // Mark, size and description come from a single longest piece, not from a blend of the

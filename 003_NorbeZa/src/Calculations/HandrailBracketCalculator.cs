@@ -225,15 +225,12 @@ public static class HandrailBracketCalculator
         upX /= upLen;
         upY /= upLen;
         upZ /= upLen;
-        // Up is kept pointing upward, flipping the wall direction with it to preserve handedness.
+        // Up is kept pointing upward.
         if (upZ < 0)
         {
             upX = -upX;
             upY = -upY;
             upZ = -upZ;
-            toWallX = -toWallX;
-            toWallY = -toWallY;
-            toWallZ = -toWallZ;
         }
 
         // The wall direction is rebuilt as up × along so it is exactly perpendicular to along,

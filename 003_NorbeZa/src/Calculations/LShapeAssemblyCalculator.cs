@@ -563,12 +563,11 @@ public static class LShapeAssemblyCalculator
                 var vx0 = topLow ? topVert.StartX : topVert.EndX;
                 var vy0 = topLow ? topVert.StartY : topVert.EndY;
                 var vz0 = Math.Min(topVert.StartZ, topVert.EndZ);
-                var vext = topReturn;
                 segs.Add(new HandrailSegment
                 {
                     Kind = "TopReturn", IsLeft = isLeft,
                     StartX = vx0, StartY = vy0, StartZ = vz0,
-                    EndX = vx0 - flight2Dir.X * vext, EndY = vy0 - flight2Dir.Y * vext, EndZ = vz0,
+                    EndX = vx0 - flight2Dir.X * topReturn, EndY = vy0 - flight2Dir.Y * topReturn, EndZ = vz0,
                 });
             }
         }

@@ -137,8 +137,6 @@ public static class StairElevationPreview
                 double landingOriginX = px;
                 double landingOriginY = py;
 
-                px = endX;
-                py = endY;
                 // TurnAfterLanding changes dirX and dirY in place, so the inbound direction and
                 // landing origin must be captured before it.
                 StairPlanMath.TurnAfterLanding(runKind, turnHand, i, intermediateLandings, ref dirX, ref dirY);
@@ -154,8 +152,7 @@ public static class StairElevationPreview
                     dirY,
                     intermediateLandings,
                     turnHand);
-                // The next flight starts at the origin from NextFlightOrigin, not at the landing
-                // end just assigned.
+                // The next flight starts at the origin from NextFlightOrigin.
                 px = nextOrigin.Item1;
                 py = nextOrigin.Item2;
             }

@@ -496,9 +496,7 @@ public static class StairPlanMapper
         // Rib count per aisle copies the first frame's count when it has at least two ribs,
         // otherwise three.
         var legRibs = first.Ribs.Count >= 2 ? first.Ribs.Count : 3;
-        var legOpen = anyRib != null && anyRib.DeckLengthMm > 0 && first.RailLengthMm > 0
-            ? 50.0
-            : 50.0;
+        var legOpen = 50.0;
         var railThickness = first.RailThicknessMm;
         var railDepth = first.RailDepthMm;
         const double edgeGapMm = 33.0;

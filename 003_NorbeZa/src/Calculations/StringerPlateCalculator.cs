@@ -351,9 +351,6 @@ public static class StringerPlateCalculator
         if (idx < 0)
         {
             idx = 0;
-            double dx = nosePath[1].X - nosePath[0].X;
-            double dz = nosePath[1].Z - nosePath[0].Z;
-            best = Math.Sqrt(dx * dx + dz * dz);
         }
 
         (double X, double Z) rA = nosePath[idx];
