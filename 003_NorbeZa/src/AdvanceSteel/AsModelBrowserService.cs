@@ -1161,7 +1161,7 @@ namespace NorbeZa.AdvanceSteel
         private static string BoltEqualKey(Asm.ScrewBoltPattern bolt)
         {
             string item = "";
-            try { item = (((Asct.AtomicElement)bolt).ItemNumber ?? "").Trim(); } catch { }
+            try { item = (bolt.ItemNumber ?? "").Trim(); } catch { }
             if (item.Length > 0) return item.ToUpperInvariant();
             double d = 0; string std = "";
             try { d = bolt.ScrewDiameter; } catch { }

@@ -112,7 +112,7 @@ public sealed class AsNumberingSnapshot
         try
         {
             // Any failure in the cast or the handle read yields "".
-            var backingObject = ((FilerObject)atom).Handle;
+            var backingObject = atom.Handle;
             return string.IsNullOrWhiteSpace(backingObject) ? "" : backingObject.Trim();
         }
         catch { return ""; }

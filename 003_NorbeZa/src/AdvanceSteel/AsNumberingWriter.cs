@@ -153,7 +153,7 @@ namespace NorbeZa.AdvanceSteel
             }
 
             // Per-part DB push — flush on every write so huge plates do not AV on one final flush.
-            try { ((AS.CADAccess.FilerObject)atom).WriteToDb(); } catch { }
+            try { atom.WriteToDb(); } catch { }
             // The fragile path ends after one WriteToDb, with no second pass and no markChanged.
             if (fragile)
                 return wrote;
@@ -172,9 +172,9 @@ namespace NorbeZa.AdvanceSteel
                 TrySetFlag(atom, nameof(AS.ConstructionTypes.AtomicElement.AssemblyUsedForNumbering), 1);
             }
             try { atom.RoleUsedForNumbering = 1; } catch { }
-            try { ((AS.CADAccess.FilerObject)atom).WriteToDb(); } catch { }
+            try { atom.WriteToDb(); } catch { }
             // markChanged runs only after the second WriteToDb has pushed the re-applied flags.
-            try { ((AS.CADAccess.FilerObject)atom).markChanged(false); } catch { }
+            try { atom.markChanged(false); } catch { }
 
             return wrote;
         }
@@ -208,11 +208,11 @@ namespace NorbeZa.AdvanceSteel
 
             // DB pull is native-only — never call RepairNativeIdentity from C# (writing
             // BrokenMemberMarkPackage/mainpartflag from FilerObject corrupts AS).
-            try { ((AS.CADAccess.FilerObject)atom).WriteToDb(); } catch { }
+            try { atom.WriteToDb(); } catch { }
 
             if (notifyMarkChanged)
             {
-                try { ((AS.CADAccess.FilerObject)atom).markChanged(false); } catch { }
+                try { atom.markChanged(false); } catch { }
             }
 
             return wrote;

@@ -104,7 +104,7 @@ public static class BeamContourFeatures
             try { slot.BoringOut = 1; } catch { /* optional */ }
             try { slot.SetUseGap(false); } catch { /* optional */ }
             try { beam.AddFeature(slot); } catch { /* optional */ }
-            try { ((Autodesk.AdvanceSteel.CADAccess.FilerObject)slot).WriteToDb(); } catch { /* optional */ }
+            try { slot.WriteToDb(); } catch { /* optional */ }
             return 1;
         }
         catch
@@ -140,7 +140,7 @@ public static class BeamContourFeatures
             try { hole.SetUseGap(false); } catch { /* optional */ }
             try { hole.ContourType = Autodesk.AdvanceSteel.CADAccess.FilerObject.eContourTypes.kCntRound; } catch { /* optional */ }
             try { beam.AddFeature(hole); } catch { /* optional */ }
-            try { ((Autodesk.AdvanceSteel.CADAccess.FilerObject)hole).WriteToDb(); } catch { /* optional */ }
+            try { hole.WriteToDb(); } catch { /* optional */ }
             return 1;
         }
         catch
@@ -172,7 +172,7 @@ public static class BeamContourFeatures
             try { feature.BoringOut = 1; } catch { /* optional */ }
             try { feature.SetUseGap(false); } catch { /* optional */ }
             try { beam.AddFeature(feature); } catch { /* optional */ }
-            try { ((Autodesk.AdvanceSteel.CADAccess.FilerObject)feature).WriteToDb(); } catch { /* optional */ }
+            try { feature.WriteToDb(); } catch { /* optional */ }
             return 1;
         }
         catch
@@ -207,7 +207,7 @@ public static class BeamContourFeatures
                     beam, Beam.eEnd.kEndStart, center, along, up, heightMm, widthMm);
                 try { notch.BoringOut = 1; } catch { /* optional */ }
                 try { beam.AddFeature(notch); } catch { /* optional */ }
-                try { ((Autodesk.AdvanceSteel.CADAccess.FilerObject)notch).WriteToDb(); } catch { /* optional */ }
+                try { notch.WriteToDb(); } catch { /* optional */ }
                 // Each wall counts on its own. A failing wall does not stop the other, so the
                 // result is 0 to 2.
                 placed++;
@@ -280,7 +280,7 @@ public static class BeamContourFeatures
             try { connectionHole.Depth = depthMm; } catch { /* optional */ }
             try { connectionHole.UsedForNumbering = false; } catch { /* optional */ }
             try { beam.AddFeature(connectionHole); } catch { /* optional */ }
-            try { ((Autodesk.AdvanceSteel.CADAccess.FilerObject)connectionHole).WriteToDb(); } catch { /* optional */ }
+            try { connectionHole.WriteToDb(); } catch { /* optional */ }
             return 1;
         }
         catch

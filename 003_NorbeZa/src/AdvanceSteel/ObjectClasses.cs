@@ -135,7 +135,7 @@ public static class LandingColumnBraceCreator
             BindFlatBar(brace, type, name, compound); // bind again after DB birth
             try
             {
-                ((Beam)brace).RefAxis = Beam.eRefAxis.kContourCenter;
+                brace.RefAxis = Beam.eRefAxis.kContourCenter;
             }
             catch { /* optional */ }
             // Layer is set again after each step that touches the element, so the last layer
@@ -271,14 +271,14 @@ public static class LandingColumnBraceCreator
         {
             // Only a return code of 0 counts as success; any other code or exception falls through
             // to assigning the compound name.
-            int rc = ((Beam)beam).ChangeProfile(type, name);
+            int rc = beam.ChangeProfile(type, name);
             if (rc == 0) return true;
         }
         catch { /* fall through tier 2 */ }
 
         try
         {
-            ((Beam)beam).ProfName = compound;
+            beam.ProfName = compound;
             string prof = SafeProf(beam);
             return prof.Contains(name, StringComparison.OrdinalIgnoreCase)
                 || prof.Contains("FL80", StringComparison.OrdinalIgnoreCase);
@@ -294,8 +294,8 @@ public static class LandingColumnBraceCreator
         try
         {
             // Both names are joined so a substring match can hit either one.
-            return (((Beam)beam).ProfName ?? string.Empty) + "|"
-                   + (((Beam)beam).ProfSectionName ?? string.Empty);
+            return (beam.ProfName ?? string.Empty) + "|"
+                   + (beam.ProfSectionName ?? string.Empty);
         }
         catch
         {
@@ -305,17 +305,17 @@ public static class LandingColumnBraceCreator
 
     private static void TrySetLayer(StraightBeam bm, string layerName)
     {
-        try { ((FilerObject)bm).Layer = layerName; }
+        try { bm.Layer = layerName; }
         catch { /* ignored */ }
-        try { ((FilerObject)bm).SetLayer(layerName, true); }
+        try { bm.SetLayer(layerName, true); }
         catch { /* ignored */ }
     }
 
     private static void TrySetLayer(Plate plate, string layerName)
     {
-        try { ((FilerObject)plate).Layer = layerName; }
+        try { plate.Layer = layerName; }
         catch { /* ignored */ }
-        try { ((FilerObject)plate).SetLayer(layerName, true); }
+        try { plate.SetLayer(layerName, true); }
         catch { /* ignored */ }
     }
 
@@ -506,9 +506,9 @@ public static class LandingLadderFrameCreator
 
     private static void TrySetLayer(Plate plate, string layerName)
     {
-        try { ((FilerObject)plate).Layer = layerName; }
+        try { plate.Layer = layerName; }
         catch { /* ignored */ }
-        try { ((FilerObject)plate).SetLayer(layerName, true); }
+        try { plate.SetLayer(layerName, true); }
         catch { /* ignored */ }
     }
 }

@@ -306,7 +306,7 @@ public static class PlateCreator
             Z = nosingZ,
             PlateCount = made,
             Body = body,
-            BodyId = ((FilerObject)body).GetObjectId(),
+            BodyId = body.GetObjectId(),
             Riser = riser,
             Upstand = upstand,
             HasRiser = frontRiserHeightMm > 0,

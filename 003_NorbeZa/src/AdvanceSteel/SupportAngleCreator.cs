@@ -217,7 +217,7 @@ public static class SupportAngleCreator
 
         // 4. Layer, then write to the database.
         TrySetLayer(beam, "Stair RSA");
-        ((FilerObject)beam).WriteToDb();
+        beam.WriteToDb();
 
         // 5. Layer and positioning again after the write.
         TrySetLayer(beam, "Stair RSA");
@@ -232,13 +232,13 @@ public static class SupportAngleCreator
         // 6. The written member must still carry a real 50x50x5 L section with sane extents.
         if (!HasRealAngleSection(beam, out var reason))
         {
-            try { ((FilerObject)beam).DelFromDb(); } catch { }
+            try { beam.DelFromDb(); } catch { }
             throw new InvalidOperationException($"Post-commit L section lost ({reason}).");
         }
 
         return (DescribeResolvedProfile(beam, sections) +
                 $"; orient=Downward; RefAxis=kLowerLeft",
-                ((FilerObject)beam).GetObjectId());
+                beam.GetObjectId());
     }
 
     private static void ApplyPositioning(StraightBeam beam)

@@ -299,7 +299,7 @@ namespace NorbeZa.Commands
                 // A pattern always counts as at least one bolt, even when BoltCount returns 0.
                 // Other parts stay at a count of 1.
                 pairCount = Math.Max(1, AsModelObjectKinds.BoltCount(sb));
-                try { itemNumber = (((AtomicElement)sb).ItemNumber ?? "").Trim(); } catch { }
+                try { itemNumber = (sb.ItemNumber ?? "").Trim(); } catch { }
                 FastenerCatalog.Spec bolt = FastenerCatalog.Lookup(itemNumber,
                     sb.ScrewDiameter, SafeProp(() => sb.Standard), false, false);
                 // When the part has no item number, the catalogue's is used, so the grouping key
@@ -491,7 +491,7 @@ namespace NorbeZa.Commands
             double sum = 0;
             try
             {
-                var features = ((AtomicElement)beam).GetFeatures(true);
+                var features = beam.GetFeatures(true);
                 if (features == null) return 0;
                 foreach (object f in features)
                 {
@@ -595,7 +595,7 @@ namespace NorbeZa.Commands
         {
             try
             {
-                string r = ((ConstructionElement)atom).Role;
+                string r = atom.Role;
                 return string.IsNullOrWhiteSpace(r) ? "" : r.Trim();
             }
             catch { return ""; }

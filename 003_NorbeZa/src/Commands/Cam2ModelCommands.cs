@@ -123,7 +123,7 @@ namespace NorbeZa.Commands
                     // This runs for every camera, including ones where nothing changed.
                     try
                     {
-                        ((FilerObject)camera).WriteToDb();
+                        camera.WriteToDb();
                     }
                     catch
                     {

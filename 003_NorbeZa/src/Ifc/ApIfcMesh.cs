@@ -622,7 +622,7 @@ public static class ApIfcWriter
         Span<char> chars = stackalloc char[22];
         for (var i = 21; i >= 0; i--)
         {
-            chars[i] = digits[(int)(v % 64)];
+            chars[i] = digits[v % 64];
             v /= 64;
         }
 

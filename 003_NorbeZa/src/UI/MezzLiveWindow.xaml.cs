@@ -133,10 +133,10 @@ namespace NorbeZa.UI
                 PrimarySec.SelectedItem?.ToString(),
                 ColumnSec.SelectedItem?.ToString(),
                 MezzSigmaCatalog.ResolveOrDefault(SecondarySec.SelectedItem?.ToString() ?? input.SecondarySection),
-                BpSize.SelectedItem is double bpMm && bpMm > 1d ? bpMm : (double?)null,
-                TryMm(FflMmBox.Text, out var fflMm) && fflMm > 1d ? fflMm : (double?)null,
-                TryMm(PrimaryMaxBox.Text, out var pMax) && pMax >= 500d ? pMax : (double?)null,
-                TryMm(SecondaryMaxBox.Text, out var sMax) && sMax >= 500d ? sMax : (double?)null);
+                BpSize.SelectedItem is double bpMm && bpMm > 1d ? bpMm : null,
+                TryMm(FflMmBox.Text, out var fflMm) && fflMm > 1d ? fflMm : null,
+                TryMm(PrimaryMaxBox.Text, out var pMax) && pMax >= 500d ? pMax : null,
+                TryMm(SecondaryMaxBox.Text, out var sMax) && sMax >= 500d ? sMax : null);
             return input;
         }
 

@@ -114,11 +114,11 @@ namespace NorbeZa.UI
             double maxRiser;
             double landingLength;
             string applyNote = pending.ApplyLiveFromEditor(
-                TryMm(FflMmBox.Text, out ffl) ? (double?)ffl : null,
-                TryMm(WidthMmBox.Text, out width) ? (double?)width : null,
-                TryMm(GoingMmBox.Text, out going) ? (double?)going : null,
-                TryMm(MaxRiserMmBox.Text, out maxRiser) ? (double?)maxRiser : null,
-                TryMm(LandingLenMmBox.Text, out landingLength) ? (double?)landingLength : null,
+                TryMm(FflMmBox.Text, out ffl) ? ffl : null,
+                TryMm(WidthMmBox.Text, out width) ? width : null,
+                TryMm(GoingMmBox.Text, out going) ? going : null,
+                TryMm(MaxRiserMmBox.Text, out maxRiser) ? maxRiser : null,
+                TryMm(LandingLenMmBox.Text, out landingLength) ? landingLength : null,
                 LandingAfterBox.Text,
                 ReadHandrail(HandrailLeftCombo),
                 ReadHandrail(HandrailRightCombo));
@@ -278,7 +278,7 @@ namespace NorbeZa.UI
                 // An unparsable landing value is ignored here. QueueUpdate reports it instead.
                 if (StairLastRunJob.TryParseLandingAfter(LandingAfterBox.Text, out landingAfter, out blank, out error))
                 {
-                    input.LandingAfterRiser = blank ? (int?)null : landingAfter;
+                    input.LandingAfterRiser = blank ? null : landingAfter;
                 }
 
                 StairGeometry geom = StairCalculator.Calculate(input);

@@ -1064,7 +1064,7 @@ namespace NorbeZa.UI
             }
 
             // Zero is treated like blank and means no override.
-            value = parsed == 0 ? (int?)null : parsed;
+            value = parsed == 0 ? null : parsed;
             return true;
         }
 

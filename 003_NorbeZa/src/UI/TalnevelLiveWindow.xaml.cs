@@ -93,12 +93,12 @@ namespace NorbeZa.UI
                 LayMid.IsChecked == true, LayKick.IsChecked == true,
                 LoopCreate, LoopOut.IsChecked == true,
                 LoopLh, LoopRh,
-                maxPostCentresMm: TryMm(CentresBox.Text, out var mx) && mx >= 200 ? mx : (double?)null,
+                maxPostCentresMm: TryMm(CentresBox.Text, out var mx) && mx >= 200 ? mx : null,
                 endInsetMm: null,
-                railHeightAboveFflMm: TryMm(RailHBox.Text, out var rh) && rh >= 100 ? rh : (double?)null,
-                midRailHeightAboveFflMm: TryMm(MidHBox.Text, out var mh) && mh >= 50 ? mh : (double?)null,
-                kickHeightMm: TryMm(KickHBox.Text, out var kh) && kh >= 20 ? kh : (double?)null,
-                loopReturnMm: TryMm(LoopRetBox.Text, out var lr) && lr >= 20 ? lr : (double?)null,
+                railHeightAboveFflMm: TryMm(RailHBox.Text, out var rh) && rh >= 100 ? rh : null,
+                midRailHeightAboveFflMm: TryMm(MidHBox.Text, out var mh) && mh >= 50 ? mh : null,
+                kickHeightMm: TryMm(KickHBox.Text, out var kh) && kh >= 20 ? kh : null,
+                loopReturnMm: TryMm(LoopRetBox.Text, out var lr) && lr >= 20 ? lr : null,
                 kickOffsetMm: null,
                 fohUseCornerEnds: FohEndsAreCorners);
             return pending;

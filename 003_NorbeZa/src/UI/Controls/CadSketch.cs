@@ -384,7 +384,7 @@ public sealed class CadSketch : FrameworkElement
             for (var ny = 0; ny <= spanRows; ny++)
             {
                 var px = margin + (w - margin * 2) * nx / bayCount;
-                var py = margin + (h - margin * 2 - 8) * ny / (double)spanRows;
+                var py = margin + (h - margin * 2 - 8) * ny / spanRows;
                 dc.DrawRectangle(plate, null, new Rect(px - 3, py - 3, 6, 6));
             }
         }
