@@ -129,7 +129,7 @@ namespace NorbeZa.AdvanceSteel
         /// Runs on every session cache miss, metadata sync and export-folder lookup for a saved
         /// drawing.
         /// </summary>
-        public void EnsureFolders() => ToLink().EnsureFolders("0.22.50");
+        public void EnsureFolders() => ToLink().EnsureFolders(BuildInfo.SemanticVersion);
 
         private static string SanitizeFileStem(string? stem)
         {

@@ -60,7 +60,7 @@ public static class KneeRailCalculator
         double topHeightAbovePitchMm,
         double topHeightOnLandingMm,
         double kneeHeightAbovePitchMm = DefaultHeightAbovePitchMm,
-        double chsOuterDiameterMm = 33.7,
+        double chsOuterDiameterMm = DefaultOuterDiameterMm,
         double stringerThicknessMm = 10,
         double shsSizeMm = 50,
         double finAlongMm = 50,

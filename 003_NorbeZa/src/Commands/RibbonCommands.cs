@@ -36,19 +36,15 @@ namespace NorbeZa.Commands
         /// </summary>
         [LispFunction("APSKITVERSION")]
         public static object? GarmenixKitVersionLisp(ResultBuffer? _)
-            => "0.22.50";
+            => BuildInfo.SemanticVersion;
 
-        /// <summary>
-        /// The version text is repeated as separate literals in this class, so all of them must
-        /// change together.
-        /// </summary>
         [CommandMethod("APSKITVER", CommandFlags.Modal)]
         public void GarmenixKitVer()
         {
             var ed = Application.DocumentManager.MdiActiveDocument?.Editor;
             if (ed is null)
                 return;
-            ed.WriteMessage("\nDaldeVex .NET in memory: 0.22.50");
+            ed.WriteMessage($"\nDaldeVex .NET in memory: {BuildInfo.SemanticVersion}");
         }
 
         /// <summary>
@@ -62,9 +58,9 @@ namespace NorbeZa.Commands
             {
                 DaldeVexRibbon.Ensure();
                 if (DaldeVexRibbon.IsPresent())
-                    return "OK tab ready v0.22.50";
+                    return $"OK tab ready v{BuildInfo.SemanticVersion}";
                 // After Ensure, a missing tab is reported as deferred, not as a failure.
-                return "OK deferred v0.22.50 — auto-retrying until tab sticks";
+                return $"OK deferred v{BuildInfo.SemanticVersion} — auto-retrying until tab sticks";
             }
             catch (Exception ex)
             {
@@ -82,7 +78,7 @@ namespace NorbeZa.Commands
             bool ok = DaldeVexRibbon.IsPresent();
             bool icons = DaldeVexRibbon.HasBrandIcons;
             var sb = new StringBuilder();
-            sb.Append("Version: 0.22.50\n");
+            sb.Append($"Version: {BuildInfo.SemanticVersion}\n");
             sb.Append($"Tab present: {(ok ? "YES" : "NO")}\n");
             sb.Append($"Icons: {(icons ? "YES" : "NO")}\n");
             sb.Append($"Detail: {DaldeVexRibbon.LastDiag}\n");

@@ -689,7 +689,7 @@ public sealed class StairCommands
                 : 15;
             double ptmBeamSetDown = sectionDefaults.MezzBeamSetDownMm > 0
                 ? sectionDefaults.MezzBeamSetDownMm
-                : 41;
+                : MezzCleatCalculator.DefaultBeamSetDownMm;
             const double ptmNotchClear = 10d;
             MezzHeadAudit mezzHeadAudit = MezzHeadGeometry.BuildAudit(
                 nosings,
@@ -1213,7 +1213,7 @@ public sealed class StairCommands
                         {
                             double beamSetDown = sectionDefaults.MezzBeamSetDownMm > 0
                                 ? sectionDefaults.MezzBeamSetDownMm
-                                : 41d;
+                                : MezzCleatCalculator.DefaultBeamSetDownMm;
                             MezzHeadFixingKind fixingKind = input.MezzHeadFixing;
                             (int mezzPlates, int mezzParts, IReadOnlyList<string> mezzErrors) = MezzCleatCreator.Create(
                                 StairPlanMapper.MapCleats(

@@ -196,7 +196,7 @@ public sealed class ApIfcModel
 {
     public string ProjectName { get; init; } = "DaldeVex";
     public string FileName { get; init; } = "model.ifc";
-    public string ApplicationVersion { get; init; } = "0.22.50";
+    public string ApplicationVersion { get; init; } = BuildInfo.SemanticVersion;
     public bool ModelColours { get; init; } = true;
     public List<ApIfcPart> Parts { get; } = new();
 }

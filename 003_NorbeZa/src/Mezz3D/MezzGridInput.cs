@@ -191,7 +191,7 @@ public sealed class MezzGridInput
         if (fflMm is > 1)
         {
             FflMm = fflMm.Value;
-            var setDown = BeamSetDownMm > 0 ? BeamSetDownMm : 41;
+            var setDown = BeamSetDownMm > 0 ? BeamSetDownMm : Calculations.MezzCleatCalculator.DefaultBeamSetDownMm;
             TopZMm = this.FflMm - setDown;
         }
 

@@ -15,7 +15,7 @@ public readonly record struct MezzHeightStack(
     {
         ArgumentNullException.ThrowIfNull(input);
 
-        double chip = input.ChipboardThicknessMm > 0 ? input.ChipboardThicknessMm : 38;
+        double chip = input.ChipboardThicknessMm > 0 ? input.ChipboardThicknessMm : Calculations.MezzCleatCalculator.DefaultChipboardThicknessMm;
         double gap = input.FloorBoardGapMm >= 0 ? input.FloorBoardGapMm : 3;
         // The set-down defaults to board plus gap, e.g. 38 + 3 = 41 mm. A zero gap is kept; only a
         // negative gap falls back to 3.

@@ -67,7 +67,7 @@ public static class MezzUbCatalog
     /// beyond the web.</summary>
     public static double WebFaceJogMm(
         double flangeWidthMm,
-        double webThicknessMm = 6.1)
+        double webThicknessMm = DefaultWebThicknessMm)
     {
         // A flange width of zero or below falls back to the reference flange. For UB203x133x25: 5
         // + (133.2 − 5.8) / 2 = 68.7 mm.

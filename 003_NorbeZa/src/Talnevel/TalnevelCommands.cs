@@ -270,7 +270,7 @@ namespace NorbeZa.Talnevel
             if (input.IsFoh)
             {
                 ed.WriteMessage(
-                    $"\nAPTALNEVEL complete ({"0.22.50"}) — FOH Fastec stainless + glass:\n" +
+                    $"\nAPTALNEVEL complete ({BuildInfo.SemanticVersion}) — FOH Fastec stainless + glass:\n" +
                     $"  Posts {result.Posts} ({"34.1620.486.S"} / {(input.FohUseCornerEnds ? "34.1630.486.S" : "34.1610.486.S")}) " +
                     $"native standing CHS 48.3×2.6 on FFL on {"FOH Posts"} (gray)\n" +
                     $"  Base plates {result.BasePlates} on {"FOH Base plates"} (Baseplate) + 2× {FastenerCatalog.CskM10x70Stainless.ItemNumber} CSK through chipboard into the UB on {"FOH Bolts"}.\n" +
@@ -282,7 +282,7 @@ namespace NorbeZa.Talnevel
             else
             {
                 ed.WriteMessage(
-                    $"\nAPTALNEVEL complete ({"0.22.50"}) — NORLATRA Brundle Talnevel:\n" +
+                    $"\nAPTALNEVEL complete ({BuildInfo.SemanticVersion}) — NORLATRA Brundle Talnevel:\n" +
                     $"  Posts {result.Posts} + base plates {result.BasePlates} on {"Mezz Handrail posts"}  [{result.PostProfile}]\n" +
                     $"  Top CHS {result.TopRails} on {"Mezz Handrail top"}\n" +
                     $"  Mid CHS {result.MidRails} on {"Mezz Handrail mid"}  [{result.RailProfile}]\n" +
