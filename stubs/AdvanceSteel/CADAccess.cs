@@ -290,7 +290,7 @@ namespace Autodesk.AdvanceSteel.CADAccess
         static JsonNode Hex(long id) => JsonValue.Create(id.ToString("X"));
 
         /// <summary>The id a saved handle has in the drawing being read (the AutoCAD stand-in may renumber).</summary>
-        static long Resolve(string? hex) => string.IsNullOrEmpty(hex) ? 0 : (long)AcDb.Database.ResolveSavedId(hex).OldIdPtr;
+        static long Resolve(string? hex) => string.IsNullOrEmpty(hex) ? 0 : AcDb.Database.ResolveSavedId(hex).OldIdPtr;
 
         static JsonNode? ToNode(object? v) => v switch
         {

@@ -75,9 +75,9 @@ namespace Autodesk.AdvanceSteel.ConstructionTypes
         /// <summary>Puts the feature on this part and writes it to the drawing.</summary>
         public void AddFeature(ConstructionElement feature)
         {
-            if (feature is PartFeatureBase pf) pf.OwnerId = (long)Ptr;
+            if (feature is PartFeatureBase pf) pf.OwnerId = Ptr;
             if (feature.GetObjectId().IsNull()) feature.WriteToDb();
-            long id = (long)feature.GetObjectId().AsOldId();
+            long id = feature.GetObjectId().AsOldId();
             if (!FeatureIds.Contains(id)) FeatureIds.Add(id);
         }
 
@@ -151,9 +151,9 @@ namespace Autodesk.AdvanceSteel.ConstructionTypes
             foreach (var p in parts.OfType<AtomicElement>())
             {
                 if (p.GetObjectId().IsNull()) p.WriteToDb();
-                long pid = (long)p.Ptr;
+                long pid = p.Ptr;
                 if (!PartIds.Contains(pid)) PartIds.Add(pid);
-                if (!p.ConnectorIds.Contains((long)Ptr)) p.ConnectorIds.Add((long)Ptr);
+                if (!p.ConnectorIds.Contains(Ptr)) p.ConnectorIds.Add(Ptr);
                 OnConnected(p);
             }
         }

@@ -261,9 +261,9 @@ namespace Autodesk.AdvanceSteel.Modelling
         {
             var hole = new Hole(ScrewDiameter + HoleTolerance) { HoleTolerance = HoleTolerance };
             HoleDefinitions.Add(hole);
-            var feature = new ConnectionHoleFeature { Hole = hole, PatternId = (long)Ptr, CS = HoleCS() };
+            var feature = new ConnectionHoleFeature { Hole = hole, PatternId = Ptr, CS = HoleCS() };
             part.AddFeature(feature);
-            HoleFeatureIds.Add((long)feature.Ptr);
+            HoleFeatureIds.Add(feature.Ptr);
         }
 
         internal virtual Matrix3d HoleCS() => new();
@@ -346,7 +346,7 @@ namespace Autodesk.AdvanceSteel.Modelling
         BeamMultiContourNotch() { }
         public BeamMultiContourNotch(Beam beam, Beam.eEnd end, Point3d center, Vector3d xDir, Vector3d yDir, double length, double width = 0)
         {
-            OwnerId = (long)beam.GetObjectId().AsOldId(); End = end; Center = center; XDir = xDir; YDir = yDir; XLength = length; YLength = width;
+            OwnerId = beam.GetObjectId().AsOldId(); End = end; Center = center; XDir = xDir; YDir = yDir; XLength = length; YLength = width;
         }
         internal Beam.eEnd End { get; set; }
         internal Point3d Center { get; set; } = new(0, 0, 0);
@@ -374,7 +374,7 @@ namespace Autodesk.AdvanceSteel.Modelling
     public class ConnectionHoleBeam : ConnectionHoleFeature
     {
         ConnectionHoleBeam() { }
-        public ConnectionHoleBeam(Beam beam, Matrix3d cs, Beam.eEnd end) { OwnerId = (long)beam.GetObjectId().AsOldId(); CS = cs; End = end; }
+        public ConnectionHoleBeam(Beam beam, Matrix3d cs, Beam.eEnd end) { OwnerId = beam.GetObjectId().AsOldId(); CS = cs; End = end; }
         internal Beam.eEnd End { get; set; }
         public double Depth { get; set; }
     }
