@@ -23,7 +23,7 @@ namespace NorbeZa.UI.Generators
             // an empty ComboBox.
             Loaded += (_, _) => { PlaceNearRight(); LoadLists(); LoadFromCfg(); };
             // Activation re-reads the config file only when it changed on disk since the last
-            // load, so field edits not yet saved by Create survive a change of focus.
+            // load or save, so field edits not yet saved by Create survive a change of focus.
             Activated += (_, _) => { if (CfgStamp() != _cfgStamp) LoadFromCfg(); };
         }
 
