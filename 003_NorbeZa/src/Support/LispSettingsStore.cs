@@ -51,6 +51,16 @@ public static class LispSettingsStore
     }
 
     /// <summary>
+    /// Last write time of the settings file, so a window can tell whether it changed on disk.
+    /// A path that can't be read gives <see cref="DateTime.MinValue"/>.
+    /// </summary>
+    public static DateTime LastWriteUtc(string path)
+    {
+        try { return File.GetLastWriteTimeUtc(path); }
+        catch { return DateTime.MinValue; }
+    }
+
+    /// <summary>
     /// A missing key or null value returns the fallback. A stored blank value is returned as it is.
     /// </summary>
     public static string Get(IDictionary<string, string> map, string key, string fallback = "")

@@ -50,16 +50,10 @@ namespace NorbeZa.UI.Generators
             };
             // Activation rereads the file only when it changed on disk since the last load or save,
             // so field edits not yet saved by Create survive a change of focus.
-            Activated += (_, _) => { if (CfgStamp() != _cfgStamp) LoadFromCfg(); };
+            Activated += (_, _) => { if (LispSettingsStore.LastWriteUtc(DaldeVexPaths.BeamCfg) != _cfgStamp) LoadFromCfg(); };
         }
 
         private DateTime _cfgStamp;
-
-        private static DateTime CfgStamp()
-        {
-            try { return File.GetLastWriteTimeUtc(DaldeVexPaths.BeamCfg); }
-            catch { return DateTime.MinValue; }
-        }
 
         private void PlaceNearRight()
         {
@@ -104,7 +98,7 @@ namespace NorbeZa.UI.Generators
 
         private void LoadFromCfg()
         {
-            _cfgStamp = CfgStamp();
+            _cfgStamp = LispSettingsStore.LastWriteUtc(DaldeVexPaths.BeamCfg);
             var d = LispSettingsStore.Load(DaldeVexPaths.BeamCfg);
             MarkPrefix.Text = LispSettingsStore.Get(d, "mark_prefix", "P");
             MarkNum.Text = LispSettingsStore.Get(d, "mark_num", "1");
@@ -239,7 +233,7 @@ namespace NorbeZa.UI.Generators
         {
             // If saving fails, the command is not started, so it never runs on the previous file
             // contents.
-            try { LispSettingsStore.Save(DaldeVexPaths.BeamCfg, Collect()); _cfgStamp = CfgStamp(); }
+            try { LispSettingsStore.Save(DaldeVexPaths.BeamCfg, Collect()); _cfgStamp = LispSettingsStore.LastWriteUtc(DaldeVexPaths.BeamCfg); }
             catch (Exception ex)
             {
                 MessageBox.Show(this, "Could not save settings:\n" + ex.Message, "DaldeVex Beam");

@@ -39,16 +39,10 @@ namespace NorbeZa.UI.Generators
             };
             // Activation rereads the file only when it changed on disk since the last load or save,
             // so field edits not yet saved by Create survive a change of focus.
-            Activated += (_, _) => { if (CfgStamp() != _cfgStamp) LoadFromCfg(); };
+            Activated += (_, _) => { if (LispSettingsStore.LastWriteUtc(DaldeVexPaths.BraceCfg) != _cfgStamp) LoadFromCfg(); };
         }
 
         private DateTime _cfgStamp;
-
-        private static DateTime CfgStamp()
-        {
-            try { return System.IO.File.GetLastWriteTimeUtc(DaldeVexPaths.BraceCfg); }
-            catch { return DateTime.MinValue; }
-        }
 
         private void PlaceNearRight()
         {
@@ -63,7 +57,7 @@ namespace NorbeZa.UI.Generators
 
         private void LoadFromCfg()
         {
-            _cfgStamp = CfgStamp();
+            _cfgStamp = LispSettingsStore.LastWriteUtc(DaldeVexPaths.BraceCfg);
             var d = LispSettingsStore.Load(DaldeVexPaths.BraceCfg);
             Mark.Text = LispSettingsStore.Get(d, "mark", "BR1");
             SelectIdx(Fb, LispSettingsStore.Get(d, "fb_idx", "3"));
@@ -110,7 +104,7 @@ namespace NorbeZa.UI.Generators
         private void OnCreate(object sender, RoutedEventArgs e)
         {
             // Saving must succeed before ASBRACEPLACE runs.
-            try { LispSettingsStore.Save(DaldeVexPaths.BraceCfg, Collect()); _cfgStamp = CfgStamp(); }
+            try { LispSettingsStore.Save(DaldeVexPaths.BraceCfg, Collect()); _cfgStamp = LispSettingsStore.LastWriteUtc(DaldeVexPaths.BraceCfg); }
             catch (Exception ex) { MessageBox.Show(this, "Could not save settings:\n" + ex.Message, "DaldeVex Brace"); return; }
             if (!AcadCommandRunner.TryRun("ASBRACEPLACE", out var err))
                 MessageBox.Show(this, err, "DaldeVex Brace");

@@ -24,13 +24,7 @@ namespace NorbeZa.UI.Generators
             Loaded += (_, _) => { PlaceNearRight(); LoadLists(); LoadFromCfg(); };
             // Activation re-reads the config file only when it changed on disk since the last
             // load or save, so field edits not yet saved by Create survive a change of focus.
-            Activated += (_, _) => { if (CfgStamp() != _cfgStamp) LoadFromCfg(); };
-        }
-
-        private static DateTime CfgStamp()
-        {
-            try { return File.GetLastWriteTimeUtc(DaldeVexPaths.ColumnCfg); }
-            catch { return DateTime.MinValue; }
+            Activated += (_, _) => { if (LispSettingsStore.LastWriteUtc(DaldeVexPaths.ColumnCfg) != _cfgStamp) LoadFromCfg(); };
         }
 
         private void PlaceNearRight()
@@ -59,7 +53,7 @@ namespace NorbeZa.UI.Generators
 
         private void LoadFromCfg()
         {
-            _cfgStamp = CfgStamp();
+            _cfgStamp = LispSettingsStore.LastWriteUtc(DaldeVexPaths.ColumnCfg);
             var c = LispSettingsStore.Load(DaldeVexPaths.ColumnCfg);
             MarkPrefix.Text = LispSettingsStore.Get(c, "mark_prefix", "C");
             MarkNum.Text = LispSettingsStore.Get(c, "mark_num", "1");
@@ -202,7 +196,7 @@ namespace NorbeZa.UI.Generators
         {
             // The command starts only after a successful save. A failed save shows the error and
             // stops there.
-            try { LispSettingsStore.Save(DaldeVexPaths.ColumnCfg, Collect()); _cfgStamp = CfgStamp(); }
+            try { LispSettingsStore.Save(DaldeVexPaths.ColumnCfg, Collect()); _cfgStamp = LispSettingsStore.LastWriteUtc(DaldeVexPaths.ColumnCfg); }
             catch (Exception ex)
             {
                 MessageBox.Show(this, "Could not save settings:\n" + ex.Message, "DaldeVex Column");

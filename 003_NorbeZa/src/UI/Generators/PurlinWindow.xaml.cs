@@ -39,16 +39,10 @@ public partial class PurlinWindow : Window
         };
         // Activation rereads the file only when it changed on disk since the last load or save,
         // so field edits not yet saved by Create survive a change of focus.
-        Activated += (_, _) => { if (CfgStamp() != _cfgStamp) LoadFromCfg(); };
+        Activated += (_, _) => { if (LispSettingsStore.LastWriteUtc(DaldeVexPaths.PurlinCfg) != _cfgStamp) LoadFromCfg(); };
     }
 
     private DateTime _cfgStamp;
-
-    private static DateTime CfgStamp()
-    {
-        try { return File.GetLastWriteTimeUtc(DaldeVexPaths.PurlinCfg); }
-        catch { return DateTime.MinValue; }
-    }
 
     private void PlaceNearRight()
     {
@@ -102,7 +96,7 @@ public partial class PurlinWindow : Window
 
     private void LoadFromCfg()
     {
-        _cfgStamp = CfgStamp();
+        _cfgStamp = LispSettingsStore.LastWriteUtc(DaldeVexPaths.PurlinCfg);
         var d = LispSettingsStore.Load(DaldeVexPaths.PurlinCfg);
         Mark.Text = LispSettingsStore.Get(d, "mark", "S1");
         SelectIdx(Elev, LispSettingsStore.Get(d, "elev_idx", "0"));
@@ -217,7 +211,7 @@ public partial class PurlinWindow : Window
         try
         {
             LispSettingsStore.Save(DaldeVexPaths.PurlinCfg, Collect());
-            _cfgStamp = CfgStamp();
+            _cfgStamp = LispSettingsStore.LastWriteUtc(DaldeVexPaths.PurlinCfg);
         }
         catch (Exception ex)
         {
