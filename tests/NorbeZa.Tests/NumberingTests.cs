@@ -307,6 +307,33 @@ public sealed class NumberingTests : TestDrawing
         Assert.Equal(0, Labels(doc, "AP_NUMBER_COLUMNS") + Labels(doc, "AP_NUMBER_BEAMS"));
     }
 
+    /// <summary>The browser's Go to and label refresh skip a row whose part was deleted; painting an id twice is undone.</summary>
+    [Fact]
+    public void ModelBrowser_DeletedPartRow_GoToAndLabelsSkipIt_RepeatedPaintIsRestored()
+    {
+        var p = MakeModel(out Document doc);
+        new AsNumberingCommands().Number3DApply();
+        var parts = AsModelBrowserService.CollectParts();
+        var rows = AsModelBrowserService.BuildRows(parts, false, ModelBrowserSort.Assembly);
+        var plate = rows.Single(r => r.Parts.Single().Handle == p["bp-left"].Handle);
+        var column = rows.Single(r => r.Parts.Single().Handle == p["c-right"].Handle);
+        ObjectId columnId = column.Parts[0].AcadEntityId;
+        short ColumnColour()
+        {
+            using var tr = doc.Database.TransactionManager.StartTransaction();
+            return ((Entity)tr.GetObject(columnId, OpenMode.ForRead)).Color.ColorIndex;
+        }
+        short original = ColumnColour();
+        p["bp-left"].DelFromDb();
+
+        Assert.Equal(2, AsModelBrowserService.GoToRows(doc, new[] { plate, column }, true, true));
+        Assert.Equal(0, AsModelBrowserService.ApplyAllChanges(parts, new List<ModelBrowserRow>(), doc, new[] { plate }).LabelsRefreshed);
+
+        AsModelBrowserVisual.PaintIds(doc, new[] { columnId, columnId }, AsModelBrowserVisual.RedAci);
+        AsModelBrowserVisual.ClearHighlight(doc);
+        Assert.Equal(original, ColumnColour());
+    }
+
     /// <summary>APMODELBROWSERSYNC behind its window: picked parts merge into the list; a picked label is ignored.</summary>
     [Fact]
     public void ModelBrowserSync_MergesPickedParts_IgnoresLabels()

@@ -601,9 +601,10 @@ namespace NorbeZa.AdvanceSteel
             AcDb.Database db = doc.Database;
             using Acad.DocumentLock _ = doc.LockDocument();
             using AcDb.Transaction tr = db.TransactionManager.StartTransaction();
-            if (tr.GetObject(acId, AcDb.OpenMode.ForRead, false) is not AcDb.Entity ent) return false;
             try
             {
+                // An erased entity throws here, and then the result is false.
+                if (tr.GetObject(acId, AcDb.OpenMode.ForRead, false) is not AcDb.Entity ent) return false;
                 if (ent is AcDb.Curve curve)
                 {
                     Autodesk.AutoCAD.Geometry.Point3d s = curve.StartPoint, e = curve.EndPoint;

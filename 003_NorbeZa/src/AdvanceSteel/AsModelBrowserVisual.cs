@@ -118,6 +118,9 @@ namespace NorbeZa.AdvanceSteel
                 using Transaction tr = db.TransactionManager.StartTransaction();
                 foreach (ObjectId objId in ids)
                 {
+                    // A repeated id is painted once, so its backup keeps the original colour.
+                    if (Highlighted.Contains(objId))
+                        continue;
                     try
                     {
                         if (tr.GetObject(objId, OpenMode.ForRead, false) is not Entity ent)
@@ -352,12 +355,12 @@ namespace NorbeZa.AdvanceSteel
             bool any = false;
             foreach (ObjectId id in ids)
             {
-                if (tr.GetObject(id, OpenMode.ForRead, false) is not Entity ent)
-                    continue;
                 try
                 {
-                    // GeometricExtents throws for entities without extents. Such entities are
-                    // skipped.
+                    if (tr.GetObject(id, OpenMode.ForRead, false) is not Entity ent)
+                        continue;
+                    // GetObject throws for null or erased ids, and GeometricExtents for entities
+                    // without extents. Such entities are skipped.
                     var e = ent.GeometricExtents;
                     if (!any)
                     {
