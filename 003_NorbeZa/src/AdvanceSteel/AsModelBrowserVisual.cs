@@ -116,11 +116,9 @@ namespace NorbeZa.AdvanceSteel
             using (doc.LockDocument())
             {
                 using Transaction tr = db.TransactionManager.StartTransaction();
-                foreach (ObjectId objId in ids)
+                // A repeated id is painted once, so its backup keeps the original colour.
+                foreach (ObjectId objId in ids.Distinct())
                 {
-                    // A repeated id is painted once, so its backup keeps the original colour.
-                    if (Highlighted.Contains(objId))
-                        continue;
                     try
                     {
                         if (tr.GetObject(objId, OpenMode.ForRead, false) is not Entity ent)
